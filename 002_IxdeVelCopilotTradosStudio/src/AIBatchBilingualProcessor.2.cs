@@ -446,7 +446,7 @@ namespace IxdeVel.Copilot.TradosStudio
             return Regex.Replace(cleanText, @"\s+", " ").Trim();
         }
 
-        private void LogTierRouteSample(ISegmentPair segmentPair, string tier, int matchPercent, bool isContextMatch, bool isHundredPercent, string reason = null)
+        private void LogTierRouteSample(ISegmentPair segmentPair, string tier, int matchPercent, bool isContextMatch, bool isHundredPercent, string decisionNote = null)
         {
             // Only the first five routings per tier are logged. The counters are shared and
             // increment atomically, so the limit holds across concurrent calls; unknown tier names
@@ -473,7 +473,7 @@ namespace IxdeVel.Copilot.TradosStudio
 
             string src = segmentPair?.Source?.ToString() ?? "";
             string clean = LocalLogger.ToReviewSafeInline(NormalizeContextText(src), FlushSegmentThreshold);
-            string reasonSuffix = string.IsNullOrWhiteSpace(reason) ? "" : ", Reason=" + reason;
+            string reasonSuffix = string.IsNullOrWhiteSpace(decisionNote) ? "" : ", Reason=" + decisionNote;
             LocalLogger.AppendBatchLog($"[TierRoute] {tier} <- Match={matchPercent}%, CM={isContextMatch}, 100%={isHundredPercent}{reasonSuffix}, Src={clean}");
         }
 

@@ -133,7 +133,7 @@ namespace IxdeVel.Copilot.TradosStudio
             return false;
         }
 
-        private static string ResolveSdltmPathAgainstProject(string candidate, string projectLocalFolder)
+        internal static string ResolveSdltmPathAgainstProject(string candidate, string projectLocalFolder)
         {
             var resolved = (candidate ?? string.Empty).Trim();
             if (string.IsNullOrWhiteSpace(resolved)) return string.Empty;
@@ -176,7 +176,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 && (path[2] == '\\' || path[2] == '/');
         }
 
-        private static string NormalizeSdltmPathCandidate(string rawCandidate)
+        internal static string NormalizeSdltmPathCandidate(string rawCandidate)
         {
             var resolved = (rawCandidate ?? string.Empty).Trim().Trim('"');
             if (string.IsNullOrWhiteSpace(resolved)) return string.Empty;

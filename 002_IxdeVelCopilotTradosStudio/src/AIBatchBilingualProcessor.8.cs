@@ -13,7 +13,6 @@ using Sdl.LanguagePlatform.Core;
 using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
 using Sdl.Terminology.TerminologyProvider.Core;
-using IxdeVel.AIPolish.Shared;
 
 namespace IxdeVel.Copilot.TradosStudio
 {

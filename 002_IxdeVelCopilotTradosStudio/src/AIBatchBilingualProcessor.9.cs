@@ -2,13 +2,10 @@ using System;
 using System.Windows.Forms;
 using Sdl.Core.Globalization;
 using Sdl.FileTypeSupport.Framework.BilingualApi;
-using Sdl.FileTypeSupport.Framework.Core.Utilities.BilingualApi;
 using Sdl.LanguagePlatform.Core;
 using Sdl.ProjectAutomation.Core;
 using Sdl.Terminology.TerminologyProvider.Core;
 using Sdl.TranslationStudioAutomation.IntegrationApi;
-using IxdeVel.Shared.Models;
-using IxdeVel.Shared.Services;
 using Newtonsoft.Json;
 
 namespace IxdeVel.Copilot.TradosStudio

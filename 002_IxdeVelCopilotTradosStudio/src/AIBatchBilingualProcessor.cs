@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using Sdl.FileTypeSupport.Framework.BilingualApi;
 using Sdl.FileTypeSupport.Framework.NativeApi;
 using Sdl.Core.Globalization;
-using IxdeVel.Copilot.FileTypes;
 
 namespace IxdeVel.Copilot.TradosStudio
 {
@@ -150,7 +149,7 @@ namespace IxdeVel.Copilot.TradosStudio
             _tokenTracker = new LocalCsvTokenTracker();
 
             // Resolve the authorization configuration
-            _endpointConfig = CommercialAuthResolver.Resolve(_settings, requireChat: false, timeoutSeconds: _settings.RequestTimeoutSeconds);
+            _endpointConfig = CommercialAuthResolver.Resolve(_settings, false, _settings.RequestTimeoutSeconds);
             // Without a usable key, _llmClient stays null. In that case EnqueueSegment only
             // estimates token usage, and no request is ever sent.
             if (_endpointConfig != null && _endpointConfig.IsConfigured && !string.IsNullOrWhiteSpace(_endpointConfig.ApiKey))

@@ -9,7 +9,6 @@ using Newtonsoft.Json;
 using Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Extensions;
 using Sdl.TranslationStudioAutomation.IntegrationApi;
-using Sdl.TranslationStudioAutomation.IntegrationApi.Extensions;
 using Sdl.TranslationStudioAutomation.IntegrationApi.Internal;
 using Sdl.ProjectAutomation.Core;
 using Sdl.ProjectAutomation.FileBased;
@@ -17,7 +16,6 @@ using Sdl.Core.Globalization;
 using Sdl.Core.Settings;
 
 using Sdl.LanguagePlatform.TranslationMemory;
-using Sdl.TranslationStudioAutomation.IntegrationApi.Presentation.DefaultLocations.Terminology;
 
 namespace IxdeVel.Copilot.TradosStudio
 {
@@ -368,7 +366,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 // Disabled and null profiles are left out, so a manual id pointing to a disabled
                 // profile finds no match in the combo and falls back to index 0.
                 var items = (_styleGuideConfig?.Profiles ?? new List<StyleGuideProfile>())
-                    .Where(item => item != null && item.IsEnabled)
+                    .Where(item => item != null && item.Enabled)
                     .OrderBy(item => item.Name ?? string.Empty, StringComparer.OrdinalIgnoreCase);
                 foreach (var profile in items)
                 {

@@ -392,7 +392,7 @@ namespace IxdeVel.Copilot.TradosStudio
                     Text = Localize("Enable this profile", "启用该 Profile"),
                     Location = new Point(inputLeft, y),
                     Size = new Size(180, 20),
-                    Checked = existingProfile == null ? true : existingProfile.IsEnabled
+                    Checked = existingProfile == null ? true : existingProfile.Enabled
                 };
                 dialog.Controls.Add(chkProfileEnabled);
 
@@ -401,7 +401,7 @@ namespace IxdeVel.Copilot.TradosStudio
                     Text = Localize("Enable auto-match rule", "启用自动匹配规则"),
                     Location = new Point(inputLeft + 190, y),
                     Size = new Size(180, 20),
-                    Checked = existingBinding == null ? true : existingBinding.IsEnabled
+                    Checked = existingBinding == null ? true : existingBinding.Enabled
                 };
                 dialog.Controls.Add(chkBindingEnabled);
 

@@ -5,7 +5,6 @@ using Sdl.Desktop.IntegrationApi.Extensions;
 using Sdl.Desktop.IntegrationApi;
 using System.Drawing.Drawing2D;
 using System.Windows.Forms;
-using IxdeVel.Copilot.TradosStudio.Core;
 
 namespace IxdeVel.Copilot.TradosStudio
 {

@@ -1812,6 +1812,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 settings?.ApplyLocalJsonOverrides();
                 FeaturePolicy featurePolicy = FeaturePolicyResolver.GetCurrentPolicy(settings);
                 featurePolicy.ApplyToBatchSettings(settings);
+                ApplyApiProfileContextToSettings(settings, _apiProfileContext);
                 // The license check runs for each file and throws an ordinary Exception. The catch
                 // below does not rethrow that message, so each file is skipped in turn and the
                 // batch does not stop.

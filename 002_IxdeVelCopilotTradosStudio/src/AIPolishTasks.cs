@@ -38,7 +38,7 @@ namespace IxdeVel.Copilot.TradosStudio
             var processor = new SegmentProcessor();
             // Only the document is passed; the processor reads the active segment itself, so the
             // pair checked above is used only as a guard.
-            await processor.ProcessSegmentAsync(document, "polish");
+            await processor.ExecuteBilingualAction("polish", document);
         }
     }
 
@@ -60,21 +60,7 @@ namespace IxdeVel.Copilot.TradosStudio
 
             var processor = new SegmentProcessor();
             // Same flow as polish, differing only in the mode string passed to the processor.
-            await processor.ProcessSegmentAsync(document, "explain");
-        }
-    }
-
-    /// <summary>
-    /// Shared entry point so the settings dialog can be opened from places other than the menu
-    /// action.
-    /// </summary>
-    internal static class AISettingsActionHost
-    {
-        public static void Show()
-        {
-            var settingsForm = new SettingsForm();
-            // Modal: blocks the editor until the dialog closes; its result is ignored.
-            settingsForm.ShowDialog();
+            await processor.ExecuteBilingualAction("explain", document);
         }
     }
 

@@ -7,8 +7,6 @@ using Sdl.FileTypeSupport.Framework.BilingualApi;
 using Sdl.LanguagePlatform.Core;
 using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
-using IxdeVel.Localization;
-using IxdeVel.Shared;
 
 
 namespace IxdeVel.Copilot.TradosStudio

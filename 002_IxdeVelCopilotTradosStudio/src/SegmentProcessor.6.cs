@@ -1,11 +1,3 @@
-using IxdeVel.Copilot.ApiIntegration;
-using IxdeVel.Copilot.TradosStudio.Services;
-using IxdeVel.Copilot.TradosStudio.Services.DTOs;
-using IxdeVel.Copilot.TradosStudio.Services.TranslationStudioAPI;
-using IxdeVel.Copilot.TradosStudio.UI;
-using IxdeVel.Shared.Config;
-using IxdeVel.Copilot.TradosStudio.Terminology;
-using IxdeVel.Shared.ApiIntegration;
 
 namespace IxdeVel.Copilot.TradosStudio
 {

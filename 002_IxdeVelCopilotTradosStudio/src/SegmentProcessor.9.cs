@@ -125,7 +125,7 @@ namespace IxdeVel.Copilot.TradosStudio
 
             foreach (string rawCandidate in candidatePaths.Where(candidate => !string.IsNullOrWhiteSpace(candidate)))
             {
-                string candidate = NormalizeSdltmPathCandidate(rawCandidate);
+                string candidate = AIBatchBilingualProcessor.NormalizeSdltmPathCandidate(rawCandidate);
                 if (string.IsNullOrWhiteSpace(candidate))
                     continue;
 
@@ -134,7 +134,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 if (!candidate.EndsWith(".sdltm", StringComparison.OrdinalIgnoreCase))
                     continue;
 
-                tmPath = ResolveSdltmPathAgainstProject(candidate, projectLocalFolder);
+                tmPath = AIBatchBilingualProcessor.ResolveSdltmPathAgainstProject(candidate, projectLocalFolder);
                 return true;
             }
 

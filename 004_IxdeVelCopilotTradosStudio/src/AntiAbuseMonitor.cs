@@ -157,6 +157,11 @@ namespace IxdeVel.Copilot.TradosStudio
             }
         }
 
+        public static void RecordSecurityEvent(string eventType, string severity, object details)
+        {
+            RecordSecurityEvent(eventType, severity, null, null, details);
+        }
+
         /// <summary>
         /// Best effort only: any failure is swallowed, so callers inside the state lock are never
         /// interrupted. The text fields are trimmed and cut to fixed lengths before logging.

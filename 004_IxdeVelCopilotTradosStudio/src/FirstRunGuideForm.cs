@@ -73,7 +73,7 @@ namespace IxdeVel.Copilot.TradosStudio
             };
             btnReports.Click += (s, e) =>
             {
-                OpenFolder(ProductBranding.GetAppDataPath("AI QA Reports"));
+                OpenFolder(AIQAReportManager.GetReportDirectory());
             };
             this.Controls.Add(btnReports);
 

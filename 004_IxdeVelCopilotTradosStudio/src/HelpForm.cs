@@ -86,7 +86,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 L("2. Use termbase/TM references for higher consistency.", "2. 建议开启术语库/TM 参考以提升一致性。"),
                 L("3. For big projects: run native Trados QA first, then IxdeVel Copilot AI QA.", "3. 大项目建议先跑 Trados 原生 QA，再跑 IxdeVel Copilot AI QA。"),
                 L("4. Auto-fix writes tracked changes; still review before delivery.", "4. 自动修订会写入修订痕迹，交付前仍需人工审核。"),
-                L("5. Reports are stored under %AppData%\\IxdeVel Copilot for Trados Studio\\AI QA Reports.", "5. IxdeVel Copilot AI QA 报告路径：%AppData%\\IxdeVel Copilot for Trados Studio\\AI QA Reports。")
+                L("5. Reports are stored under %AppData%\\IxdeVel\\AI QA\\Reports.", "5. IxdeVel Copilot AI QA 报告路径：%AppData%\\IxdeVel\\AI QA\\Reports。")
             }, ref y);
 
             var btnClose = new Button

@@ -11,12 +11,12 @@ namespace IxdeVel.Copilot.TradosStudio
     public static class HttpClientManager
     {
         /// <summary>
-        /// A single client is shared process-wide; no per-client Timeout is set, so timeouts come
+        /// A single client is shared process-wide; its own Timeout is infinite, so timeouts come
         /// from caller tokens.
         /// </summary>
         private static readonly Lazy<HttpClient> _instance = new Lazy<HttpClient>(() =>
         {
-            var client = new HttpClient();
+            var client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
             return client;
         });
 

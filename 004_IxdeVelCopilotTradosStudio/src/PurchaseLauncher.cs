@@ -1,7 +1,6 @@
 using System;
 using System.Diagnostics;
 using System.Windows.Forms;
-using IxdeVel.Copilot.TradosStudio.Ui;
 
 namespace IxdeVel.Copilot.TradosStudio
 {

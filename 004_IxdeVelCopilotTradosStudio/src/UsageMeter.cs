@@ -481,7 +481,9 @@ namespace IxdeVel.Copilot.TradosStudio
         Grace,
         Expired,
         MissingLicenseKey,
-        Error
+        Error,
+        AuthFailed,
+        Blocked
     }
 
     public static class ProductAccessTiers

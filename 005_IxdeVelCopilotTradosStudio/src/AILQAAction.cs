@@ -27,7 +27,7 @@ namespace IxdeVel.Copilot.TradosStudio
             // selected, since the check needs a segment to work on.
             if (controller?.ActiveDocument?.ActiveSegmentPair == null) return;
             var s = new SegmentProcessor();
-            await s.ProcessSegmentAsync(controller.ActiveDocument, "lqa");
+            await s.ExecuteBilingualAction("lqa", controller.ActiveDocument);
         }
 
     }

@@ -89,7 +89,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 {
                     qualityFailure = "AI tag placeholder text would be written as literal text.";
                 }
-                else if (!(segment.ExpectedTagFingerprint ?? new IxdeVelTagFingerprint()).SequenceEquals(IxdeVelTagProtection.Capture(targetSeg)))
+                else if (!(segment.ExpectedTagFingerprint ?? new IxdeVelTagFingerprint(null)).SequenceEquals(IxdeVelTagProtection.Capture(targetSeg)))
                 {
                     qualityFailure = "Structural tag fingerprint changed.";
                 }

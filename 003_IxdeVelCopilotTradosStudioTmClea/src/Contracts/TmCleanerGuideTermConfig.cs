@@ -65,4 +65,21 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts
         public bool Enabled { get; set; }
         public DateTime UpdatedAtUtc { get; set; }
     }
+
+    /// <summary>
+    /// The merged config after an incremental import and how many entries it added or replaced.
+    /// </summary>
+    public sealed class TmCleanerGuideTermImportResult
+    {
+        public TmCleanerGuideTermImportResult()
+        {
+            Config = new TmCleanerGuideTermConfig();
+        }
+
+        public TmCleanerGuideTermConfig Config { get; set; }
+        public int AddedStyleGuides { get; set; }
+        public int UpdatedStyleGuides { get; set; }
+        public int AddedTerms { get; set; }
+        public int UpdatedTerms { get; set; }
+    }
 }

@@ -329,7 +329,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
         {
             // With learning references disabled, or with no item, the database is not touched at
             // all.
-            if (item == null || referenceMode == TmCleanerLearningReferenceMode.Disabled)
+            if (item == null || referenceMode == TmCleanerLearningReferenceMode.None)
             {
                 return new List<TmCleanerFewShotExample>();
             }

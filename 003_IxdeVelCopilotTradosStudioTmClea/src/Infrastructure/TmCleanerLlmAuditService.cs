@@ -79,7 +79,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
             IReadOnlyList<TmCleanerFewShotExample> fewShotExamples = _falsePositiveStore.FindSimilarExamples(
                 tmPath,
                 item,
-                maxItems: 3,
+                maxCount: 3,
                 referenceMode: safeConfig.LearningReferenceMode);
             if (fewShotExamples.Count > 0)
             {
@@ -96,8 +96,8 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                 styleContext = _guideTermConfigStore.BuildPromptContext(
                     item.Source,
                     item.Target,
-                    maxInstructionBlocks: 5,
-                    maxTerminologyRows: 20);
+                    maxStyleGuides: 5,
+                    maxTerms: 20);
             }
             catch
             {
@@ -590,7 +590,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                 Origin = "LLM",
                 RuleId = ruleId,
                 Category = category,
-                Severity = score <= 2 ? TmCleanerFindingSeverity.Critical : TmCleanerFindingSeverity.Major,
+                Severity = score <= 2 ? TmCleanerFindingSeverity.High : TmCleanerFindingSeverity.Medium,
                 Source = item.Source ?? string.Empty,
                 Target = item.Target ?? string.Empty,
                 SourceCulture = item.SourceCulture ?? string.Empty,
@@ -622,7 +622,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                 Origin = "LocalQAReview",
                 RuleId = isError ? "LocalQaConfirmed" : "LocalQaFalsePositive",
                 Category = TmCleanerFindingCategoryNormalizer.Normalize("AI Local QA Review", null, null),
-                Severity = isError ? TmCleanerFindingSeverity.Major : TmCleanerFindingSeverity.Info,
+                Severity = isError ? TmCleanerFindingSeverity.Medium : TmCleanerFindingSeverity.Low,
                 Source = item.Source ?? string.Empty,
                 Target = item.Target ?? string.Empty,
                 SourceCulture = item.SourceCulture ?? string.Empty,
@@ -640,7 +640,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                 Evidence = item.LocalQaFindingsJson ?? string.Empty,
                 Status = isError
                     ? TmCleanerFindingStatus.Open
-                    : TmCleanerFindingStatus.MarkedNotAnError
+                    : TmCleanerFindingStatus.Skipped
             };
         }
 

@@ -100,13 +100,13 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
         public static List<TmCleanerTokenOccurrence> ExtractFilePaths(string text)
         {
             var values = new List<TmCleanerTokenOccurrence>();
-            AddMatches(values, text, @"[A-Za-z]:[\\/][^\s<>:""|?*]+(?:[\\/][^\s<>:""|?*]+)*", RegexOptions.None,
+            AddMatches(values, text, @"(?<![A-Za-z0-9])[A-Za-z]:[\\/][^\s<>:""|?*]+(?:[\\/][^\s<>:""|?*]+)*", RegexOptions.None,
                 match => TrimComparableToken(match.Value).Replace('\\', '/'));
             AddMatches(values, text, @"\\\\[A-Za-z0-9._-]+\\[^\s<>:""|?*]+(?:\\[^\s<>:""|?*]+)*", RegexOptions.None,
                 match => TrimComparableToken(match.Value).Replace('\\', '/'));
             // The lookbehind stops the fragment after a slash inside a word or URL-like text from
             // being read as a separate absolute path.
-            AddMatches(values, text, @"(?<![A-Za-z0-9._-])/(?:[A-Za-z0-9._-]+/)+[A-Za-z0-9._-]+", RegexOptions.None,
+            AddMatches(values, text, @"(?<![A-Za-z0-9._:/-])/(?:[A-Za-z0-9._-]+/)+[A-Za-z0-9._-]+", RegexOptions.None,
                 match => TrimComparableToken(match.Value));
             return DistinctOccurrences(values);
         }

@@ -12,7 +12,6 @@ using Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Extensions;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.LanguagePlatform.Core;
-using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Application;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;

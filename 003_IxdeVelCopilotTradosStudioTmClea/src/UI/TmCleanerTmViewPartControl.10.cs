@@ -1,6 +1,7 @@
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.LanguagePlatform.Core;
 using Sdl.LanguagePlatform.TranslationMemory;
+using Action = System.Action;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
 using System;
 using System.Collections.Concurrent;
@@ -329,7 +330,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                 // An operation with no recorded review state counts as unreviewed, and so does one
                 // that is still Checking.
                 return !_pendingReviewStates.TryGetValue(BuildOperationKey(x.TuId, x.TuGuid, x.Action), out reviewState)
-                    || reviewState == TmCleanerPendingReviewState.Unreviewed
+                    || reviewState == TmCleanerPendingReviewState.None
                     || reviewState == TmCleanerPendingReviewState.Checking;
             });
             if (unreviewedCount > 0)

@@ -17,15 +17,10 @@ using System.Windows.Forms;
 using SdlDesktopControls = Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.LanguagePlatform.Core;
-using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
-using IxdeVel.Copilot.Client;
-using IxdeVel.Copilot.Client.Models;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;
-using IxdeVel.Copilot.Shared.TermExtraction;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Application;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Agent;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure;
 using IOPath = System.IO.Path;
@@ -334,16 +329,16 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                 newSourceBox.TextChanged += refreshDiff;
                 newTargetBox.TextChanged += refreshDiff;
 
-                panel.Controls.Add(CreateSectionLabel("原源文"), 0, 0);
-                panel.Controls.Add(CreateSectionLabel("原译文"), 1, 0);
+                panel.Controls.Add(TmCleanerUiTheme.CreateSectionLabel("原源文"), 0, 0);
+                panel.Controls.Add(TmCleanerUiTheme.CreateSectionLabel("原译文"), 1, 0);
                 panel.Controls.Add(sourceBox, 0, 1);
                 panel.Controls.Add(targetBox, 1, 1);
-                panel.Controls.Add(CreateSectionLabel("修改后源文"), 0, 2);
-                panel.Controls.Add(CreateSectionLabel("修改后译文"), 1, 2);
+                panel.Controls.Add(TmCleanerUiTheme.CreateSectionLabel("修改后源文"), 0, 2);
+                panel.Controls.Add(TmCleanerUiTheme.CreateSectionLabel("修改后译文"), 1, 2);
                 panel.Controls.Add(newSourceBox, 0, 3);
                 panel.Controls.Add(newTargetBox, 1, 3);
-                panel.Controls.Add(CreateSectionLabel("复查意见"), 0, 4);
-                panel.Controls.Add(CreateSectionLabel("修改差异"), 1, 4);
+                panel.Controls.Add(TmCleanerUiTheme.CreateSectionLabel("复查意见"), 0, 4);
+                panel.Controls.Add(TmCleanerUiTheme.CreateSectionLabel("修改差异"), 1, 4);
                 panel.Controls.Add(reviewBox, 0, 5);
                 panel.Controls.Add(diffBox, 1, 5);
 

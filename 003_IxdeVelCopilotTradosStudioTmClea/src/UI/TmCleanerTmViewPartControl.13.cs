@@ -16,22 +16,14 @@ using Newtonsoft.Json;
 using IxdeVel.Copilot.TradosStudio.TmCleaner;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Application;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Findings.Local;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Findings.Llm;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure.Backups;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure.Locating;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure.Scanning;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure.Tokenization;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Integration;
 using Sdl.Core.Globalization;
 using Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.LanguagePlatform.Core;
-using Sdl.LanguagePlatform.Core.Tokenization;
 using Sdl.LanguagePlatform.TranslationMemory;
+using Action = System.Action;
 using Sdl.TranslationStudioAutomation.IntegrationApi;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Runtime;
 
 namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 {

@@ -14,18 +14,7 @@ using Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.LanguagePlatform.Core;
 using Sdl.TranslationStudioAutomation.IntegrationApi;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.ContextMenus;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Services.Apply;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Services.Bridge;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Services.Data;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Services.Learning;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Services.PlatformAdapters;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Services.QA.Apply;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Services.QA.Checks;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Services.QA.Repair;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Services.Repair;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Services.Review;
 
 namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 {

@@ -12,6 +12,7 @@ using System.Windows.Forms;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Sdl.LanguagePlatform.TranslationMemory;
+using Action = System.Action;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Application;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure;

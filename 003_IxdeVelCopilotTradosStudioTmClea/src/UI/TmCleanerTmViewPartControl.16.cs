@@ -333,7 +333,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                     controller.SelectRow(currentMatchIndex);
                     // A current-page hit is cached with page 0 and page size 0, meaning it is tied
                     // to the page shown rather than to a computed page.
-                    RememberLocateCache(tuKey, tmPath, pageIndex: 0, rowIndex: currentMatchIndex, pageSize: 0, expectedTuMatch: false);
+                    RememberLocateCache(tuKey, tmPath, pageIndex: 0, rowIndex: currentMatchIndex, pageSize: 0, exact: false);
                     _monitorConsole.AppendLog(L("联动定位：已高亮 TM 当前页第 ", "Linked locate: highlighted row ") +
                                               (currentMatchIndex + 1).ToString(CultureInfo.InvariantCulture) +
                                               L(" 行，内部 TU ID ", " on the current TM page, internal TU ID ") +
@@ -443,7 +443,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 
                 if (nativeResult.IsFound)
                 {
-                    RememberLocateCache(tuKey, tmPath, nativeResult.PageIndex, nativeResult.RowIndex, pageSize: 0, expectedTuMatch: false);
+                    RememberLocateCache(tuKey, tmPath, nativeResult.PageIndex, nativeResult.RowIndex, pageSize: 0, exact: false);
                     _statusLabel.Text = L("已通过 Studio 原生筛选定位到内部 TU ID ", "Located internal TU ID with Studio native filtering: ") +
                                         tuId.ToString(CultureInfo.InvariantCulture) + L("。", ".");
                     _monitorConsole.AppendLog(L("联动定位：当前页未命中，已用文本在 Studio 原生筛选结果中高亮。内部 TU ID ",

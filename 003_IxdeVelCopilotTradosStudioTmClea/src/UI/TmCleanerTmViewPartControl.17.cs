@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.LanguagePlatform.Core;
 using Sdl.LanguagePlatform.TranslationMemory;
+using Action = System.Action;
 using Sdl.TranslationStudioAutomation.IntegrationApi;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
 
@@ -17,8 +18,6 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 {
     public sealed partial class TmCleanerTmViewPartControl : UserControl, IUIControl, IDisposable
     {
-        private const int UiPerformanceWarningMs = 700;
-        private int _findingToTmLocateRequestId;
 
         /// <summary>
         /// Matches an XML-like tag with optional attributes (up to 120 characters) or a marker of
@@ -67,7 +66,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                 // Pumps UI messages so the maintenance view can load the page while this loop runs
                 // on the UI thread. Errors from message handlers are ignored so that polling
                 // continues.
-                try { Application.DoEvents(); }
+                try { System.Windows.Forms.Application.DoEvents(); }
                 catch { }
 
                 // Waits a little longer while the session reports it is busy, to poll less while a
@@ -626,7 +625,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                 if (requestId > 0 && requestId != Volatile.Read(ref _findingToTmLocateRequestId))
                     return rows;
 
-                try { Application.DoEvents(); }
+                try { System.Windows.Forms.Application.DoEvents(); }
                 catch { }
 
                 Thread.Sleep(40);

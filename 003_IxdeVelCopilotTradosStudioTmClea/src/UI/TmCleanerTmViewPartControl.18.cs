@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using System.Xml;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.LanguagePlatform.TranslationMemory;
+using Action = System.Action;
 using Sdl.TranslationStudioAutomation.IntegrationApi;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure;
@@ -806,7 +807,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 
                 try
                 {
-                    Application.DoEvents();
+                    System.Windows.Forms.Application.DoEvents();
                 }
                 catch
                 {

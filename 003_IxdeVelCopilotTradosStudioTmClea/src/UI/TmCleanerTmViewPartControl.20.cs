@@ -9,16 +9,10 @@ using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Interfaces;
-using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
 using Sdl.TranslationStudioAutomation.IntegrationApi;
-using IxdeVel.Copilot.Shared;
-using IxdeVel.Copilot.Shared.Contracts;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Application;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Domain.Rules;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Support;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.UI.TmCleanerNodes;
 
 namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 {
@@ -91,7 +85,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                 // Ties fall back to severity, then TU order, then issue label, so equal counts
                 // still give a stable, readable order.
                 return filtered.OrderByDescending(x => GetFindingIssueCount(x, issueCounts))
-                    .ThenBy(x => GetSeveritySortKey(x == null ? TmCleanerFindingSeverity.Info : x.Severity))
+                    .ThenBy(x => GetSeveritySortKey(x == null ? TmCleanerFindingSeverity.Low : x.Severity))
                     .ThenBy(GetTuSortKey)
                     .ThenBy(x => GetFindingIssueSignature(x).Label ?? string.Empty, StringComparer.OrdinalIgnoreCase)
                     .ToList();
@@ -108,7 +102,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             if (string.Equals(sortMode, "严重级别", StringComparison.OrdinalIgnoreCase)
                 || string.Equals(sortMode, "Severity", StringComparison.OrdinalIgnoreCase))
             {
-                return filtered.OrderBy(x => GetSeveritySortKey(x == null ? TmCleanerFindingSeverity.Info : x.Severity))
+                return filtered.OrderBy(x => GetSeveritySortKey(x == null ? TmCleanerFindingSeverity.Low : x.Severity))
                     .ThenBy(GetTuSortKey)
                     .ThenBy(x => x == null ? string.Empty : (x.RuleId ?? string.Empty), StringComparer.OrdinalIgnoreCase)
                     .ToList();

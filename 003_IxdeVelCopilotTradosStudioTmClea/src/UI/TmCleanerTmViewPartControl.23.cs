@@ -9,28 +9,17 @@ using Newtonsoft.Json;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.LanguagePlatform.Core;
 using Sdl.LanguagePlatform.TranslationMemory;
+using Action = System.Action;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
-using Sdl.Core.Globalization.Async;
 using Sdl.TranslationStudioAutomation.IntegrationApi;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Analysis;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Configuration;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Core;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure;
-using IxdeVel.Copilot.TradosStudio.TmCleaner.Shared;
 
 namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 {
     public sealed partial class TmCleanerTmViewPartControl : UserControl, IUIControl
     {
-        /// <summary>
-        /// Matches inline tag markers whose tag name is a positive integer, such as "&lt;1&gt;",
-        /// "&lt;/2&gt;" or "&lt;3 /&gt;". The lookahead requires whitespace, a slash or "&gt;"
-        /// right after the digits, so "&lt;12abc&gt;" is not matched and "&lt;0&gt;" never is.
-        /// </summary>
-        private static readonly Regex NativeSearchTagMarkerRegex = new Regex(
-            @"<\s*/?\s*[1-9]\d*(?=\s|/|>)[^>]*>",
-            RegexOptions.Compiled);
         private static readonly Dictionary<string, bool> _tmInvalidTuProbeCache =
             new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
         private static readonly bool _enableExactPageLocate = false;

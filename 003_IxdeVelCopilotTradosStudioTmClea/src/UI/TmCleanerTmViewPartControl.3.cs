@@ -120,7 +120,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                 {
                     if (attempt > 0)
                     {
-                        Application.DoEvents();
+                        System.Windows.Forms.Application.DoEvents();
                         Thread.Sleep(100);
                         editor.TrySelectPlainTextForSelfTest(selected);
                     }
@@ -168,7 +168,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                 {
                     if (attempt > 0)
                     {
-                        Application.DoEvents();
+                        System.Windows.Forms.Application.DoEvents();
                         Thread.Sleep(100);
                         editor.FocusFirstTextRunForSelfTest();
                     }
@@ -215,7 +215,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                 {
                     if (attempt > 0)
                     {
-                        Application.DoEvents();
+                        System.Windows.Forms.Application.DoEvents();
                         Thread.Sleep(100);
                         editor.FocusFirstTextRunForSelfTest();
                     }
@@ -266,9 +266,9 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                 editor.InvokeSelectAllShortcutForSelfTest();
                 // Messages are pumped on both sides of the wait so deferred focus or selection
                 // handlers run before the selection is read.
-                Application.DoEvents();
+                System.Windows.Forms.Application.DoEvents();
                 Thread.Sleep(150);
-                Application.DoEvents();
+                System.Windows.Forms.Application.DoEvents();
                 result.Actual = editor.SelectedText;
                 // Both checks are needed: the visible selected text has to match, and the editor
                 // has to report the full logical selection across the tags.
@@ -422,7 +422,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             string actual = string.Empty;
             while (DateTime.UtcNow < deadline)
             {
-                Application.DoEvents();
+                System.Windows.Forms.Application.DoEvents();
                 try
                 {
                     // Clipboard access can throw while another process holds it open; such a

@@ -1,9 +1,7 @@
 using Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.TranslationStudioAutomation.IntegrationApi;
-using Sdl.TranslationStudioAutomation.IntegrationApi.DataModel;
 using Sdl.TranslationStudioAutomation.IntegrationApi.Presentation.DefaultLocations;
-using Sdl.TranslationStudioAutomation.IntegrationApi.Services;
 using System;
 using System.Collections.Generic;
 using System.Drawing;

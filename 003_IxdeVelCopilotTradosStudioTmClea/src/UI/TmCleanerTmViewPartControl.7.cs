@@ -13,6 +13,7 @@ using Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.LanguagePlatform.Core;
 using Sdl.LanguagePlatform.TranslationMemory;
+using Action = System.Action;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
 using Sdl.TranslationStudioAutomation.IntegrationApi;
 using Sdl.TranslationStudioAutomation.IntegrationApi.Internal;
@@ -121,6 +122,10 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                     _lastActiveTuToken = string.Empty;
                     UpdateActiveTuTagHint(null, null);
                 }
+
+                // The selection and the rows of the active page follow in a second pass, so a
+                // current-scope job sees them and not only the active unit.
+                BeginRefreshVisibleRowsContext();
             }
             catch (Exception ex)
             {

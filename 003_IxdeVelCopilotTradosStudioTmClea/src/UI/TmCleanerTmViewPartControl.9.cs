@@ -20,6 +20,7 @@ using Newtonsoft.Json;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.LanguagePlatform.Core;
 using Sdl.LanguagePlatform.TranslationMemory;
+using Action = System.Action;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
 
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Application;

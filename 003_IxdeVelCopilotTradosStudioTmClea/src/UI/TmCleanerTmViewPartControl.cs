@@ -1,9 +1,6 @@
 using Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Extensions;
 using Sdl.Desktop.IntegrationApi.Interfaces;
-using IxdeVel.Copilot.TradosStudio.LlmRuntime.Contracts;
-using IxdeVel.Copilot.TradosStudio.LlmRuntime.Core;
-using IxdeVel.Copilot.TradosStudio.LlmRuntime.Infrastructure.LlmClient;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Application;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Core;

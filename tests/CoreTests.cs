@@ -1,0 +1,309 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using IxdeVel.Copilot.TradosStudio;
+using Xunit;
+
+namespace IxdeVel.Tests
+{
+    /// <summary>
+    /// Shared core (folder 004): settings, model client, licence client, usage meter, policy.
+    /// Run with HOME set to a temporary folder (README). The model-server tests start the
+    /// ModelServer stand-in (ModelServer.exe beside the test assembly) on a free loopback port.
+    /// </summary>
+    public class CoreTests
+    {
+        private static string SharedDir => ProductBranding.GetAppDataDirectory();
+
+        // ---- jobs ----
+
+        [Fact]
+        public void Settings_save_writes_config_and_api_config_with_protected_keys()
+        {
+            var config = new AppConfig
+            {
+                AuthMode = "Free",
+                ApiKey = "sk-core-test-key",
+                BaseUrl = "http://127.0.0.1:9/v1",
+                ModelName = "stand-in",
+                RequestTimeoutSeconds = 30
+            };
+            SettingsManager.SaveConfig(config);
+
+            string configJson = File.ReadAllText(Path.Combine(SharedDir, "config.json"));
+            string apiJson = File.ReadAllText(Path.Combine(SharedDir, "api_config.json"));
+            Assert.DoesNotContain("sk-core-test-key", configJson);
+            Assert.DoesNotContain("sk-core-test-key", apiJson);
+            Assert.Contains("dpapi:v1:", configJson);
+            Assert.Contains("dpapi:v1:", apiJson);
+
+            AppConfig loaded = SettingsManager.LoadConfig();
+            Assert.Equal("sk-core-test-key", loaded.ApiKey);
+            Assert.Equal("http://127.0.0.1:9/v1", loaded.BaseUrl);
+            Assert.Equal("Free", loaded.AuthMode);
+            Assert.Equal(120, loaded.RequestTimeoutSeconds); // saved timeouts are clamped to >= 120
+        }
+
+        [Fact]
+        public void Qa_settings_store_saves_llm_qa_settings_json()
+        {
+            LLMQASettings settings = LLMQASettingsStore.Load();
+            settings.CustomPrompt = "Core test constraint";
+            LLMQASettingsStore.Save(settings);
+
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "IxdeVel", "AI QA", "llm_qa_settings.json");
+            Assert.True(File.Exists(path));
+            Assert.Equal("Core test constraint", LLMQASettingsStore.Load().CustomPrompt);
+        }
+
+        [Fact]
+        public void Model_client_gets_content_and_tokens_from_the_model_server()
+        {
+            using (var server = ModelServerProcess.Start())
+            {
+                var client = new LLMApiClient("sk-test", server.BaseUrl, "stand-in", 30);
+
+                LLMResponse probe = client.SendConnectivityProbeAsync(CancellationToken.None).GetAwaiter().GetResult();
+                Assert.True(probe.IsSuccess, probe.ErrorMessage);
+                Assert.Equal("OK", probe.Content);
+
+                LLMResponse reply = client.SendChatCompletionAsync("system", "[Source text to process]:\nHello\n\n[Current translation to process]:\nHallo  Welt").GetAwaiter().GetResult();
+                Assert.True(reply.IsSuccess, reply.ErrorMessage);
+                Assert.Equal("Hallo Welt", reply.Content);
+                Assert.True(reply.PromptTokens > 0);
+                Assert.True(reply.CompletionTokens > 0);
+            }
+        }
+
+        [Fact]
+        public void Model_client_reports_a_clear_error_for_a_wrong_url()
+        {
+            int port = FreePort();
+            var client = new LLMApiClient("sk-test", "http://127.0.0.1:" + port + "/v1", "stand-in", 10);
+            LLMResponse response = client.SendChatCompletionAsync("s", "u").GetAwaiter().GetResult();
+            Assert.False(response.IsSuccess);
+            Assert.StartsWith("网络错误 / Network error", response.ErrorMessage);
+            Assert.Contains("127.0.0.1:" + port + "/v1/chat/completions", response.ErrorMessage);
+
+            LLMResponse invalid = new LLMApiClient("k", "not a url", "m", 10).SendChatCompletionAsync("s", "u").GetAwaiter().GetResult();
+            Assert.False(invalid.IsSuccess);
+            Assert.StartsWith("API 地址无效 / Invalid API URL", invalid.ErrorMessage);
+        }
+
+        [Fact]
+        public void Usage_meter_and_token_csvs_are_written()
+        {
+            UsageMeterSnapshot before = UsageMeter.GetTodaySnapshot();
+            UsageMeter.RecordAiPolishBatchRun(3, 100, 40);
+            UsageMeterSnapshot after = UsageMeter.GetTodaySnapshot();
+            Assert.Equal(before.AiPolishBatchSegments + 3, after.AiPolishBatchSegments);
+            Assert.Equal(before.PromptTokens + 100, after.PromptTokens);
+            Assert.True(File.Exists(Path.Combine(SharedDir, "usage_meter.json")));
+
+            var tracker = new LocalCsvTokenTracker();
+            string project = "core-" + Guid.NewGuid().ToString("N");
+            tracker.LogUsage(new TokenUsage { Timestamp = DateTime.Now, ProjectId = project, ProjectName = "P", Mode = "batch-tier1", ModelName = "stand-in", PromptTokens = 7, CompletionTokens = 5, EstimatedCost = 0.01 });
+            tracker.LogFileUsage(new FileTokenUsage { Timestamp = DateTime.Now, ProjectName = "P", FileName = "f.sdlxliff", TotalSegments = 2, EstimatedTokens = 12, EstimatedCost = 0.01 });
+
+            Assert.Equal(12, tracker.GetProjectUsage(project).TotalTokens);
+            Assert.StartsWith("Timestamp,ProjectName,FileName", File.ReadAllLines(Path.Combine(SharedDir, "ai_file_usage.csv"))[0].TrimStart('\uFEFF'));
+            Assert.Contains("f.sdlxliff", File.ReadAllText(Path.Combine(SharedDir, "ai_file_usage.csv")));
+        }
+
+        [Fact]
+        public void Licence_activation_is_refused_and_free_access_applies()
+        {
+            LicenseLeaseDecision activated = LicenseLeaseManager.ActivateAsync("ANY-LICENSE-KEY").GetAwaiter().GetResult();
+            Assert.False(activated.IsUsableForLicenseApi);
+            Assert.Equal(LicenseLeaseRuntimeStatus.AuthFailed, activated.Status);
+            Assert.Equal(ProductAccessTiers.Free, activated.ProductTier);
+            Assert.Empty(activated.ProductEntitlements);
+
+            Assert.Equal(LicenseLeaseRuntimeStatus.MissingLicenseKey, LicenseLeaseManager.GetSnapshot("").Status);
+            Assert.NotNull(LicenseLeaseManager.Evaluate("ANY-LICENSE-KEY", true));
+            Assert.False(LicenseLeaseManager.SynchronizeAsync("ANY-LICENSE-KEY", CancellationToken.None).GetAwaiter().GetResult().IsUsableForLicenseApi);
+            Assert.True(FeaturePolicyResolver.GetCurrentPolicy("ANY-LICENSE-KEY").IsFree);
+        }
+
+        [Fact]
+        public void Free_caps_apply()
+        {
+            FeaturePolicy policy = FeaturePolicyResolver.GetCurrentPolicy("ANY-LICENSE-KEY");
+            string message;
+            int guard = 0;
+            while (policy.TryConsumeEditorCall("polish", out message) && guard++ < 20) { }
+            Assert.Equal(10, UsageMeter.GetTodayEditorCalls());
+            Assert.False(string.IsNullOrEmpty(message));
+
+            Assert.True(policy.CanAcceptBatchPolishSegment(9));
+            Assert.False(policy.CanAcceptBatchPolishSegment(10));
+            Assert.False(policy.CanAcceptAiQaSegment(10));
+            Assert.Equal(10, policy.CapAiQaLlmCandidates(50));
+
+            var qa = new LLMQASettings { BatchSize = 20, MaxParallelLlmRequests = 8, AutoApplyTrackedChanges = true, EnableAiReviewOfRuleIssues = true };
+            policy.ApplyToQaSettings(qa);
+            Assert.Equal(3, qa.BatchSize);
+            Assert.Equal(1, qa.MaxParallelLlmRequests);
+            Assert.False(qa.AutoApplyTrackedChanges);
+            Assert.False(qa.EnableAiReviewOfRuleIssues);
+        }
+
+        // ---- rules the jobs rest on ----
+
+        [Theory]
+        [InlineData("", "", "", "")]
+        [InlineData("", "sk", "", "Free")]
+        [InlineData("", "", "LIC", "License")]
+        [InlineData("", "sk", "LIC", "License")]
+        [InlineData("BYOK", "", "LIC", "Free")]
+        [InlineData("Free", "", "LIC", "Free")]
+        [InlineData("License", "sk", "", "License")]
+        public void Auth_mode_resolution(string mode, string apiKey, string licenseKey, string expected)
+        {
+            Assert.Equal(expected, CommercialAuthResolver.ResolveEffectiveAuthMode(mode, apiKey, licenseKey));
+            Assert.Equal(expected.Length == 0, CommercialAuthResolver.RequiresSetup(CommercialAuthResolver.ResolveEffectiveAuthMode(mode, apiKey, licenseKey)));
+        }
+
+        [Theory]
+        [InlineData("Free", 10, 10, 3, 1, false)]
+        [InlineData("Trial", 150, 1000, 8, 3, false)]
+        [InlineData("Pro", 500, 5000, 20, 4, false)]
+        [InlineData("Team", int.MaxValue, int.MaxValue, 40, 8, true)]
+        public void Feature_policy_tiers_and_caps(string tier, int editorCalls, int polishSegments, int batchCap, int parallelCap, bool unlimited)
+        {
+            FeaturePolicy policy = tier == "Free" ? FeaturePolicy.Free()
+                : tier == "Trial" ? FeaturePolicy.Trial()
+                : FeaturePolicy.Licensed(tier);
+            Assert.Equal(editorCalls, policy.EditorCallsPerDay);
+            Assert.Equal(polishSegments, policy.BatchPolishSegmentsPerRun);
+            Assert.Equal(batchCap, policy.CapBatchSize(100));
+            Assert.Equal(parallelCap, policy.CapParallelRequests(100));
+            Assert.Equal(unlimited, policy.IsUnlimited);
+            // Only a licensed plan is gated per product; Pro lacks tm-cleaner, Team has it.
+            Assert.Equal(tier != "Pro", policy.AllowsProduct(ProductEntitlementIds.TmCleaner));
+        }
+
+        [Theory]
+        [InlineData(0, 30, 120)]
+        [InlineData(-5, 30, 120)]
+        [InlineData(5, 30, 30)]
+        [InlineData(900, 30, 600)]
+        [InlineData(30, 120, 120)]
+        [InlineData(5, 1, 10)]
+        [InlineData(45, 10, 45)]
+        public void Timeout_normalisation(int value, int minimum, int expected)
+        {
+            Assert.Equal(expected, CommercialAuthResolver.NormalizeTimeout(value, minimum));
+        }
+
+        [Theory]
+        [InlineData("http://127.0.0.1:5000/v1", "http://127.0.0.1:5000/v1/chat/completions")]
+        [InlineData(" http://127.0.0.1:5000/v1/ ", "http://127.0.0.1:5000/v1/chat/completions")]
+        [InlineData("http://127.0.0.1:5000/v1/chat/completions", "http://127.0.0.1:5000/v1/chat/completions")]
+        [InlineData("http://127.0.0.1:5000/v1/chat/completions/", "http://127.0.0.1:5000/v1/chat/completions")]
+        public void Chat_completions_url_building(string baseUrl, string expected)
+        {
+            Assert.Equal(expected, CommercialAuthResolver.BuildChatCompletionsUrl(baseUrl));
+        }
+
+        [Theory]
+        [InlineData(401, "授权无效", false)]
+        [InlineData(402, "额度不足", false)]
+        [InlineData(429, "频率限制", true)]
+        [InlineData(503, "API 错误", true)]
+        [InlineData(400, "API 错误", false)]
+        public void Http_errors_map_to_the_texts_callers_match(int status, string prefix, bool transient)
+        {
+            using (var listener = new FixedStatusServer(status))
+            {
+                LLMResponse response = new LLMApiClient("k", listener.BaseUrl, "m", 10).SendChatCompletionAsync("s", "u").GetAwaiter().GetResult();
+                Assert.False(response.IsSuccess);
+                Assert.StartsWith(prefix, response.ErrorMessage);
+                Assert.Contains("(" + status + ")", response.ErrorMessage);
+                // The batch processor retries on these words (002 AIBatchBilingualProcessor.ShouldRetryTransientError).
+                string text = response.ErrorMessage;
+                bool retried = text.IndexOf("429", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                               text.IndexOf("rate limited", StringComparison.OrdinalIgnoreCase) >= 0 ||
+                               text.IndexOf("API error (5", StringComparison.OrdinalIgnoreCase) >= 0;
+                Assert.Equal(transient, retried);
+            }
+        }
+
+        [Fact]
+        public void Model_server_without_a_key_answers_unauthorized()
+        {
+            using (var server = ModelServerProcess.Start())
+            {
+                LLMResponse response = new LLMApiClient("", server.BaseUrl, "stand-in", 10).SendConnectivityProbeAsync(CancellationToken.None).GetAwaiter().GetResult();
+                Assert.False(response.IsSuccess);
+                Assert.StartsWith("授权无效", response.ErrorMessage);
+            }
+        }
+
+        // ---- fixtures ----
+
+        private static int FreePort()
+        {
+            var probe = new TcpListener(IPAddress.Loopback, 0);
+            probe.Start();
+            int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+            probe.Stop();
+            return port;
+        }
+
+        private sealed class ModelServerProcess : IDisposable
+        {
+            private Process _process;
+            public string BaseUrl { get; private set; }
+
+            public static ModelServerProcess Start()
+            {
+                string exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ModelServer.exe");
+                Assert.True(File.Exists(exe), "ModelServer.exe (stubs/ModelServer) must be built into the test folder");
+                int port = FreePort();
+                var server = new ModelServerProcess { BaseUrl = "http://127.0.0.1:" + port + "/v1" };
+                server._process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+                server._process.StandardOutput.ReadLine(); // "listening on …"
+                return server;
+            }
+
+            public void Dispose()
+            {
+                try { _process.Kill(); } catch { }
+                _process.Dispose();
+            }
+        }
+
+        private sealed class FixedStatusServer : IDisposable
+        {
+            private readonly HttpListener _listener = new HttpListener();
+            public string BaseUrl { get; }
+
+            public FixedStatusServer(int status)
+            {
+                int port = FreePort();
+                BaseUrl = "http://127.0.0.1:" + port + "/v1";
+                _listener.Prefixes.Add("http://127.0.0.1:" + port + "/");
+                _listener.Start();
+                Task.Run(() =>
+                {
+                    HttpListenerContext context = _listener.GetContext();
+                    byte[] body = Encoding.UTF8.GetBytes("{\"error\":{\"message\":\"status " + status + "\"}}");
+                    context.Response.StatusCode = status;
+                    context.Response.OutputStream.Write(body, 0, body.Length);
+                    context.Response.Close();
+                });
+            }
+
+            public void Dispose()
+            {
+                try { _listener.Close(); } catch { }
+            }
+        }
+    }
+}

@@ -1,0 +1,438 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Windows.Forms;
+using IxdeVel.Copilot.TradosStudio;
+using Sdl.Core.Globalization;
+using Sdl.Core.Settings;
+using Sdl.Desktop.IntegrationApi;
+using Sdl.FileTypeSupport.Framework.BilingualApi;
+using Sdl.ProjectAutomation.FileBased;
+using Sdl.StandIn;
+using Sdl.TranslationStudioAutomation.IntegrationApi;
+using Sdl.TranslationStudioAutomation.IntegrationApi.Internal;
+using Xunit;
+
+namespace IxdeVel.Tests
+{
+    /// <summary>
+    /// AI Polish (folder 002): editor Polish/Explain/Settings actions, the AIHelperPolishTask batch task, its settings
+    /// page and the start-up cache clean-up, joined as the host stand-in joins them, against the ModelServer stand-in
+    /// (Free mode, own key). Run with HOME set to a temporary folder (README).
+    /// </summary>
+    public class PolishTests
+    {
+        private static string Shared => ProductBranding.GetAppDataDirectory();
+        private static string BinDir => Path.GetDirectoryName(typeof(PolishTests).Assembly.Location);
+
+        // ---- jobs ----
+
+        [Fact]
+        public void Editor_polish_writes_tracked_changes_and_translates_an_empty_target()
+        {
+            using (var server = ModelServer.Start())
+            {
+                WriteModelSettings(server.BaseUrl, "sk-polish-test");
+                string path = WriteXliff(NewDir(), "editor.xlf",
+                    Unit("1", "This is <g id=\"1\">red</g>.", "Das ist ist <g id=\"1\">rot</g>."),
+                    Unit("2", "Hello  world.", ""));
+                var editor = OpenInEditor(path);
+
+                var boxes = RunEditorAction("IxdeVelCopilotPolish", editor, 0);
+                boxes.AddRange(RunEditorAction("IxdeVelCopilotPolish", editor, 1));
+                editor.Bilingual.Save();
+
+                Assert.Empty(boxes);
+                string saved = File.ReadAllText(path);
+                Assert.Matches("<target>Das<mrk mtype=\"x-delete\" author=\"IxdeVel Copilot\"[^>]*> ist</mrk> ist <g id=\"1\">rot</g>.</target>", saved);
+                Assert.Contains("<target>Hello world.</target>", saved);
+                Assert.Matches("\"polish\": [1-9]", File.ReadAllText(Path.Combine(Shared, "usage_meter.json")));
+            }
+        }
+
+        [Fact]
+        public void Editor_explain_shows_the_explanation_and_leaves_the_document_alone()
+        {
+            using (var server = ModelServer.Start())
+            {
+                WriteModelSettings(server.BaseUrl, "sk-polish-test");
+                string path = WriteXliff(NewDir(), "explain.xlf", Unit("1", "Keep out of reach of children.", "Außer Reichweite von Kindern aufbewahren."));
+                var editor = OpenInEditor(path);
+                string explanation = null;
+
+                var boxes = RunEditorAction("IxdeVelCopilotExplain", editor, 0, form => explanation = form is ExplainDialog ? AllText(form) : explanation);
+
+                Assert.Empty(boxes);
+                Assert.Contains("The source says: \"Keep out of reach of children.\"", explanation);
+                Assert.False(editor.Document.IsDirty);
+            }
+        }
+
+        [Fact]
+        public void Polish_settings_action_opens_the_settings_form()
+        {
+            var opened = new List<string>();
+            RunEditorAction("IxdeVelAiPolishSettings", null, -1, form => opened.Add(form.GetType().Name));
+            Assert.Contains("SettingsForm", opened);
+        }
+
+        [Fact]
+        public void Batch_polish_task_writes_tracked_changes_report_and_token_csvs()
+        {
+            using (var server = ModelServer.Start())
+            {
+                string dir = NewDir();
+                string a = WriteXliff(dir, "a.xlf", Unit("1", "This is <g id=\"1\">red</g>.", "Das ist ist <g id=\"1\">rot</g>."), Unit("2", "Blue sky.", ""));
+                string b = WriteXliff(dir, "b.xlf", Unit("1", "Good day.", "Guten Tag Tag."));
+
+                TaskRunResult result = RunPolishTask(server, dir, "Polish Demo", a, b);
+
+                Assert.True(result.Succeeded, string.Join("\n", result.Messages.Select(m => m.Message)));
+                Assert.Equal(2, result.SavedFiles.Count);
+                string savedA = File.ReadAllText(a);
+                Assert.Matches("<target>Das<mrk mtype=\"x-delete\"[^>]*> ist</mrk> ist <g id=\"1\">rot</g>.</target>", savedA);
+                Assert.Matches("<target><mrk mtype=\"x-insert\"[^>]*>Blue sky.</mrk></target>", savedA); // empty target: one Insert
+                Assert.Matches("<target>Guten<mrk mtype=\"x-delete\"[^>]*> Tag</mrk> Tag.</target>", File.ReadAllText(b));
+                Assert.Contains("[Batch Report] File: b.xlf", File.ReadAllText(Path.Combine(Shared, "batch_report.txt")));
+                Assert.Contains("Polish Demo", File.ReadAllText(Path.Combine(Shared, "ai_file_usage.csv")));
+                Assert.True(new FileInfo(Path.Combine(Shared, "ai_token_usage.csv")).Length > 0);
+            }
+        }
+
+        [Fact]
+        public void Batch_settings_page_saves_and_creates_profile_and_style_guide_files()
+        {
+            var bundle = new SettingsBundle();
+            string opened = null;
+            WithDialogWatcher(form => opened = opened ?? form.GetType().Name, () =>
+            {
+                using (var dialog = SettingsPageDialog.Create(typeof(AIBatchTask), bundle))
+                {
+                    Assert.True(dialog.SaveAndClose());
+                }
+            });
+
+            Assert.True(File.Exists(StyleGuideManager.StyleGuideConfigPath));
+            Assert.EndsWith("style_guides.json", StyleGuideManager.StyleGuideConfigPath);
+            Assert.True(File.Exists(ApiProfileManager.ApiProfileConfigPath));
+            Assert.True(File.Exists(Path.Combine(Shared, "api_config.json")));
+            Assert.Equal("Auto", bundle.GetSettingsGroup<AIBatchSettings>().StyleGuideSelectionSource);
+        }
+
+        [Fact]
+        public void Start_up_cache_clean_up_removes_old_add_in_caches_only()
+        {
+            string plugins = Path.Combine(NewDir(), "Plugins");
+            string current = Path.Combine(plugins, "Unpacked", "IxdeVel.Copilot.TradosStudio");
+            Directory.CreateDirectory(current);
+            foreach (string file in Directory.GetFiles(BinDir))
+                File.Copy(file, Path.Combine(current, Path.GetFileName(file)));
+            string[] stale = { Path.Combine(plugins, "Unpacked", "IxdeVel Copilot old"), Path.Combine(plugins, "Unpacked", "Trados Studio AI Helper") };
+            string[] kept = { Path.Combine(plugins, "Unpacked", "OtherVendor.Plugin") };
+            foreach (string d in stale.Concat(kept)) Directory.CreateDirectory(d);
+            Directory.CreateDirectory(Path.Combine(plugins, "Packages"));
+            string[] stalePackages = { "IxdeVel Copilot for Trados Studio 3.sdlplugin", "IxdeVel.Copilot.TradosStudio 2.sdlplugin" };
+            string[] keptPackages = { "IxdeVel.Copilot.TradosStudio.sdlplugin", "OtherVendor.sdlplugin" };
+            foreach (string p in stalePackages.Concat(keptPackages)) File.WriteAllText(Path.Combine(plugins, "Packages", p), "zip");
+
+            var host = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(current, "TradosStudio.exe") + "\" --exit-after 13") { UseShellExecute = false, RedirectStandardOutput = true });
+            string output = host.StandardOutput.ReadToEnd();
+            host.WaitForExit();
+
+            Assert.Contains("initializer ran: IxdeVel.Copilot.TradosStudio.PluginCacheMaintenanceInitializer", output);
+            Assert.All(stale, d => Assert.False(Directory.Exists(d), d));
+            Assert.All(kept.Concat(new[] { current }), d => Assert.True(Directory.Exists(d), d));
+            Assert.All(stalePackages, p => Assert.False(File.Exists(Path.Combine(plugins, "Packages", p)), p));
+            Assert.All(keptPackages, p => Assert.True(File.Exists(Path.Combine(plugins, "Packages", p)), p));
+        }
+
+        // ---- rules ----
+
+        [Theory]
+        [InlineData("", "sk-polish-test", "Notice")]        // empty source: nothing sent, no call counted
+        [InlineData("Hello.", "", "Error")]                 // no model key: the code's own [API Error] message
+        public void Editor_polish_refuses_with_the_codes_own_message(string source, string apiKey, string expectedCaption)
+        {
+            using (var server = ModelServer.Start())
+            {
+                WriteModelSettings(server.BaseUrl, apiKey);
+                string path = WriteXliff(NewDir(), "refuse.xlf", Unit("1", source, "Hallo."));
+                var editor = OpenInEditor(path);
+
+                var boxes = RunEditorAction("IxdeVelCopilotPolish", editor, 0);
+
+                Assert.Equal(new[] { expectedCaption }, boxes.ToArray());
+                Assert.False(editor.Document.IsDirty);
+            }
+        }
+
+        [Fact]
+        public void Batch_routes_segments_to_tiers_by_match_percent()
+        {
+            using (var server = ModelServer.Start())
+            {
+                string dir = NewDir();
+                string file = WriteXliff(dir, "tiers.xlf",
+                    Unit("1", "One one.", "Eins eins.", " origin=\"tm\" percent=\"100\""),
+                    Unit("2", "Two two.", "Zwei zwei.", " origin=\"tm\" percent=\"85\""),
+                    Unit("3", "Three.", "Drei.", " origin=\"tm\" percent=\"60\""),
+                    Unit("4", "Four.", "Vier."));
+
+                Assert.True(RunPolishTask(server, dir, "Tiers", file).Succeeded);
+
+                string report = LastReport("tiers.xlf");
+                Assert.Contains("Tier 1 (CM/PM/100%): 1", report);
+                Assert.Contains("Tier 2 (Fuzzy ≥70%): 1", report);
+                Assert.Contains("Tier 3 (No match <70%): 2", report);
+            }
+        }
+
+        [Fact]
+        public void Batch_keeps_paired_and_placeholder_tags_through_the_round_trip()
+        {
+            using (var server = ModelServer.Start())
+            {
+                string dir = NewDir();
+                string file = WriteXliff(dir, "tags.xlf",
+                    Unit("1", "Press <x id=\"2\"/> and <g id=\"3\">save <g id=\"4\">now</g></g>.", "Drücken Sie <x id=\"2\"/> und und <g id=\"3\">speichern <g id=\"4\">jetzt</g></g>."));
+
+                Assert.True(RunPolishTask(server, dir, "Tags", file).Succeeded);
+
+                // With the revisions accepted: the polished text, every tag kept, none moved into a word.
+                string accepted = AcceptRevisions(File.ReadAllText(file));
+                Assert.Contains("<g id=\"3\">speichern <g id=\"4\">jetzt</g></g>.</target>", accepted);
+                Assert.Matches("<target>Drücken Sie ?<x id=\"2\" /> ?und <g", accepted);
+            }
+        }
+
+        [Fact]
+        public void Free_batch_cap_applies_per_file()
+        {
+            using (var server = ModelServer.Start())
+            {
+                string dir = NewDir();
+                string big = WriteXliff(dir, "big.xlf", Enumerable.Range(1, 12).Select(i => Unit(i.ToString(), "Item " + i + ".", "Punkt Punkt " + i + ".")).ToArray());
+                string small = WriteXliff(dir, "small.xlf", Enumerable.Range(1, 3).Select(i => Unit(i.ToString(), "Item " + i + ".", "Punkt Punkt " + i + ".")).ToArray());
+
+                Assert.True(RunPolishTask(server, dir, "Caps", big, small).Succeeded);
+
+                Assert.Equal(10, CountRevisedUnits(big));
+                Assert.Equal(3, CountRevisedUnits(small));
+                Assert.Contains("Feature-policy skipped: 2", LastReport("big.xlf"));
+            }
+        }
+
+        [Theory]
+        [InlineData("Acme Pharma 2024 Q3", "Auto", "", "sg-acme")]   // keyword contained, ignoring case
+        [InlineData("Other project", "Auto", "", null)]              // no keyword hit: no profile
+        [InlineData("Other project", "Manual", "sg-beta", "sg-beta")] // manual pick wins over binding
+        [InlineData("ACME pharma", "Manual", "", null)]               // manual "none" is kept on purpose
+        [InlineData("ACME pharma", "Manual", "sg-off", null)]         // disabled profile never resolves
+        public void Style_guide_and_api_profile_bind_by_project_name(string project, string source, string manualId, string expectedId)
+        {
+            var sg = new StyleGuideConfig
+            {
+                Profiles =
+                {
+                    new StyleGuideProfile { ClientId = "sg-acme", Name = "Acme", Tone = "formal", Rules = { "Use Sie" } },
+                    new StyleGuideProfile { ClientId = "sg-beta", Name = "Beta" },
+                    new StyleGuideProfile { ClientId = "sg-off", Name = "Off", Enabled = false }
+                },
+                Bindings = { new StyleGuideBindingRule { ProfileClientId = "sg-acme", ProjectKeywords = { "acme" } } }
+            };
+            var styleContext = StyleGuideManager.ResolveRuntimeContext(sg, project, "", manualId, source);
+            Assert.Equal(expectedId ?? "", styleContext.ClientId);
+            Assert.Equal(source, styleContext.Source);
+            if (expectedId == "sg-acme")
+            {
+                Assert.Contains("Use Sie", styleContext.Snippet);
+                Assert.DoesNotContain("\n[", "\n" + styleContext.Snippet); // would be dropped as an internal log line
+                Assert.NotEqual("NA", styleContext.Hash);
+            }
+
+            var api = new ApiProfileConfig
+            {
+                Profiles =
+                {
+                    new ApiProfile { ProfileId = "sg-acme", Name = "Acme", BaseUrl = "http://127.0.0.1:1/v1", RequestTimeoutSeconds = 5 },
+                    new ApiProfile { ProfileId = "sg-beta", Name = "Beta" },
+                    new ApiProfile { ProfileId = "sg-off", Name = "Off", Enabled = false }
+                },
+                Bindings = { new ApiProfileBindingRule { ProfileId = "sg-acme", ProjectKeywords = { "acme" } } }
+            };
+            var apiContext = ApiProfileManager.ResolveRuntimeContext(api, project, "", manualId, source);
+            Assert.Equal(expectedId ?? "", apiContext.ProfileId);
+            Assert.Equal(source, apiContext.Source);
+        }
+
+        // ---- helpers ----
+
+        private sealed class EditorSession
+        {
+            public BilingualDocument Bilingual;
+            public Document Document;
+        }
+
+        private static EditorSession OpenInEditor(string path)
+        {
+            var studio = new SdlTradosStudioApplication();
+            ApplicationHost<SdlTradosStudioApplication>.Application = studio;
+            var project = new FileBasedProject("Editor Demo", Path.GetDirectoryName(path), new Language("en-US"), new[] { new Language("de-DE") });
+            studio.GetController<ProjectsController>().CurrentProject = project;
+            var bilingual = BilingualDocument.Load(path);
+            var document = new Document(bilingual.SegmentPairs, bilingual.ItemFactory, project, project.AddFile(path, project.GetProjectInfo().TargetLanguages[0]));
+            studio.GetController<EditorController>().Open(document);
+            return new EditorSession { Bilingual = bilingual, Document = document };
+        }
+
+        /// <summary>
+        /// Runs an editor action as the host does (its Execute is async void) on a thread with the WinForms
+        /// synchronization context, pumping messages until the loading dialog is gone. Modal boxes are closed and their
+        /// captions returned; every other form shown is passed to onForm and closed.
+        /// </summary>
+        private static List<string> RunEditorAction(string actionId, EditorSession editor, int segment, Action<Form> onForm = null)
+        {
+            if (editor != null)
+                editor.Document.SetActiveSegmentPair(editor.Document.SegmentPairs.ElementAt(segment));
+            var boxes = new List<string>();
+            WithDialogWatcher(form =>
+            {
+                if (form.GetType().Name.Contains("MessageBox")) boxes.Add(form.Text);
+                else onForm?.Invoke(form);
+            }, () =>
+            {
+                AddInLoader.FromAssembly(typeof(SegmentProcessor).Assembly).FindAction(actionId).Run();
+                var clock = Stopwatch.StartNew();
+                while (Application.OpenForms.OfType<LoadingDialog>().Any() && clock.Elapsed < TimeSpan.FromSeconds(60))
+                {
+                    Application.DoEvents();
+                    System.Threading.Thread.Sleep(10);
+                }
+            });
+            return boxes;
+        }
+
+        private static void WithDialogWatcher(Action<Form> onForm, Action body)
+        {
+            var previous = System.Threading.SynchronizationContext.Current;
+            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            var seen = new HashSet<Form>();
+            EventHandler sweep = (s, e) =>
+            {
+                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
+                {
+                    if (form is LoadingDialog || !seen.Add(form)) continue;
+                    onForm(form);
+                    form.Close();
+                }
+            };
+            var timer = new Timer { Interval = 100 };
+            timer.Tick += sweep;
+            timer.Start();
+            try
+            {
+                body();
+                Application.DoEvents();
+                sweep(null, EventArgs.Empty);
+            }
+            finally
+            {
+                timer.Stop();
+                timer.Dispose();
+                System.Threading.SynchronizationContext.SetSynchronizationContext(previous);
+            }
+        }
+
+        private static string AllText(Control control)
+        {
+            return control.Text + "\n" + string.Join("\n", control.Controls.Cast<Control>().Select(AllText));
+        }
+
+        private static string LastReport(string fileName)
+        {
+            string log = File.ReadAllText(Path.Combine(Shared, "batch_report.txt"));
+            int at = log.LastIndexOf("[Batch Report] File: " + fileName, StringComparison.Ordinal);
+            Assert.True(at >= 0, "no report for " + fileName);
+            return log.Substring(at);
+        }
+
+        private static string AcceptRevisions(string xliff)
+        {
+            string withoutDeletes = System.Text.RegularExpressions.Regex.Replace(xliff, "<mrk mtype=\"x-delete\"[^>]*>.*?</mrk>", "");
+            return System.Text.RegularExpressions.Regex.Replace(withoutDeletes, "<mrk mtype=\"x-insert\"[^>]*>(.*?)</mrk>", "$1");
+        }
+
+        private static int CountRevisedUnits(string path)
+        {
+            return File.ReadAllLines(path).Count(line => line.Contains("<trans-unit") && line.Contains("x-delete"));
+        }
+
+        private static TaskRunResult RunPolishTask(ModelServer server, string dir, string projectName, params string[] files)
+        {
+            WriteModelSettings(server.BaseUrl, "sk-polish-test");
+            var project = new FileBasedProject(projectName, dir, new Language("en-US"), new[] { new Language("de-DE") });
+            var log = new List<string>();
+            var runner = new AutomaticTaskRunner(typeof(AIBatchTask).Assembly.GetTypes());
+            return runner.Run("AIHelperPolishTask", project, files, null, log.Add);
+        }
+
+        private static void WriteModelSettings(string baseUrl, string apiKey)
+        {
+            string json = "{\"AuthMode\":\"Free\",\"ApiKey\":\"" + apiKey + "\",\"BaseUrl\":\"" + baseUrl + "\",\"ModelName\":\"stand-in\",\"RequestTimeoutSeconds\":60,\"UiLanguage\":\"en-US\"}";
+            File.WriteAllText(Path.Combine(Shared, "config.json"), json);
+            File.WriteAllText(Path.Combine(Shared, "api_config.json"), json);
+        }
+
+        private static string NewDir()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "ixpolish-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            return dir;
+        }
+
+        private static string Unit(string id, string source, string target, string attributes = "")
+        {
+            return "<trans-unit id=\"" + id + "\"" + attributes + "><source>" + source + "</source><target>" + target + "</target></trans-unit>";
+        }
+
+        private static string WriteXliff(string dir, string name, params string[] units)
+        {
+            string path = Path.Combine(dir, name);
+            File.WriteAllText(path,
+                "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<xliff version=\"1.2\" xmlns=\"urn:oasis:names:tc:xliff:document:1.2\">" +
+                "<file source-language=\"en-US\" target-language=\"de-DE\" original=\"" + name + "\" datatype=\"plaintext\"><body>\n" +
+                string.Join("\n", units) + "\n</body></file></xliff>\n");
+            return path;
+        }
+
+        private sealed class ModelServer : IDisposable
+        {
+            private Process _process;
+            public string BaseUrl { get; private set; }
+
+            public static ModelServer Start()
+            {
+                string exe = Path.Combine(BinDir, "ModelServer.exe");
+                Assert.True(File.Exists(exe), "ModelServer.exe (stubs/ModelServer) must be built into the test folder");
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
+                var server = new ModelServer { BaseUrl = "http://127.0.0.1:" + port + "/v1" };
+                server._process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+                server._process.StandardOutput.ReadLine();
+                return server;
+            }
+
+            public void Dispose()
+            {
+                try { _process.Kill(); } catch { }
+                _process.Dispose();
+            }
+        }
+    }
+}

@@ -1,0 +1,602 @@
+using System;
+using System.Collections;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Threading;
+using System.Windows.Forms;
+using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
+using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure;
+using IxdeVel.Copilot.TradosStudio.TmCleaner.UI;
+using Sdl.LanguagePlatform.TranslationMemoryApi;
+using Sdl.StandIn;
+using Sdl.LanguagePlatform.TranslationMemory;
+using Sdl.TranslationStudioAutomation.IntegrationApi;
+using Xunit;
+using TmApp = IxdeVel.Copilot.TradosStudio.TmCleaner.Application;
+
+namespace IxdeVel.Tests
+{
+    /// <summary>
+    /// The TM Cleaner window (folder 003 UI). Free mode keeps it disabled; every other test works
+    /// behind the licence gate by switching the panel's own feature flags on, as the gate would for
+    /// a tm-cleaner licence, and drives the panel's handlers on a small .sdltm shown in the TM view.
+    /// </summary>
+    [Collection("TmUi")]
+    public class TmUiTests
+    {
+        [Fact]
+        public void WindowOpensDisabledWithTheGateReason()
+        {
+            using (var h = new PanelHarness(unlock: false))
+            {
+                h.Panel.Initialize();
+
+                Assert.Contains("tm-cleaner", h.Get<Label>("_statusLabel").Text);
+                Assert.False(h.Get<Button>("_runLlmScopeButton").Enabled);
+                Assert.False(h.Get<Button>("_saveButton").Enabled);
+                Assert.Equal("TM: (disabled)", h.Get<Label>("_tmPathLabel").Text);
+            }
+        }
+
+        [Fact]
+        public void PanelFollowsTheTmViewAndLoadsTheActivePageUnits()
+        {
+            using (var h = new PanelHarness())
+            {
+                h.View.SelectRow(1);
+                h.Call("RefreshFromStudioContext");
+                h.PumpUntil(() => h.PageUnits().Count == 4);
+
+                Assert.Equal(Path.GetFullPath(h.TmPath), Path.GetFullPath(h.ContextValue<string>("TmPath")));
+                Assert.Equal("Open the file.", h.Get<Control>("_sourceTextBox").Text);
+                Assert.Equal("Öffnen Sie die  Datei.", h.Get<Control>("_targetTextBox").Text);
+                Assert.Single(h.ContextValue<List<TranslationUnit>>("SelectedTranslationUnits"));
+            }
+        }
+
+        [Fact]
+        public void LocalScanOfTheCurrentPageReportsTheNumberMismatch()
+        {
+            using (var h = new PanelHarness())
+            {
+                h.LoadContext();
+                h.Call("RunLocalQaForActiveRow");
+
+                var findings = h.PumpUntilFindings(f => f.TuId == "1");
+                Assert.Contains(findings, f => f.TuId == "1" && string.Equals(f.Origin, "LocalQA", StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
+        [Fact]
+        public void LlmAuditOfTheCurrentScopeStoresTheModelVerdicts()
+        {
+            using (var server = ModelServerProcess.Start())
+            using (var h = new PanelHarness(apiBaseUrl: server.BaseUrl))
+            {
+                h.LoadContext();
+                h.Call("RunLlmAuditForCurrentScope");
+
+                var findings = h.PumpUntilFindings(f => f.Origin != "LocalQA", 60);
+                Assert.Contains(findings, f => f.TuId == "2" && (f.Suggestion ?? string.Empty).Contains("Öffnen Sie die Datei."));
+            }
+        }
+
+        [Fact]
+        public void IgnoreAsFalsePositiveFillsTheLearningStoreAndUndoReopens()
+        {
+            using (var h = new PanelHarness())
+            {
+                h.LoadContext();
+                var finding = h.SeedFinding("1", "Der Preis beträgt 25 Euro.");
+                h.SelectFinding(finding.FindingKey);
+
+                h.Call("IgnoreSelectedFinding");
+                h.Call("FlushDeferredMutations", TimeSpan.FromSeconds(5));
+                Assert.Equal(TmCleanerFindingStatus.Skipped, h.StoredFinding(finding.FindingKey).Status);
+                h.Call("RefreshLearningStoreList");
+                Assert.Equal(1, h.Get<DataGridView>("_learningStoreGrid").Rows.Count);
+
+                h.Call("WithdrawSelectedPending");
+                Assert.Equal(TmCleanerFindingStatus.Open, h.StoredFinding(finding.FindingKey).Status);
+            }
+        }
+
+        [Fact]
+        public void EditedTargetIsQueuedAsOnePendingChange()
+        {
+            using (var h = new PanelHarness())
+            {
+                h.LoadContext();
+                h.Get<Control>("_targetTextBox").Text = "Der Preis beträgt 25 Euro.";
+
+                h.Call("QueuePending", TmCleanerPendingAction.UpdateTarget);
+                h.Call("QueuePending", TmCleanerPendingAction.UpdateTarget);
+
+                var pending = Assert.Single(h.Pending());
+                Assert.Equal("1", pending.TuId);
+                Assert.Equal("Der Preis beträgt 25 Euro.", pending.Target);
+            }
+        }
+
+        [Fact]
+        public void AppliedSuggestionIsPreviewedWrittenToTheTmAndClosesTheFinding()
+        {
+            using (var h = new PanelHarness())
+            {
+                h.LoadContext();
+                var finding = h.SeedFinding("1", "Der Preis beträgt 25 Euro.");
+                h.SelectFinding(finding.FindingKey);
+
+                h.Call("ApplySelectedFindingFix");
+                var pending = Assert.Single(h.Pending());
+                Assert.Equal(TmCleanerPendingAction.UpdateTarget, pending.Action);
+                Assert.StartsWith("llm-oneclick-apply|", pending.Reason);
+
+                h.ConfirmNextDialog();
+                h.Call("SavePending");
+                h.PumpUntil(() => h.StoredFinding(finding.FindingKey).Status == TmCleanerFindingStatus.Closed, 60);
+
+                Assert.Equal("Der Preis beträgt 25 Euro.", h.ReadTarget(1));
+                Assert.Empty(h.Pending());
+                Assert.NotEmpty(h.Get<TmApp.ITmCleanerRevisionService>("_revisionService").ListRevisions());
+            }
+        }
+
+        [Theory]
+        [InlineData("All", "All", "All", "TU ↑", "1,2,3")]
+        [InlineData("All", "LocalQA", "All", "TU ↓", "3,1")]
+        [InlineData("All", "All", "High", "TU ↑", "2")]
+        [InlineData("Numbers", "All", "All", "TU ↑", "1")]
+        [InlineData("All", "All", "All", "Severity", "2,1,3")]
+        public void FindingFiltersAndSortOrder(string category, string origin, string severity, string sort, string expectedTuIds)
+        {
+            var findings = new List<TmCleanerFinding>
+            {
+                new TmCleanerFinding { FindingKey = "a", TuId = "1", Origin = "LocalQA", Category = "Numbers", Severity = TmCleanerFindingSeverity.Medium },
+                new TmCleanerFinding { FindingKey = "b", TuId = "2", Origin = "LLM", Category = "Accuracy", Severity = TmCleanerFindingSeverity.High },
+                new TmCleanerFinding { FindingKey = "c", TuId = "3", Origin = "LocalQA", Category = "Spacing", Severity = TmCleanerFindingSeverity.Low }
+            };
+            var method = typeof(TmCleanerTmViewPartControl).GetMethods(BindingFlags.NonPublic | BindingFlags.Static)
+                .Single(m => m.Name == "ApplyFindingFilters" && m.GetParameters().Length == 7);
+
+            var result = (List<TmCleanerFinding>)method.Invoke(null, new object[] { findings, category, origin, "All", severity, "All", sort });
+
+            Assert.Equal(expectedTuIds, string.Join(",", result.Select(f => f.TuId)));
+        }
+
+        [Fact]
+        public void WithdrawingAPendingChangeShowsItsHiddenFindingAgain()
+        {
+            using (var h = new PanelHarness())
+            {
+                h.LoadContext();
+                var finding = h.SeedFinding("1", "Der Preis beträgt 25 Euro.");
+                h.SelectFinding(finding.FindingKey);
+                h.Call("ApplySelectedFindingFix");
+                Assert.DoesNotContain(h.VisibleFindingKeys(), k => k == finding.FindingKey);
+
+                h.Get<ListBox>("_pendingList").SelectedIndex = 0;
+                h.Call("WithdrawSelectedPending");
+
+                Assert.Empty(h.Pending());
+                Assert.Contains(h.VisibleFindingKeys(), k => k == finding.FindingKey);
+            }
+        }
+
+        // ---- Issue 8: the remaining buttons ----
+
+        [Fact]
+        public void QaReportExportWritesTheFindingsWorkbookAndTheHealthReport()
+        {
+            using (var h = new PanelHarness())
+            {
+                h.LoadContext();
+                h.SeedFinding("1", "Der Preis beträgt 25 Euro.");
+                var path = Path.Combine(h.Home, "qa-report");
+
+                h.Call("ExportQaReportTo", path);
+
+                Assert.True(new FileInfo(path + ".xlsx").Length > 0);
+                var healthDir = Directory.GetDirectories(h.Storage, "*", SearchOption.AllDirectories)
+                    .SelectMany(d => Directory.GetFiles(d)).ToList();
+                Assert.Contains(healthDir, f => f.EndsWith(".json", StringComparison.OrdinalIgnoreCase) && File.ReadAllText(f).Contains("HealthScore"));
+                Assert.Contains(healthDir, f => f.EndsWith(".xlsx", StringComparison.OrdinalIgnoreCase));
+            }
+        }
+
+        [Fact]
+        public void RevisionHistoryAndLearningStoreExportsAreReadable()
+        {
+            using (var h = new PanelHarness())
+            {
+                h.LoadContext();
+                var finding = h.SeedFinding("1", "Der Preis beträgt 25 Euro.");
+                h.SelectFinding(finding.FindingKey);
+                h.Call("IgnoreSelectedFinding");
+                h.Call("FlushDeferredMutations", TimeSpan.FromSeconds(5));
+                ((TmApp.ITmCleanerRevisionService)h.Call("EnsureRevisionService")).AppendRevision(new TmCleanerRevisionEntry
+                {
+                    TuId = "2", Field = "target", OldValue = "Öffnen Sie die  Datei.", NewValue = "Öffnen Sie die Datei.", ChangedBy = "tester", Action = TmCleanerPendingAction.UpdateTarget
+                });
+
+                h.Call("ExportRevisionHistoryTo", Path.Combine(h.Home, "revisions.csv"));
+                h.Call("ExportLearningStoreTo", Path.Combine(h.Home, "learning.json"));
+
+                var csv = File.ReadAllBytes(Path.Combine(h.Home, "revisions.csv"));
+                Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, csv.Take(3).ToArray());
+                Assert.Contains("Öffnen Sie die Datei.", System.Text.Encoding.UTF8.GetString(csv));
+                var learning = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(Path.Combine(h.Home, "learning.json")));
+                Assert.Single(learning);
+            }
+        }
+
+        [Fact]
+        public void ImportedTermIsUsedByTheTerminologyRule()
+        {
+            using (var h = new PanelHarness())
+            {
+                h.LoadContext();
+                var csv = Path.Combine(h.Home, "terms.csv");
+                File.WriteAllText(csv, "type,sourceTerm,requiredTargetTerms,forbiddenTargetTerms,note\nterm,window,Fenster,Schaufenster,\nterm,price,Kosten,,\n");
+
+                h.Call("ImportGuideTermsFrom", csv);
+                Assert.Equal(2, h.Get<DataGridView>("_terminologyGrid").Rows.Count);
+                h.Call("RunLocalQaForActiveRow");
+
+                h.PumpUntilFindings(f => f.TuId == "1" && (f.RuleId ?? string.Empty).IndexOf("Term", StringComparison.OrdinalIgnoreCase) >= 0);
+            }
+        }
+
+        [Theory]
+        [InlineData("ImportLearningStoreFrom", "")]
+        [InlineData("ImportLegacyFindingsFrom", "not a database")]
+        [InlineData("ImportGuideTermsFrom", "{ broken")]
+        public void UnusableImportFilesGiveAMessageAndChangeNothing(string importMethod, string content)
+        {
+            using (var h = new PanelHarness())
+            {
+                h.LoadContext();
+                var file = Path.Combine(h.Home, "import.bin");
+                File.WriteAllText(file, content);
+
+                h.Call(importMethod, file);
+
+                Assert.False(string.IsNullOrWhiteSpace(h.Get<Label>("_statusLabel").Text));
+                Assert.Empty(h.StoredFindings());
+                Assert.Empty(new TmCleanerFalsePositiveSqliteStore().ListRecords(10));
+            }
+        }
+
+        [Fact]
+        public void ResetSettingsRestoresTheDefaults()
+        {
+            using (var h = new PanelHarness())
+            {
+                h.Get<NumericUpDown>("_timeoutBox").Value = 300;
+                new TmCleanerApiConfigService().Save(new TmCleanerApiConfig { TimeoutSeconds = 300, MaxRetries = 9 });
+
+                h.Call("ResetInlineSettingsToDefaults");
+
+                var defaults = new TmCleanerApiConfig();
+                var saved = new TmCleanerApiConfigService().Load();
+                Assert.Equal(defaults.TimeoutSeconds, saved.TimeoutSeconds);
+                Assert.Equal(defaults.MaxRetries, saved.MaxRetries);
+                Assert.Equal(defaults.TimeoutSeconds, (int)h.Get<NumericUpDown>("_timeoutBox").Value);
+            }
+        }
+    }
+
+    /// <summary>The panel in a shown form, with the TM view of the host stand-in over a fresh .sdltm.</summary>
+    internal sealed class PanelHarness : IDisposable
+    {
+        private readonly string _oldHome;
+        private readonly string _oldStorage;
+
+        public PanelHarness(bool unlock = true, string apiBaseUrl = null)
+        {
+            Home = Path.Combine(Path.GetTempPath(), "tmui-" + Guid.NewGuid().ToString("N"));
+            Storage = Path.Combine(Home, "storage");
+            Directory.CreateDirectory(Storage);
+            _oldHome = Environment.GetEnvironmentVariable("HOME");
+            _oldStorage = Environment.GetEnvironmentVariable("IXDEVEL_TM_CLEANER_STORAGE_DIR");
+            Environment.SetEnvironmentVariable("HOME", Home);
+            Environment.SetEnvironmentVariable("IXDEVEL_TM_CLEANER_STORAGE_DIR", Storage);
+
+            TmPath = Path.Combine(Home, "small.sdltm");
+            var tm = SdltmFile.Create(TmPath, "en-US", "de-DE", "Small");
+            SdltmFile.AddTranslationUnit(tm, "The price is 25 euros.", "Der Preis beträgt 52 Euro.");
+            SdltmFile.AddTranslationUnit(tm, "Open the file.", "Öffnen Sie die  Datei.");
+            SdltmFile.AddTranslationUnit(tm, "Save the file.", "Speichern Sie die Datei.");
+            SdltmFile.AddTranslationUnit(tm, "Close the window.", "Schließen Sie das das Fenster.");
+            View = SdlTradosStudio.Application.GetController<TranslationMemoriesViewController>();
+            View.Open(new FileBasedTranslationMemory(TmPath));
+
+            if (apiBaseUrl != null)
+            {
+                new TmCleanerApiConfigService().Save(new TmCleanerApiConfig { BaseUrl = apiBaseUrl, ApiKey = "test-key", ModelName = "stand-in", MaxRetries = 0 });
+            }
+
+            Panel = new TmCleanerTmViewPartControl();
+            Form = new Form { Width = 1180, Height = 760 };
+            Form.Controls.Add(Panel);
+            Form.Show();
+            if (unlock)
+            {
+                // Behind the gate: the flags a licence with the tm-cleaner entitlement leaves on.
+                var flags = Get<object>("_featureFlags");
+                foreach (var name in new[] { "EnableWorkspace", "EnableTmViewPartEnhancement", "EnableTmWriteService", "EnableLifecycleGuards" })
+                {
+                    flags.GetType().GetProperty(name).SetValue(flags, true);
+                }
+
+                Panel.Initialize();
+                Pump(300);
+            }
+        }
+
+        public string Home { get; private set; }
+        public string Storage { get; private set; }
+        public string TmPath { get; private set; }
+        public TranslationMemoriesViewController View { get; private set; }
+        public TmCleanerTmViewPartControl Panel { get; private set; }
+        public Form Form { get; private set; }
+
+        public T Get<T>(string field)
+        {
+            return (T)typeof(TmCleanerTmViewPartControl).GetField(field, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(Panel);
+        }
+
+        public object Call(string method, params object[] args)
+        {
+            var m = typeof(TmCleanerTmViewPartControl).GetMethods(BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public)
+                .First(x => x.Name == method && x.GetParameters().Length == args.Length);
+            var result = m.Invoke(Panel, args);
+            Pump(50);
+            return result;
+        }
+
+        /// <summary>A property of the panel's TM context snapshot (internal type).</summary>
+        public T ContextValue<T>(string property)
+        {
+            var context = Get<object>("_context");
+            return context == null ? default(T) : (T)context.GetType().GetProperty(property).GetValue(context);
+        }
+
+        public List<TranslationUnit> PageUnits()
+        {
+            return ContextValue<List<TranslationUnit>>("ActivePageTranslationUnits") ?? new List<TranslationUnit>();
+        }
+
+        public void LoadContext()
+        {
+            Call("RefreshFromStudioContext");
+            PumpUntil(() => PageUnits().Count == 4);
+        }
+
+        public TmCleanerFinding SeedFinding(string tuId, string suggestion)
+        {
+            var unit = PageUnits()[int.Parse(tuId) - 1];
+            var finding = new TmCleanerFinding
+            {
+                FindingKey = "seed-" + tuId,
+                TuId = tuId,
+                TuGuid = unit.ResourceId.Guid.ToString("D"),
+                Source = unit.SourceSegment.ToString(),
+                Target = unit.TargetSegment.ToString(),
+                RuleId = "Spacing",
+                Category = "Spacing",
+                Origin = "LLM",
+                Severity = TmCleanerFindingSeverity.Medium,
+                Status = TmCleanerFindingStatus.Open,
+                Reason = "double space",
+                Suggestion = suggestion
+            };
+            FindingService().UpsertFinding(finding);
+            Call("InvalidateFindingCache");
+            Call("RefreshFindingList");
+            PumpUntil(() => VisibleFindingKeys().Contains(finding.FindingKey));
+            return finding;
+        }
+
+        public void SelectFinding(string findingKey)
+        {
+            var list = Get<ListBox>("_findingList");
+            for (var i = 0; i < list.Items.Count; i++)
+            {
+                var finding = (TmCleanerFinding)list.Items[i].GetType().GetProperty("Finding").GetValue(list.Items[i]);
+                if (finding.FindingKey == findingKey)
+                {
+                    list.ClearSelected();
+                    list.SetSelected(i, true);
+                    Pump(50);
+                    return;
+                }
+            }
+
+            throw new InvalidOperationException("finding not listed: " + findingKey);
+        }
+
+        public List<string> VisibleFindingKeys()
+        {
+            return Get<ListBox>("_findingList").Items.Cast<object>()
+                .Select(x => x.GetType().GetProperty("Finding"))
+                .Where(p => p != null)
+                .Select((p, i) => ((TmCleanerFinding)p.GetValue(Get<ListBox>("_findingList").Items[i])).FindingKey)
+                .ToList();
+        }
+
+        public TmApp.ITmCleanerFindingService FindingService()
+        {
+            return (TmApp.ITmCleanerFindingService)Call("EnsureFindingService");
+        }
+
+        public List<TmCleanerFinding> StoredFindings()
+        {
+            return FindingService().ListFindings().ToList();
+        }
+
+        public TmCleanerFinding StoredFinding(string key)
+        {
+            return StoredFindings().Single(f => f.FindingKey == key);
+        }
+
+        public List<TmCleanerPendingChange> Pending()
+        {
+            return ((TmApp.ITmCleanerPendingService)Call("EnsurePendingService")).ListPending().ToList();
+        }
+
+        public List<TmCleanerFinding> PumpUntilFindings(Func<TmCleanerFinding, bool> match, int seconds = 30)
+        {
+            List<TmCleanerFinding> found = null;
+            PumpUntil(() => (found = StoredFindings()).Any(match), seconds);
+            return found;
+        }
+
+        public string ReadTarget(int tuId)
+        {
+            var tm = new FileBasedTranslationMemory(TmPath);
+            var unit = tm.LanguageDirection.GetTranslationUnit(new PersistentObjectToken(tuId, Guid.Empty));
+            return unit.TargetSegment.ToString();
+        }
+
+        /// <summary>Answers the next modal dialog (the write-back preview) with its accept button.</summary>
+        public void ConfirmNextDialog()
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                var dialog = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form && f.Modal);
+                if (dialog == null)
+                {
+                    return;
+                }
+
+                timer.Stop();
+                foreach (var box in Descendants(dialog).OfType<CheckBox>())
+                {
+                    box.Checked = true;
+                }
+
+                var accept = dialog.AcceptButton as Button ?? Descendants(dialog).OfType<Button>().First(b => b.DialogResult == DialogResult.OK);
+                accept.PerformClick();
+                if (dialog.Visible)
+                {
+                    dialog.DialogResult = DialogResult.OK;
+                }
+            };
+            timer.Start();
+        }
+
+        public void PumpUntil(Func<bool> condition, int seconds = 30)
+        {
+            var deadline = DateTime.UtcNow.AddSeconds(seconds);
+            while (!condition())
+            {
+                if (DateTime.UtcNow > deadline)
+                {
+                    throw new TimeoutException("condition not met; status: " + Get<Label>("_statusLabel").Text);
+                }
+
+                Pump(50);
+            }
+        }
+
+        public static void Pump(int milliseconds)
+        {
+            var end = DateTime.UtcNow.AddMilliseconds(milliseconds);
+            do
+            {
+                System.Windows.Forms.Application.DoEvents();
+                Thread.Sleep(10);
+            }
+            while (DateTime.UtcNow < end);
+        }
+
+        private static IEnumerable<Control> Descendants(Control root)
+        {
+            foreach (Control child in root.Controls)
+            {
+                yield return child;
+                foreach (var grandChild in Descendants(child))
+                {
+                    yield return grandChild;
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            try
+            {
+                Form.Close();
+                Form.Dispose();
+                Pump(50);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("HOME", _oldHome);
+                Environment.SetEnvironmentVariable("IXDEVEL_TM_CLEANER_STORAGE_DIR", _oldStorage);
+            }
+        }
+    }
+
+    /// <summary>The model server stand-in (bin/ModelServer.exe) on a free loopback port.</summary>
+    internal sealed class ModelServerProcess : IDisposable
+    {
+        private readonly Process _process;
+
+        private ModelServerProcess(Process process, int port)
+        {
+            _process = process;
+            BaseUrl = "http://127.0.0.1:" + port + "/v1";
+        }
+
+        public string BaseUrl { get; private set; }
+
+        public static ModelServerProcess Start()
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+            listener.Stop();
+            var exe = Path.Combine(Path.GetDirectoryName(typeof(ModelServerProcess).Assembly.Location), "ModelServer.exe");
+            var process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
+            var deadline = DateTime.UtcNow.AddSeconds(20);
+            while (true)
+            {
+                try
+                {
+                    using (var client = new TcpClient())
+                    {
+                        client.Connect(IPAddress.Loopback, port);
+                        return new ModelServerProcess(process, port);
+                    }
+                }
+                catch (SocketException)
+                {
+                    if (DateTime.UtcNow > deadline || process.HasExited)
+                    {
+                        throw;
+                    }
+
+                    Thread.Sleep(100);
+                }
+            }
+        }
+
+        public void Dispose()
+        {
+            if (!_process.HasExited)
+            {
+                _process.Kill();
+            }
+
+            _process.Dispose();
+        }
+    }
+}
