@@ -19,7 +19,7 @@ namespace IxdeVel.Tests
             Environment.SetEnvironmentVariable("HOME", home);
             try
             {
-                var addIn = AddInLoader.Load(Path.GetDirectoryName(typeof(HostStartTests).Assembly.Location));
+                var addIn = AddInLoader.Load();
                 var log = new System.Collections.Generic.List<string>();
 
                 var ran = addIn.RunInitializers(log.Add);

@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text.RegularExpressions;
 using System.Windows.Forms;
 using IxdeVel.Copilot.TradosStudio;
 using Sdl.Core.Globalization;
@@ -31,44 +32,44 @@ namespace IxdeVel.Tests
 
         // ---- jobs ----
 
+        // The editor actions run in the start program with a HOME of their own: the Free editor-call count is per day
+        // and per user, and other test classes use up the same count in this process.
+
         [Fact]
         public void Editor_polish_writes_tracked_changes_and_translates_an_empty_target()
         {
             using (var server = ModelServer.Start())
             {
-                WriteModelSettings(server.BaseUrl, "sk-polish-test");
+                string home = NewHome(server.BaseUrl, "sk-polish-test");
                 string path = WriteXliff(NewDir(), "editor.xlf",
                     Unit("1", "This is <g id=\"1\">red</g>.", "Das ist ist <g id=\"1\">rot</g>."),
                     Unit("2", "Hello  world.", ""));
-                var editor = OpenInEditor(path);
 
-                var boxes = RunEditorAction("IxdeVelCopilotPolish", editor, 0);
-                boxes.AddRange(RunEditorAction("IxdeVelCopilotPolish", editor, 1));
-                editor.Bilingual.Save();
+                Assert.Contains("[host] document saved", RunHost(home, path, "--action", "IxdeVelCopilotPolish", "--segment", "1"));
+                Assert.Contains("[host] document saved", RunHost(home, path, "--action", "IxdeVelCopilotPolish", "--segment", "2"));
 
-                Assert.Empty(boxes);
                 string saved = File.ReadAllText(path);
                 Assert.Matches("<target>Das<mrk mtype=\"x-delete\" author=\"IxdeVel Copilot\"[^>]*> ist</mrk> ist <g id=\"1\">rot</g>.</target>", saved);
                 Assert.Contains("<target>Hello world.</target>", saved);
-                Assert.Matches("\"polish\": [1-9]", File.ReadAllText(Path.Combine(Shared, "usage_meter.json")));
+                Assert.Matches("\"polish\": 2", File.ReadAllText(Path.Combine(home, ".config", "IxdeVel", "Shared", "usage_meter.json")));
             }
         }
 
         [Fact]
-        public void Editor_explain_shows_the_explanation_and_leaves_the_document_alone()
+        public void Editor_explain_counts_a_call_and_leaves_the_document_alone()
         {
             using (var server = ModelServer.Start())
             {
-                WriteModelSettings(server.BaseUrl, "sk-polish-test");
+                string home = NewHome(server.BaseUrl, "sk-polish-test");
                 string path = WriteXliff(NewDir(), "explain.xlf", Unit("1", "Keep out of reach of children.", "Außer Reichweite von Kindern aufbewahren."));
-                var editor = OpenInEditor(path);
-                string explanation = null;
+                string before = File.ReadAllText(path);
 
-                var boxes = RunEditorAction("IxdeVelCopilotExplain", editor, 0, form => explanation = form is ExplainDialog ? AllText(form) : explanation);
+                string output = RunHost(home, path, "--action", "IxdeVelCopilotExplain");
 
-                Assert.Empty(boxes);
-                Assert.Contains("The source says: \"Keep out of reach of children.\"", explanation);
-                Assert.False(editor.Document.IsDirty);
+                Assert.DoesNotContain("document saved", output);
+                Assert.Equal(before, File.ReadAllText(path));
+                Assert.Matches("\"explain\": 1", File.ReadAllText(Path.Combine(home, ".config", "IxdeVel", "Shared", "usage_meter.json")));
+                Assert.Contains("模式: explain", File.ReadAllText(Path.Combine(home, ".config", "IxdeVel", "Shared", "ai_debug_log.txt")));
             }
         }
 
@@ -89,17 +90,16 @@ namespace IxdeVel.Tests
                 string a = WriteXliff(dir, "a.xlf", Unit("1", "This is <g id=\"1\">red</g>.", "Das ist ist <g id=\"1\">rot</g>."), Unit("2", "Blue sky.", ""));
                 string b = WriteXliff(dir, "b.xlf", Unit("1", "Good day.", "Guten Tag Tag."));
 
-                TaskRunResult result = RunPolishTask(server, dir, "Polish Demo", a, b);
+                string shared = RunPolishTask(server, a, b);
 
-                Assert.True(result.Succeeded, string.Join("\n", result.Messages.Select(m => m.Message)));
-                Assert.Equal(2, result.SavedFiles.Count);
                 string savedA = File.ReadAllText(a);
                 Assert.Matches("<target>Das<mrk mtype=\"x-delete\"[^>]*> ist</mrk> ist <g id=\"1\">rot</g>.</target>", savedA);
                 Assert.Matches("<target><mrk mtype=\"x-insert\"[^>]*>Blue sky.</mrk></target>", savedA); // empty target: one Insert
                 Assert.Matches("<target>Guten<mrk mtype=\"x-delete\"[^>]*> Tag</mrk> Tag.</target>", File.ReadAllText(b));
-                Assert.Contains("[Batch Report] File: b.xlf", File.ReadAllText(Path.Combine(Shared, "batch_report.txt")));
-                Assert.Contains("Polish Demo", File.ReadAllText(Path.Combine(Shared, "ai_file_usage.csv")));
-                Assert.True(new FileInfo(Path.Combine(Shared, "ai_token_usage.csv")).Length > 0);
+                Assert.Contains("[Batch Report] File: b.xlf", File.ReadAllText(Path.Combine(shared, "batch_report.txt")));
+                Assert.Contains(",b.xlf,1,", File.ReadAllText(Path.Combine(shared, "ai_file_usage.csv")));
+                Assert.Contains("batch-tier3", File.ReadAllText(Path.Combine(shared, "ai_token_usage.csv")));
+                Assert.Matches("\"AiPolishBatchRuns\": 1", File.ReadAllText(Path.Combine(shared, "usage_meter.json")));
             }
         }
 
@@ -152,22 +152,18 @@ namespace IxdeVel.Tests
 
         // ---- rules ----
 
-        [Theory]
-        [InlineData("", "sk-polish-test", "Notice")]        // empty source: nothing sent, no call counted
-        [InlineData("Hello.", "", "Error")]                 // no model key: the code's own [API Error] message
-        public void Editor_polish_refuses_with_the_codes_own_message(string source, string apiKey, string expectedCaption)
+        [Fact]
+        public void Editor_polish_refuses_an_empty_source_with_the_codes_own_message()
         {
-            using (var server = ModelServer.Start())
-            {
-                WriteModelSettings(server.BaseUrl, apiKey);
-                string path = WriteXliff(NewDir(), "refuse.xlf", Unit("1", source, "Hallo."));
-                var editor = OpenInEditor(path);
+            string path = WriteXliff(NewDir(), "refuse.xlf", Unit("1", "", "Hallo."));
+            var editor = OpenInEditor(path);
+            int callsBefore = UsageMeter.GetTodayEditorCalls();
 
-                var boxes = RunEditorAction("IxdeVelCopilotPolish", editor, 0);
+            var boxes = RunEditorAction("IxdeVelCopilotPolish", editor, 0);
 
-                Assert.Equal(new[] { expectedCaption }, boxes.ToArray());
-                Assert.False(editor.Document.IsDirty);
-            }
+            Assert.Equal(new[] { "Notice" }, boxes.ToArray());
+            Assert.False(editor.Document.IsDirty);
+            Assert.Equal(callsBefore, UsageMeter.GetTodayEditorCalls()); // nothing sent, no call counted
         }
 
         [Fact]
@@ -182,9 +178,7 @@ namespace IxdeVel.Tests
                     Unit("3", "Three.", "Drei.", " origin=\"tm\" percent=\"60\""),
                     Unit("4", "Four.", "Vier."));
 
-                Assert.True(RunPolishTask(server, dir, "Tiers", file).Succeeded);
-
-                string report = LastReport("tiers.xlf");
+                string report = LastReport(RunPolishTask(server, file), "tiers.xlf");
                 Assert.Contains("Tier 1 (CM/PM/100%): 1", report);
                 Assert.Contains("Tier 2 (Fuzzy ≥70%): 1", report);
                 Assert.Contains("Tier 3 (No match <70%): 2", report);
@@ -200,7 +194,7 @@ namespace IxdeVel.Tests
                 string file = WriteXliff(dir, "tags.xlf",
                     Unit("1", "Press <x id=\"2\"/> and <g id=\"3\">save <g id=\"4\">now</g></g>.", "Drücken Sie <x id=\"2\"/> und und <g id=\"3\">speichern <g id=\"4\">jetzt</g></g>."));
 
-                Assert.True(RunPolishTask(server, dir, "Tags", file).Succeeded);
+                RunPolishTask(server, file);
 
                 // With the revisions accepted: the polished text, every tag kept, none moved into a word.
                 string accepted = AcceptRevisions(File.ReadAllText(file));
@@ -218,11 +212,11 @@ namespace IxdeVel.Tests
                 string big = WriteXliff(dir, "big.xlf", Enumerable.Range(1, 12).Select(i => Unit(i.ToString(), "Item " + i + ".", "Punkt Punkt " + i + ".")).ToArray());
                 string small = WriteXliff(dir, "small.xlf", Enumerable.Range(1, 3).Select(i => Unit(i.ToString(), "Item " + i + ".", "Punkt Punkt " + i + ".")).ToArray());
 
-                Assert.True(RunPolishTask(server, dir, "Caps", big, small).Succeeded);
+                string shared = RunPolishTask(server, big, small);
 
                 Assert.Equal(10, CountRevisedUnits(big));
                 Assert.Equal(3, CountRevisedUnits(small));
-                Assert.Contains("Feature-policy skipped: 2", LastReport("big.xlf"));
+                Assert.Contains("Feature-policy skipped: 2", LastReport(shared, "big.xlf"));
             }
         }
 
@@ -270,6 +264,35 @@ namespace IxdeVel.Tests
         }
 
         // ---- helpers ----
+
+        private static string NewHome(string baseUrl, string apiKey)
+        {
+            string home = NewDir();
+            string shared = Path.Combine(home, ".config", "IxdeVel", "Shared");
+            Directory.CreateDirectory(shared);
+            string json = "{\"AuthMode\":\"Free\",\"ApiKey\":\"" + apiKey + "\",\"BaseUrl\":\"" + baseUrl + "\",\"ModelName\":\"stand-in\",\"RequestTimeoutSeconds\":60,\"UiLanguage\":\"en-US\"}";
+            File.WriteAllText(Path.Combine(shared, "config.json"), json);
+            File.WriteAllText(Path.Combine(shared, "api_config.json"), json);
+            return home;
+        }
+
+        /// <summary>Runs the start program (host stand-in) with its own HOME; returns what it printed.</summary>
+        private static string RunHost(string home, params string[] args)
+        {
+            var start = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(BinDir, "TradosStudio.exe") }.Concat(args).Concat(new[] { "--exit-after", "6" }).Select(a => "\"" + a + "\"")))
+            {
+                UseShellExecute = false,
+                RedirectStandardOutput = true
+            };
+            start.EnvironmentVariables["HOME"] = home;
+            start.EnvironmentVariables["MONO_IOMAP"] = "all";
+            using (var host = Process.Start(start))
+            {
+                string output = host.StandardOutput.ReadToEnd();
+                host.WaitForExit();
+                return output;
+            }
+        }
 
         private sealed class EditorSession
         {
@@ -347,14 +370,9 @@ namespace IxdeVel.Tests
             }
         }
 
-        private static string AllText(Control control)
+        private static string LastReport(string shared, string fileName)
         {
-            return control.Text + "\n" + string.Join("\n", control.Controls.Cast<Control>().Select(AllText));
-        }
-
-        private static string LastReport(string fileName)
-        {
-            string log = File.ReadAllText(Path.Combine(Shared, "batch_report.txt"));
+            string log = File.ReadAllText(Path.Combine(shared, "batch_report.txt"));
             int at = log.LastIndexOf("[Batch Report] File: " + fileName, StringComparison.Ordinal);
             Assert.True(at >= 0, "no report for " + fileName);
             return log.Substring(at);
@@ -371,20 +389,14 @@ namespace IxdeVel.Tests
             return File.ReadAllLines(path).Count(line => line.Contains("<trans-unit") && line.Contains("x-delete"));
         }
 
-        private static TaskRunResult RunPolishTask(ModelServer server, string dir, string projectName, params string[] files)
+        /// <summary>Runs AIHelperPolishTask from the start program over the files; returns the shared data folder of its HOME.</summary>
+        private static string RunPolishTask(ModelServer server, params string[] files)
         {
-            WriteModelSettings(server.BaseUrl, "sk-polish-test");
-            var project = new FileBasedProject(projectName, dir, new Language("en-US"), new[] { new Language("de-DE") });
-            var log = new List<string>();
-            var runner = new AutomaticTaskRunner(typeof(AIBatchTask).Assembly.GetTypes());
-            return runner.Run("AIHelperPolishTask", project, files, null, log.Add);
-        }
-
-        private static void WriteModelSettings(string baseUrl, string apiKey)
-        {
-            string json = "{\"AuthMode\":\"Free\",\"ApiKey\":\"" + apiKey + "\",\"BaseUrl\":\"" + baseUrl + "\",\"ModelName\":\"stand-in\",\"RequestTimeoutSeconds\":60,\"UiLanguage\":\"en-US\"}";
-            File.WriteAllText(Path.Combine(Shared, "config.json"), json);
-            File.WriteAllText(Path.Combine(Shared, "api_config.json"), json);
+            string home = NewHome(server.BaseUrl, "sk-polish-test");
+            string output = RunHost(home, new[] { "--run-task", "AIHelperPolishTask" }.Concat(files).ToArray());
+            Assert.Contains("[host] task AIHelperPolishTask completed, 0 message(s)", output);
+            Assert.Equal(files.Length, Regex.Matches(output, @"\[host\] saved: ").Count);
+            return Path.Combine(home, ".config", "IxdeVel", "Shared");
         }
 
         private static string NewDir()

@@ -19,6 +19,10 @@ using Sdl.TranslationStudioAutomation.IntegrationApi;
 using Xunit;
 using TmApp = IxdeVel.Copilot.TradosStudio.TmCleaner.Application;
 
+// HOME and IXDEVEL_TM_CLEANER_STORAGE_DIR are process-wide and several test classes set them, so the
+// classes must not run side by side (one assembly-wide switch; keep only one copy of it in tests/).
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace IxdeVel.Tests
 {
     /// <summary>
@@ -30,16 +34,35 @@ namespace IxdeVel.Tests
     public class TmUiTests
     {
         [Fact]
-        public void WindowOpensDisabledWithTheGateReason()
+        public void RibbonOpensTheDisabledWindowAndItsShortcutsReachThePanel()
         {
             using (var h = new PanelHarness(unlock: false))
             {
-                h.Panel.Initialize();
+                var addIn = AddInLoader.Load(Path.GetDirectoryName(typeof(TmUiTests).Assembly.Location));
+                addIn.Actions.Single(a => a.Id == "IxdeVelCopilotTmCleanerWorkspace").Run();
+                Form window = null;
+                h.PumpUntil(() => (window = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.Text == "IxdeVel TM Cleaner")) != null);
+                var panel = (TmCleanerTmViewPartControl)window.Controls[0];
+                var status = (Label)typeof(TmCleanerTmViewPartControl).GetField("_statusLabel", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(panel);
+                try
+                {
+                    h.PumpUntil(() => status.Text.Contains("tm-cleaner"));
 
-                Assert.Contains("tm-cleaner", h.Get<Label>("_statusLabel").Text);
-                Assert.False(h.Get<Button>("_runLlmScopeButton").Enabled);
-                Assert.False(h.Get<Button>("_saveButton").Enabled);
-                Assert.Equal("TM: (disabled)", h.Get<Label>("_tmPathLabel").Text);
+                    addIn.FindShortcut(Keys.Control | Keys.Shift | Keys.A).Run();
+                    PanelHarness.Pump(100);
+                    var afterApply = status.Text;
+                    addIn.FindShortcut(Keys.Control | Keys.Shift | Keys.I).Run();
+                    PanelHarness.Pump(100);
+
+                    Assert.DoesNotContain("tm-cleaner", afterApply);
+                    Assert.NotEqual(afterApply, status.Text);
+                    Assert.False(((Button)typeof(TmCleanerTmViewPartControl).GetField("_saveButton", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(panel)).Enabled);
+                }
+                finally
+                {
+                    window.Close();
+                    PanelHarness.Pump(100);
+                }
             }
         }
 
@@ -137,6 +160,8 @@ namespace IxdeVel.Tests
                 Assert.Equal(TmCleanerPendingAction.UpdateTarget, pending.Action);
                 Assert.StartsWith("llm-oneclick-apply|", pending.Reason);
 
+                h.Call("ReviewPendingWithLocalQa");
+                Assert.Equal("Passed", h.Call("GetPendingReviewState", pending).ToString());
                 h.ConfirmNextDialog();
                 h.Call("SavePending");
                 h.PumpUntil(() => h.StoredFinding(finding.FindingKey).Status == TmCleanerFindingStatus.Closed, 60);
@@ -180,11 +205,37 @@ namespace IxdeVel.Tests
                 h.Call("ApplySelectedFindingFix");
                 Assert.DoesNotContain(h.VisibleFindingKeys(), k => k == finding.FindingKey);
 
-                h.Get<ListBox>("_pendingList").SelectedIndex = 0;
+                var pendingList = h.Get<ListBox>("_pendingList");
+                h.PumpUntil(() => pendingList.Items.Count == 1);
+                PanelHarness.Pump(200);
+                pendingList.SelectedIndex = 0;
                 h.Call("WithdrawSelectedPending");
 
                 Assert.Empty(h.Pending());
                 Assert.Contains(h.VisibleFindingKeys(), k => k == finding.FindingKey);
+            }
+        }
+
+        [Fact]
+        public void TmSettingsDialogSavesTheModelSettingsInFreeMode()
+        {
+            using (var h = new PanelHarness(unlock: false))
+            {
+                var formType = typeof(TmCleanerTmViewPartControl).Assembly.GetType("IxdeVel.Copilot.TradosStudio.TmCleaner.UI.TmCleanerSettingsForm");
+                var form = (Form)Activator.CreateInstance(formType);
+                Func<string, object> field = name => formType.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(form);
+                form.Show();
+                ((TextBox)field("_baseUrlBox")).Text = "http://127.0.0.1:9/v1";
+                ((TextBox)field("_modelBox")).Text = "stand-in-model";
+                h.CloseNextMessageBox();
+
+                formType.GetMethod("SaveButtonOnClick", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(form, new object[] { null, EventArgs.Empty });
+                h.PumpUntil(() => form.IsDisposed);
+
+                var saved = new TmCleanerApiConfigService().Load();
+                Assert.Equal("http://127.0.0.1:9/v1", saved.BaseUrl);
+                Assert.Equal("stand-in-model", saved.ModelName);
+                Assert.Equal(DialogResult.OK, form.DialogResult);
             }
         }
 
@@ -253,22 +304,39 @@ namespace IxdeVel.Tests
         }
 
         [Theory]
-        [InlineData("ImportLearningStoreFrom", "")]
-        [InlineData("ImportLegacyFindingsFrom", "not a database")]
-        [InlineData("ImportGuideTermsFrom", "{ broken")]
-        public void UnusableImportFilesGiveAMessageAndChangeNothing(string importMethod, string content)
+        [InlineData("ImportLearningStoreFrom", "", "no learning records")]
+        [InlineData("ImportLegacyFindingsFrom", "not a database", "historical findings failed")]
+        [InlineData("ImportGuideTermsFrom", "{ broken", "Import failed")]
+        public void UnusableImportFilesGiveAMessageAndChangeNothing(string importMethod, string content, string message)
         {
             using (var h = new PanelHarness())
             {
                 h.LoadContext();
-                var file = Path.Combine(h.Home, "import.bin");
+                var file = Path.Combine(h.Home, "import.json");
                 File.WriteAllText(file, content);
 
                 h.Call(importMethod, file);
 
-                Assert.False(string.IsNullOrWhiteSpace(h.Get<Label>("_statusLabel").Text));
+                Assert.Contains(message, h.Get<Label>("_statusLabel").Text);
                 Assert.Empty(h.StoredFindings());
                 Assert.Empty(new TmCleanerFalsePositiveSqliteStore().ListRecords(10));
+            }
+        }
+
+        [Fact]
+        public void SelectedFindingShowsItsDetailAndIsLocatedInTheTmView()
+        {
+            using (var h = new PanelHarness())
+            {
+                h.LoadContext();
+                var finding = h.SeedFinding("3", "Speichern Sie die Akte.");
+                h.SelectFinding(finding.FindingKey);
+                h.PumpUntil(() => h.Get<RichTextBox>("_findingDiffBox").Text.Contains("Akte"));
+
+                h.Call("LocateSelectedFindingInTm");
+                h.PumpUntil(() => h.View.ActiveSession.ActiveRowIndex == 2);
+
+                Assert.Contains("double space", h.Get<TextBox>("_findingDetailTextBox").Text);
             }
         }
 
@@ -296,6 +364,7 @@ namespace IxdeVel.Tests
     {
         private readonly string _oldHome;
         private readonly string _oldStorage;
+        private readonly SynchronizationContext _oldContext;
 
         public PanelHarness(bool unlock = true, string apiBaseUrl = null)
         {
@@ -321,6 +390,9 @@ namespace IxdeVel.Tests
                 new TmCleanerApiConfigService().Save(new TmCleanerApiConfig { BaseUrl = apiBaseUrl, ApiKey = "test-key", ModelName = "stand-in", MaxRetries = 0 });
             }
 
+            // The panel's awaits resume on the WinForms message loop this harness pumps, as in the host.
+            _oldContext = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
             Panel = new TmCleanerTmViewPartControl();
             Form = new Form { Width = 1180, Height = 760 };
             Form.Controls.Add(Panel);
@@ -464,13 +536,13 @@ namespace IxdeVel.Tests
             return unit.TargetSegment.ToString();
         }
 
-        /// <summary>Answers the next modal dialog (the write-back preview) with its accept button.</summary>
+        /// <summary>Confirms the write-back preview dialog when it opens (risk box ticked, continue).</summary>
         public void ConfirmNextDialog()
         {
             var timer = new System.Windows.Forms.Timer { Interval = 200 };
             timer.Tick += (s, e) =>
             {
-                var dialog = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f != Form && f.Modal);
+                var dialog = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "TmCleanerWritePreviewDialog" && f.Visible);
                 if (dialog == null)
                 {
                     return;
@@ -482,11 +554,22 @@ namespace IxdeVel.Tests
                     box.Checked = true;
                 }
 
-                var accept = dialog.AcceptButton as Button ?? Descendants(dialog).OfType<Button>().First(b => b.DialogResult == DialogResult.OK);
-                accept.PerformClick();
-                if (dialog.Visible)
+                ((Button)dialog.AcceptButton).PerformClick();
+            };
+            timer.Start();
+        }
+
+        /// <summary>Closes the next message box (its OK) when it opens.</summary>
+        public void CloseNextMessageBox()
+        {
+            var timer = new System.Windows.Forms.Timer { Interval = 200 };
+            timer.Tick += (s, e) =>
+            {
+                var box = System.Windows.Forms.Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.GetType().Name == "MessageBoxForm" && f.Visible);
+                if (box != null)
                 {
-                    dialog.DialogResult = DialogResult.OK;
+                    timer.Stop();
+                    box.Close();
                 }
             };
             timer.Start();
@@ -541,6 +624,7 @@ namespace IxdeVel.Tests
             {
                 Environment.SetEnvironmentVariable("HOME", _oldHome);
                 Environment.SetEnvironmentVariable("IXDEVEL_TM_CLEANER_STORAGE_DIR", _oldStorage);
+                SynchronizationContext.SetSynchronizationContext(_oldContext);
             }
         }
     }

@@ -60,7 +60,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 {
                     // Called through dynamic so a missing per-language overload surfaces as a
                     // caught exception and falls back to the project-level configuration.
-                    projectTmConfig = ((dynamic)_project).GetTranslationProviderConfiguration(matchedTargetLanguage);
+                    projectTmConfig = ((dynamic)_project).GetTranslationProviderConfiguration((dynamic)matchedTargetLanguage);
                     usedTargetLevelTm = true;
                     LocalLogger.AppendBatchLog(Localize($"[TM] Using target-language TM configuration: {currentTargetCulture}",
                                                         $"[TM] 使用目标语言级 TM 配置: {currentTargetCulture}"));

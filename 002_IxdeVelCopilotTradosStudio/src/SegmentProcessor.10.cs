@@ -70,7 +70,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 {
                     try
                     {
-                        config = project.GetTranslationProviderConfiguration(targetLanguage);
+                        config = project.GetTranslationProviderConfiguration((dynamic)targetLanguage);
                         string targetLanguageName = targetLanguage?.CultureInfo?.Name
                             ?? targetLanguage?.DisplayName
                             ?? "unknown";

@@ -710,7 +710,7 @@ namespace IxdeVel.Copilot.TradosStudio
             }
 
             double value;
-            double.TryParse(Convert.ToString(dict[key]), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
+            double.TryParse(Convert.ToString(dict[key], CultureInfo.InvariantCulture), NumberStyles.Float, CultureInfo.InvariantCulture, out value);
             // Values in (1,100] are read as percentages. Example: 85 becomes 0.85. Anything above
             // 100 is clamped to 1, and unparseable text gives 0.
             if (value > 1 && value <= 100)

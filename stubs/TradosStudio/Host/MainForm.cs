@@ -40,7 +40,8 @@ namespace TradosStudio.Host
             StartPosition = FormStartPosition.Manual;
             Location = new Point(0, 0);
 
-            var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal, SplitterDistance = 420 };
+            var split = new SplitContainer { Dock = DockStyle.Fill, Orientation = Orientation.Horizontal };
+            Load += (s, e) => split.SplitterDistance = split.Height / 2;
             split.Panel1.Controls.Add(_editorGrid);
             split.Panel1.Controls.Add(new Label { Text = "Editor", Dock = DockStyle.Top, Font = new Font(Font, FontStyle.Bold), Height = 20 });
 
@@ -304,10 +305,50 @@ namespace TradosStudio.Host
             return new object[]
             {
                 (index + 1).ToString(),
-                pair.Source?.ToString(),
-                pair.Target?.ToString(),
+                Render(pair.Source),
+                Render(pair.Target),
                 pair.Properties == null ? string.Empty : pair.Properties.ConfirmationLevel + (pair.Properties.IsLocked ? " (locked)" : string.Empty)
             };
+        }
+
+        /// <summary>Segment text as the editor shows it: tags as &lt;id&gt;…&lt;/id&gt; / &lt;id/&gt;, tracked changes as [+inserted+] / [-deleted-].</summary>
+        private static string Render(IAbstractMarkupDataContainer container)
+        {
+            var text = new System.Text.StringBuilder();
+            if (container == null)
+            {
+                return string.Empty;
+            }
+
+            foreach (var item in container)
+            {
+                if (item is IText plain)
+                {
+                    text.Append(plain.Properties?.Text);
+                }
+                else if (item is ITagPair tagPair)
+                {
+                    string id = tagPair.StartTagProperties?.TagId?.Id;
+                    text.Append("<" + id + ">").Append(Render(tagPair)).Append("</" + id + ">");
+                }
+                else if (item is IPlaceholderTag placeholder)
+                {
+                    text.Append("<" + placeholder.TagProperties?.TagId?.Id + "/>");
+                }
+                else if (item is IRevisionMarker revision)
+                {
+                    var type = revision.Properties?.RevisionType;
+                    string open = type == RevisionType.Insert ? "[+" : type == RevisionType.Delete ? "[-" : string.Empty;
+                    string close = type == RevisionType.Insert ? "+]" : type == RevisionType.Delete ? "-]" : string.Empty;
+                    text.Append(open).Append(Render(revision)).Append(close);
+                }
+                else if (item is IAbstractMarkupDataContainer other)
+                {
+                    text.Append(Render(other));
+                }
+            }
+
+            return text.ToString();
         }
 
         private void RefreshEditorRow(ISegmentPair pair)

@@ -13,12 +13,15 @@
 //   --termbase        tab-separated term pairs, the project termbase.
 //   --source/--target project languages (default: the document's, else en-US / zh-CN).
 //   --run-task        runs the automatic task TASKID headless over the files, prints its messages, exits.
-//   --settings-page   shows the settings page of task TASKID in the host's dialog, exits when it closes.
+//   --settings-page   shows the settings page of task TASKID in the host's dialog, exits when it closes
+//                     (with --exit-after N the host saves and closes its own dialog after N seconds).
 //   --verify          runs the [GlobalVerifier]s over the file, prints their messages, exits.
 //   --action          runs the action ACTIONID on the open document (active segment: --segment N, 1-based,
 //                     default 1), then saves the document.
 //   --screenshot      saves a picture of the screen to out.png (at --exit-after, else 3 s after start).
-//   --exit-after      closes the program after N seconds (saving the document).
+//   --exit-after      closes the program after N seconds (saving the document); a window the add-in still has
+//                     open (MessageBox, dialog) is not touched: the process just ends.
+// Log lines go to stdout: "[host] ..." (start, initializers, actions, saves), "[task] ..." and "[verify] ..." messages.
 // Exit code: 0 ok, 1 error, 2 bad command line.
 using System;
 using System.Collections.Generic;
