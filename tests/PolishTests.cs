@@ -3,20 +3,12 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
-using System.Windows.Forms;
 using IxdeVel.Copilot.TradosStudio;
-using Sdl.Core.Globalization;
 using Sdl.Core.Settings;
-using Sdl.Desktop.IntegrationApi;
-using Sdl.FileTypeSupport.Framework.BilingualApi;
-using Sdl.ProjectAutomation.FileBased;
 using Sdl.StandIn;
-using Sdl.TranslationStudioAutomation.IntegrationApi;
-using Sdl.TranslationStudioAutomation.IntegrationApi.Internal;
 using Xunit;
+using static IxdeVel.Tests.TestSupport;
 
 namespace IxdeVel.Tests
 {
@@ -28,7 +20,6 @@ namespace IxdeVel.Tests
     public class PolishTests
     {
         private static string Shared => ProductBranding.GetAppDataDirectory();
-        private static string BinDir => Path.GetDirectoryName(typeof(PolishTests).Assembly.Location);
 
         // ---- jobs ----
 
@@ -38,9 +29,9 @@ namespace IxdeVel.Tests
         [Fact]
         public void Editor_polish_writes_tracked_changes_and_translates_an_empty_target()
         {
-            using (var server = ModelServer.Start())
+            using (var server = ModelServerProcess.Start())
             {
-                string home = NewHome(server.BaseUrl, "sk-polish-test");
+                string home = NewHome(server.BaseUrl);
                 string path = WriteXliff(NewDir(), "editor.xlf",
                     Unit("1", "This is <g id=\"1\">red</g>.", "Das ist ist <g id=\"1\">rot</g>."),
                     Unit("2", "Hello  world.", ""));
@@ -58,9 +49,9 @@ namespace IxdeVel.Tests
         [Fact]
         public void Editor_explain_counts_a_call_and_leaves_the_document_alone()
         {
-            using (var server = ModelServer.Start())
+            using (var server = ModelServerProcess.Start())
             {
-                string home = NewHome(server.BaseUrl, "sk-polish-test");
+                string home = NewHome(server.BaseUrl);
                 string path = WriteXliff(NewDir(), "explain.xlf", Unit("1", "Keep out of reach of children.", "Außer Reichweite von Kindern aufbewahren."));
                 string before = File.ReadAllText(path);
 
@@ -73,18 +64,20 @@ namespace IxdeVel.Tests
             }
         }
 
-        [Fact]
-        public void Polish_settings_action_opens_the_settings_form()
+        [Theory]
+        [InlineData("IxdeVelAiPolishSettings")]
+        [InlineData("IxdeVelAiQaSettings")]
+        public void Polish_and_qa_settings_actions_open_the_settings_form(string actionId)
         {
             var opened = new List<string>();
-            RunEditorAction("IxdeVelAiPolishSettings", null, -1, form => opened.Add(form.GetType().Name));
+            RunEditorAction(actionId, null, -1, form => opened.Add(form.GetType().Name));
             Assert.Contains("SettingsForm", opened);
         }
 
         [Fact]
         public void Batch_polish_task_writes_tracked_changes_report_and_token_csvs()
         {
-            using (var server = ModelServer.Start())
+            using (var server = ModelServerProcess.Start())
             {
                 string dir = NewDir();
                 string a = WriteXliff(dir, "a.xlf", Unit("1", "This is <g id=\"1\">red</g>.", "Das ist ist <g id=\"1\">rot</g>."), Unit("2", "Blue sky.", ""));
@@ -99,7 +92,7 @@ namespace IxdeVel.Tests
                 Assert.Contains("[Batch Report] File: b.xlf", File.ReadAllText(Path.Combine(shared, "batch_report.txt")));
                 Assert.Contains(",b.xlf,1,", File.ReadAllText(Path.Combine(shared, "ai_file_usage.csv")));
                 Assert.Contains("batch-tier3", File.ReadAllText(Path.Combine(shared, "ai_token_usage.csv")));
-                Assert.Matches("\"AiPolishBatchRuns\": 1", File.ReadAllText(Path.Combine(shared, "usage_meter.json")));
+                Assert.Matches("\"AiPolishBatchRuns\": 2", File.ReadAllText(Path.Combine(shared, "usage_meter.json"))); // recorded once per file
             }
         }
 
@@ -107,8 +100,9 @@ namespace IxdeVel.Tests
         public void Batch_settings_page_saves_and_creates_profile_and_style_guide_files()
         {
             var bundle = new SettingsBundle();
-            string opened = null;
-            WithDialogWatcher(form => opened = opened ?? form.GetType().Name, () =>
+            bundle.GetSettingsGroup<AIBatchSettings>().FuzzyLowerBound = 85;
+            DateTime started = DateTime.Now.AddSeconds(-1);
+            WithDialogWatcher(form => { }, () =>
             {
                 using (var dialog = SettingsPageDialog.Create(typeof(AIBatchTask), bundle))
                 {
@@ -116,11 +110,12 @@ namespace IxdeVel.Tests
                 }
             });
 
-            Assert.True(File.Exists(StyleGuideManager.StyleGuideConfigPath));
-            Assert.EndsWith("style_guides.json", StyleGuideManager.StyleGuideConfigPath);
-            Assert.True(File.Exists(ApiProfileManager.ApiProfileConfigPath));
-            Assert.True(File.Exists(Path.Combine(Shared, "api_config.json")));
+            Assert.Equal(85, bundle.GetSettingsGroup<AIBatchSettings>().FuzzyLowerBound); // shown in the page and saved back
             Assert.Equal("Auto", bundle.GetSettingsGroup<AIBatchSettings>().StyleGuideSelectionSource);
+            Assert.EndsWith("style_guides.json", StyleGuideManager.StyleGuideConfigPath);
+            Assert.True(File.Exists(StyleGuideManager.StyleGuideConfigPath));
+            Assert.True(File.Exists(ApiProfileManager.ApiProfileConfigPath));
+            Assert.True(File.GetLastWriteTime(Path.Combine(Shared, "api_config.json")) >= started);
         }
 
         [Fact]
@@ -169,7 +164,7 @@ namespace IxdeVel.Tests
         [Fact]
         public void Batch_routes_segments_to_tiers_by_match_percent()
         {
-            using (var server = ModelServer.Start())
+            using (var server = ModelServerProcess.Start())
             {
                 string dir = NewDir();
                 string file = WriteXliff(dir, "tiers.xlf",
@@ -188,7 +183,7 @@ namespace IxdeVel.Tests
         [Fact]
         public void Batch_keeps_paired_and_placeholder_tags_through_the_round_trip()
         {
-            using (var server = ModelServer.Start())
+            using (var server = ModelServerProcess.Start())
             {
                 string dir = NewDir();
                 string file = WriteXliff(dir, "tags.xlf",
@@ -206,7 +201,7 @@ namespace IxdeVel.Tests
         [Fact]
         public void Free_batch_cap_applies_per_file()
         {
-            using (var server = ModelServer.Start())
+            using (var server = ModelServerProcess.Start())
             {
                 string dir = NewDir();
                 string big = WriteXliff(dir, "big.xlf", Enumerable.Range(1, 12).Select(i => Unit(i.ToString(), "Item " + i + ".", "Punkt Punkt " + i + ".")).ToArray());
@@ -265,21 +260,17 @@ namespace IxdeVel.Tests
 
         // ---- helpers ----
 
-        private static string NewHome(string baseUrl, string apiKey)
+        private static string NewHome(string baseUrl)
         {
             string home = NewDir();
-            string shared = Path.Combine(home, ".config", "IxdeVel", "Shared");
-            Directory.CreateDirectory(shared);
-            string json = "{\"AuthMode\":\"Free\",\"ApiKey\":\"" + apiKey + "\",\"BaseUrl\":\"" + baseUrl + "\",\"ModelName\":\"stand-in\",\"RequestTimeoutSeconds\":60,\"UiLanguage\":\"en-US\"}";
-            File.WriteAllText(Path.Combine(shared, "config.json"), json);
-            File.WriteAllText(Path.Combine(shared, "api_config.json"), json);
+            WriteModelSettings(Path.Combine(home, ".config", "IxdeVel", "Shared"), baseUrl);
             return home;
         }
 
         /// <summary>Runs the start program (host stand-in) with its own HOME; returns what it printed.</summary>
         private static string RunHost(string home, params string[] args)
         {
-            var start = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(BinDir, "TradosStudio.exe") }.Concat(args).Concat(new[] { "--exit-after", "6" }).Select(a => "\"" + a + "\"")))
+            var start = new ProcessStartInfo("mono", string.Join(" ", new[] { Path.Combine(BinDir, "TradosStudio.exe") }.Concat(args).Concat(new[] { "--exit-after", "4" }).Select(a => "\"" + a + "\"")))
             {
                 UseShellExecute = false,
                 RedirectStandardOutput = true
@@ -291,82 +282,6 @@ namespace IxdeVel.Tests
                 string output = host.StandardOutput.ReadToEnd();
                 host.WaitForExit();
                 return output;
-            }
-        }
-
-        private sealed class EditorSession
-        {
-            public BilingualDocument Bilingual;
-            public Document Document;
-        }
-
-        private static EditorSession OpenInEditor(string path)
-        {
-            var studio = new SdlTradosStudioApplication();
-            ApplicationHost<SdlTradosStudioApplication>.Application = studio;
-            var project = new FileBasedProject("Editor Demo", Path.GetDirectoryName(path), new Language("en-US"), new[] { new Language("de-DE") });
-            studio.GetController<ProjectsController>().CurrentProject = project;
-            var bilingual = BilingualDocument.Load(path);
-            var document = new Document(bilingual.SegmentPairs, bilingual.ItemFactory, project, project.AddFile(path, project.GetProjectInfo().TargetLanguages[0]));
-            studio.GetController<EditorController>().Open(document);
-            return new EditorSession { Bilingual = bilingual, Document = document };
-        }
-
-        /// <summary>
-        /// Runs an editor action as the host does (its Execute is async void) on a thread with the WinForms
-        /// synchronization context, pumping messages until the loading dialog is gone. Modal boxes are closed and their
-        /// captions returned; every other form shown is passed to onForm and closed.
-        /// </summary>
-        private static List<string> RunEditorAction(string actionId, EditorSession editor, int segment, Action<Form> onForm = null)
-        {
-            if (editor != null)
-                editor.Document.SetActiveSegmentPair(editor.Document.SegmentPairs.ElementAt(segment));
-            var boxes = new List<string>();
-            WithDialogWatcher(form =>
-            {
-                if (form.GetType().Name.Contains("MessageBox")) boxes.Add(form.Text);
-                else onForm?.Invoke(form);
-            }, () =>
-            {
-                AddInLoader.FromAssembly(typeof(SegmentProcessor).Assembly).FindAction(actionId).Run();
-                var clock = Stopwatch.StartNew();
-                while (Application.OpenForms.OfType<LoadingDialog>().Any() && clock.Elapsed < TimeSpan.FromSeconds(60))
-                {
-                    Application.DoEvents();
-                    System.Threading.Thread.Sleep(10);
-                }
-            });
-            return boxes;
-        }
-
-        private static void WithDialogWatcher(Action<Form> onForm, Action body)
-        {
-            var previous = System.Threading.SynchronizationContext.Current;
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            var seen = new HashSet<Form>();
-            EventHandler sweep = (s, e) =>
-            {
-                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-                {
-                    if (form is LoadingDialog || !seen.Add(form)) continue;
-                    onForm(form);
-                    form.Close();
-                }
-            };
-            var timer = new Timer { Interval = 100 };
-            timer.Tick += sweep;
-            timer.Start();
-            try
-            {
-                body();
-                Application.DoEvents();
-                sweep(null, EventArgs.Empty);
-            }
-            finally
-            {
-                timer.Stop();
-                timer.Dispose();
-                System.Threading.SynchronizationContext.SetSynchronizationContext(previous);
             }
         }
 
@@ -390,61 +305,13 @@ namespace IxdeVel.Tests
         }
 
         /// <summary>Runs AIHelperPolishTask from the start program over the files; returns the shared data folder of its HOME.</summary>
-        private static string RunPolishTask(ModelServer server, params string[] files)
+        private static string RunPolishTask(ModelServerProcess server, params string[] files)
         {
-            string home = NewHome(server.BaseUrl, "sk-polish-test");
+            string home = NewHome(server.BaseUrl);
             string output = RunHost(home, new[] { "--run-task", "AIHelperPolishTask" }.Concat(files).ToArray());
             Assert.Contains("[host] task AIHelperPolishTask completed, 0 message(s)", output);
             Assert.Equal(files.Length, Regex.Matches(output, @"\[host\] saved: ").Count);
             return Path.Combine(home, ".config", "IxdeVel", "Shared");
-        }
-
-        private static string NewDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "ixpolish-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
-        private static string Unit(string id, string source, string target, string attributes = "")
-        {
-            return "<trans-unit id=\"" + id + "\"" + attributes + "><source>" + source + "</source><target>" + target + "</target></trans-unit>";
-        }
-
-        private static string WriteXliff(string dir, string name, params string[] units)
-        {
-            string path = Path.Combine(dir, name);
-            File.WriteAllText(path,
-                "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<xliff version=\"1.2\" xmlns=\"urn:oasis:names:tc:xliff:document:1.2\">" +
-                "<file source-language=\"en-US\" target-language=\"de-DE\" original=\"" + name + "\" datatype=\"plaintext\"><body>\n" +
-                string.Join("\n", units) + "\n</body></file></xliff>\n");
-            return path;
-        }
-
-        private sealed class ModelServer : IDisposable
-        {
-            private Process _process;
-            public string BaseUrl { get; private set; }
-
-            public static ModelServer Start()
-            {
-                string exe = Path.Combine(BinDir, "ModelServer.exe");
-                Assert.True(File.Exists(exe), "ModelServer.exe (stubs/ModelServer) must be built into the test folder");
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                var server = new ModelServer { BaseUrl = "http://127.0.0.1:" + port + "/v1" };
-                server._process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
-                server._process.StandardOutput.ReadLine();
-                return server;
-            }
-
-            public void Dispose()
-            {
-                try { _process.Kill(); } catch { }
-                _process.Dispose();
-            }
         }
     }
 }

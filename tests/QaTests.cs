@@ -1,23 +1,18 @@
 using System;
 using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Windows.Forms;
 using IxdeVel.Copilot.TradosStudio;
 using Sdl.Core.Globalization;
 using Sdl.Core.Settings;
-using Sdl.Desktop.IntegrationApi;
 using Sdl.ProjectAutomation.FileBased;
 using Sdl.StandIn;
 using Sdl.Terminology.TerminologyProvider.Core;
-using Sdl.TranslationStudioAutomation.IntegrationApi;
-using Sdl.TranslationStudioAutomation.IntegrationApi.Internal;
 using Xunit;
+using static IxdeVel.Tests.TestSupport;
 
 namespace IxdeVel.Tests
 {
@@ -29,7 +24,6 @@ namespace IxdeVel.Tests
     public class QaTests
     {
         private static string Shared => ProductBranding.GetAppDataDirectory();
-        private static string BinDir => Path.GetDirectoryName(typeof(QaTests).Assembly.Location);
         private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
 
         // ---- jobs ----
@@ -37,9 +31,9 @@ namespace IxdeVel.Tests
         [Fact]
         public void Qa_task_over_two_files_reports_rule_and_model_findings_writes_reports_and_run_summary()
         {
-            using (var server = ModelServer.Start())
+            using (var server = ModelServerProcess.Start())
             {
-                WriteModelSettings(server.BaseUrl);
+                WriteModelSettings(Shared, server.BaseUrl);
                 LLMQASettingsStore.Save(new LLMQASettings { PreferNativeVerificationForOverlappingChecks = false, SaveCsvReport = true });
                 string dir = NewDir();
                 string tag = Guid.NewGuid().ToString("N").Substring(0, 8);
@@ -69,9 +63,9 @@ namespace IxdeVel.Tests
         [Fact]
         public void Editor_lqa_shows_its_result_dialog()
         {
-            using (var server = ModelServer.Start())
+            using (var server = ModelServerProcess.Start())
             {
-                WriteModelSettings(server.BaseUrl);
+                WriteModelSettings(Shared, server.BaseUrl);
                 string path = WriteXliff(NewDir(), "lqa.xlf", Unit("1", "This is good.", "Das ist ist gut."));
                 var editor = OpenInEditor(path);
                 var forms = new List<string>();
@@ -84,23 +78,15 @@ namespace IxdeVel.Tests
         }
 
         [Fact]
-        public void Ai_qa_settings_action_opens_the_settings_form()
-        {
-            var opened = new List<string>();
-            RunEditorAction("IxdeVelAiQaSettings", null, -1, form => opened.Add(form.GetType().Name));
-            Assert.Contains("SettingsForm", opened);
-        }
-
-        [Fact]
         public void Qa_settings_page_opens_the_rules_form_and_saves_qa_prompt_and_terminology_switch()
         {
-            WriteModelSettings("http://127.0.0.1:9/v1");
+            WriteModelSettings(Shared, "http://127.0.0.1:9/v1");
             var opened = new List<string>();
             WithDialogWatcher(form => opened.Add(form.GetType().Name), () =>
             {
                 using (var dialog = SettingsPageDialog.Create(typeof(AILLMQATask), new SettingsBundle()))
                 {
-                    var button = AllControls(dialog).OfType<Button>().Single(b => b.Text.StartsWith("IxdeVel Copilot AI QA Rules", StringComparison.Ordinal));
+                    var button = Descendants(dialog).OfType<Button>().Single(b => b.Text.StartsWith("IxdeVel Copilot AI QA Rules", StringComparison.Ordinal));
                     typeof(Control).GetMethod("OnClick", Private).Invoke(button, new object[] { EventArgs.Empty });
                     Assert.True(dialog.SaveAndClose());
                 }
@@ -254,7 +240,7 @@ namespace IxdeVel.Tests
         /// </summary>
         private static ProcessorRun RunProcessor(string[] sources, string[] targets, Action<LLMQASettings> tweak, Action<string> savedPath = null)
         {
-            WriteModelSettings("http://127.0.0.1:9/v1");
+            WriteModelSettings(Shared, "http://127.0.0.1:9/v1");
             LLMQASettingsStore.Save(new LLMQASettings { RunLlmChecks = false, PreferNativeVerificationForOverlappingChecks = false, SaveFullReports = false });
             string dir = NewDir();
             string path = WriteXliff(dir, "rules.xlf", sources.Select((s, i) => Unit((i + 1).ToString(), s, targets[i])).ToArray());
@@ -296,138 +282,6 @@ namespace IxdeVel.Tests
         private static object Prop(object target, string name)
         {
             return target.GetType().GetProperty(name).GetValue(target);
-        }
-
-        private sealed class EditorSession
-        {
-            public BilingualDocument Bilingual;
-            public Document Document;
-        }
-
-        private static EditorSession OpenInEditor(string path)
-        {
-            var studio = new SdlTradosStudioApplication();
-            ApplicationHost<SdlTradosStudioApplication>.Application = studio;
-            var project = new FileBasedProject("QA Editor", Path.GetDirectoryName(path), new Language("en-US"), new[] { new Language("de-DE") });
-            studio.GetController<ProjectsController>().CurrentProject = project;
-            var bilingual = BilingualDocument.Load(path);
-            var document = new Document(bilingual.SegmentPairs, bilingual.ItemFactory, project, project.AddFile(path, project.GetProjectInfo().TargetLanguages[0]));
-            studio.GetController<EditorController>().Open(document);
-            return new EditorSession { Bilingual = bilingual, Document = document };
-        }
-
-        /// <summary>Runs an editor action as the host does; modal boxes are closed and their captions returned, other forms go to onForm.</summary>
-        private static List<string> RunEditorAction(string actionId, EditorSession editor, int segment, Action<Form> onForm = null)
-        {
-            if (editor != null)
-                editor.Document.SetActiveSegmentPair(editor.Document.SegmentPairs.ElementAt(segment));
-            var boxes = new List<string>();
-            WithDialogWatcher(form =>
-            {
-                if (form.GetType().Name.Contains("MessageBox")) boxes.Add(form.Text);
-                else onForm?.Invoke(form);
-            }, () =>
-            {
-                AddInLoader.FromAssembly(typeof(AILLMQATask).Assembly).FindAction(actionId).Run();
-                var clock = Stopwatch.StartNew();
-                while (Application.OpenForms.OfType<LoadingDialog>().Any() && clock.Elapsed < TimeSpan.FromSeconds(60))
-                {
-                    Application.DoEvents();
-                    System.Threading.Thread.Sleep(10);
-                }
-            });
-            return boxes;
-        }
-
-        private static void WithDialogWatcher(Action<Form> onForm, Action body)
-        {
-            var previous = System.Threading.SynchronizationContext.Current;
-            System.Threading.SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
-            var seen = new HashSet<Form>();
-            EventHandler sweep = (s, e) =>
-            {
-                foreach (Form form in Application.OpenForms.Cast<Form>().ToList())
-                {
-                    if (form is LoadingDialog || form is SettingsPageDialog || !seen.Add(form)) continue;
-                    onForm(form);
-                    form.Close();
-                }
-            };
-            var timer = new Timer { Interval = 100 };
-            timer.Tick += sweep;
-            timer.Start();
-            try
-            {
-                body();
-                Application.DoEvents();
-                sweep(null, EventArgs.Empty);
-            }
-            finally
-            {
-                timer.Stop();
-                timer.Dispose();
-                System.Threading.SynchronizationContext.SetSynchronizationContext(previous);
-            }
-        }
-
-        private static IEnumerable<Control> AllControls(Control control)
-        {
-            return control.Controls.Cast<Control>().SelectMany(c => new[] { c }.Concat(AllControls(c)));
-        }
-
-        private static void WriteModelSettings(string baseUrl)
-        {
-            string json = "{\"AuthMode\":\"Free\",\"ApiKey\":\"sk-qa-test\",\"BaseUrl\":\"" + baseUrl + "\",\"ModelName\":\"stand-in\",\"RequestTimeoutSeconds\":60,\"UiLanguage\":\"en-US\"}";
-            File.WriteAllText(Path.Combine(Shared, "config.json"), json);
-            File.WriteAllText(Path.Combine(Shared, "api_config.json"), json);
-        }
-
-        private static string NewDir()
-        {
-            string dir = Path.Combine(Path.GetTempPath(), "ixqa-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
-        private static string Unit(string id, string source, string target)
-        {
-            return "<trans-unit id=\"" + id + "\"><source>" + source + "</source><target>" + target + "</target></trans-unit>";
-        }
-
-        private static string WriteXliff(string dir, string name, params string[] units)
-        {
-            string path = Path.Combine(dir, name);
-            File.WriteAllText(path,
-                "<?xml version=\"1.0\" encoding=\"utf-8\"?>\n<xliff version=\"1.2\" xmlns=\"urn:oasis:names:tc:xliff:document:1.2\">" +
-                "<file source-language=\"en-US\" target-language=\"de-DE\" original=\"" + name + "\" datatype=\"plaintext\"><body>\n" +
-                string.Join("\n", units) + "\n</body></file></xliff>\n");
-            return path;
-        }
-
-        private sealed class ModelServer : IDisposable
-        {
-            private Process _process;
-            public string BaseUrl { get; private set; }
-
-            public static ModelServer Start()
-            {
-                string exe = Path.Combine(BinDir, "ModelServer.exe");
-                Assert.True(File.Exists(exe), "ModelServer.exe (stubs/ModelServer) must be built into the test folder");
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-                var server = new ModelServer { BaseUrl = "http://127.0.0.1:" + port + "/v1" };
-                server._process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
-                server._process.StandardOutput.ReadLine();
-                return server;
-            }
-
-            public void Dispose()
-            {
-                try { _process.Kill(); } catch { }
-                _process.Dispose();
-            }
         }
     }
 }

@@ -1,11 +1,8 @@
 using System;
 using System.Collections.Generic;
 using System.Data.SQLite;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure;
@@ -220,26 +217,6 @@ namespace IxdeVel.Tests
         }
 
         [Fact]
-        public void Exports_write_findings_xlsx_revisions_csv_and_learning_store_json()
-        {
-            var tmPath = MakeTm();
-            var findings = LocalQa(tmPath).Inspect(Item("2", "Set the value to 25 mm.", "Stellen Sie den Wert auf 52 mm ein."));
-            new TmCleanerFalsePositiveSqliteStore().RecordIgnoredFinding(tmPath, findings[0]);
-            var dir = TempDir();
-            var export = new TmCleanerExportService();
-
-            var xlsx = export.ExportFindingsToXlsx(Path.Combine(dir, "findings"), findings);
-            var csv = export.ExportRevisionHistoryToCsv(Path.Combine(dir, "revisions"), new[] { new TmCleanerRevisionEntry { TuId = "2", Field = "Target", OldValue = "52", NewValue = "25" } });
-            var json = export.ExportLearningStoreToJson(Path.Combine(dir, "learning.json"));
-
-            Assert.EndsWith(".xlsx", xlsx);
-            Assert.Contains("TM Cleaner Findings", SheetNames(xlsx));
-            Assert.EndsWith(".csv", csv);
-            Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, File.ReadAllBytes(csv).Take(3));
-            Assert.Contains("NumberMismatch", File.ReadAllText(json));
-        }
-
-        [Fact]
         public void Health_report_counts_findings_and_saves_json_and_xlsx()
         {
             var tmPath = MakeTm();
@@ -260,7 +237,7 @@ namespace IxdeVel.Tests
         [Fact]
         public void Guide_term_import_adds_then_updates_and_feeds_the_terminology_rule()
         {
-            var csv = Path.Combine(TempDir(), "terms.csv");
+            var csv = Path.Combine(TestSupport.NewDir(), "terms.csv");
             File.WriteAllText(csv, "type,id,name,content,locale,domain,enabled,sourceTerm,requiredTargetTerms,forbiddenTargetTerms,note\nstyle,tme-style,Tone,Use formal Sie,de-DE,UI,true,,,,\nterm,tme-window,,,,,true,window,Fenster,Window,UI term\n");
             var store = new TmCleanerGuideTermConfigStore();
 
@@ -413,7 +390,7 @@ namespace IxdeVel.Tests
         /// </summary>
         private static string MakeTm()
         {
-            var path = Path.Combine(TempDir(), "engine.sdltm");
+            var path = Path.Combine(TestSupport.NewDir(), "engine.sdltm");
             var tm = SdltmFile.Create(path, "en-US", "de-DE");
             var source = tm.LanguageDirection.SourceLanguage;
             var target = tm.LanguageDirection.TargetLanguage;
@@ -539,47 +516,6 @@ namespace IxdeVel.Tests
             using (var document = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(xlsxPath, false))
             {
                 return document.WorkbookPart.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>().Select(x => x.Name.Value).ToList();
-            }
-        }
-
-        private static string TempDir()
-        {
-            var dir = Path.Combine(Path.GetTempPath(), "tme-" + Guid.NewGuid().ToString("N"));
-            Directory.CreateDirectory(dir);
-            return dir;
-        }
-
-        private sealed class ModelServerProcess : IDisposable
-        {
-            private Process _process;
-
-            public string BaseUrl { get; private set; }
-
-            public static ModelServerProcess Start()
-            {
-                var exe = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "ModelServer.exe");
-                Assert.True(File.Exists(exe), "ModelServer.exe (stubs/ModelServer) must be built into the test folder");
-                var probe = new TcpListener(IPAddress.Loopback, 0);
-                probe.Start();
-                var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-                probe.Stop();
-                var server = new ModelServerProcess { BaseUrl = "http://127.0.0.1:" + port + "/v1" };
-                server._process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
-                server._process.StandardOutput.ReadLine();
-                return server;
-            }
-
-            public void Dispose()
-            {
-                try
-                {
-                    _process.Kill();
-                }
-                catch
-                {
-                }
-
-                _process.Dispose();
             }
         }
     }

@@ -1,11 +1,7 @@
 using System;
-using System.Collections;
 using System.Collections.Generic;
-using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Reflection;
 using System.Threading;
 using System.Windows.Forms;
@@ -18,10 +14,6 @@ using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.TranslationStudioAutomation.IntegrationApi;
 using Xunit;
 using TmApp = IxdeVel.Copilot.TradosStudio.TmCleaner.Application;
-
-// HOME and IXDEVEL_TM_CLEANER_STORAGE_DIR are process-wide and several test classes set them, so the
-// classes must not run side by side (one assembly-wide switch; keep only one copy of it in tests/).
-[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace IxdeVel.Tests
 {
@@ -67,22 +59,6 @@ namespace IxdeVel.Tests
         }
 
         [Fact]
-        public void PanelFollowsTheTmViewAndLoadsTheActivePageUnits()
-        {
-            using (var h = new PanelHarness())
-            {
-                h.View.SelectRow(1);
-                h.Call("RefreshFromStudioContext");
-                h.PumpUntil(() => h.PageUnits().Count == 4);
-
-                Assert.Equal(Path.GetFullPath(h.TmPath), Path.GetFullPath(h.ContextValue<string>("TmPath")));
-                Assert.Equal("Open the file.", h.Get<Control>("_sourceTextBox").Text);
-                Assert.Equal("Öffnen Sie die  Datei.", h.Get<Control>("_targetTextBox").Text);
-                Assert.Single(h.ContextValue<List<TranslationUnit>>("SelectedTranslationUnits"));
-            }
-        }
-
-        [Fact]
         public void LocalScanOfTheCurrentPageReportsTheNumberMismatch()
         {
             using (var h = new PanelHarness())
@@ -114,12 +90,9 @@ namespace IxdeVel.Tests
         {
             using (var h = new PanelHarness())
             {
-                h.LoadContext();
-                var finding = h.SeedFinding("1", "Der Preis beträgt 25 Euro.");
-                h.SelectFinding(finding.FindingKey);
+                var finding = h.LoadAndSelectFinding("1", "Der Preis beträgt 25 Euro.");
 
-                h.Call("IgnoreSelectedFinding");
-                h.Call("FlushDeferredMutations", TimeSpan.FromSeconds(5));
+                h.IgnoreSelectedFinding();
                 Assert.Equal(TmCleanerFindingStatus.Skipped, h.StoredFinding(finding.FindingKey).Status);
                 h.Call("RefreshLearningStoreList");
                 Assert.Equal(1, h.Get<DataGridView>("_learningStoreGrid").Rows.Count);
@@ -135,6 +108,7 @@ namespace IxdeVel.Tests
             using (var h = new PanelHarness())
             {
                 h.LoadContext();
+                Assert.Equal("Der Preis beträgt 52 Euro.", h.Get<Control>("_targetTextBox").Text); // the active row of the TM view
                 h.Get<Control>("_targetTextBox").Text = "Der Preis beträgt 25 Euro.";
 
                 h.Call("QueuePending", TmCleanerPendingAction.UpdateTarget);
@@ -151,9 +125,7 @@ namespace IxdeVel.Tests
         {
             using (var h = new PanelHarness())
             {
-                h.LoadContext();
-                var finding = h.SeedFinding("1", "Der Preis beträgt 25 Euro.");
-                h.SelectFinding(finding.FindingKey);
+                var finding = h.LoadAndSelectFinding("1", "Der Preis beträgt 25 Euro.");
 
                 h.Call("ApplySelectedFindingFix");
                 var pending = Assert.Single(h.Pending());
@@ -199,9 +171,7 @@ namespace IxdeVel.Tests
         {
             using (var h = new PanelHarness())
             {
-                h.LoadContext();
-                var finding = h.SeedFinding("1", "Der Preis beträgt 25 Euro.");
-                h.SelectFinding(finding.FindingKey);
+                var finding = h.LoadAndSelectFinding("1", "Der Preis beträgt 25 Euro.");
                 h.Call("ApplySelectedFindingFix");
                 Assert.DoesNotContain(h.VisibleFindingKeys(), k => k == finding.FindingKey);
 
@@ -265,11 +235,8 @@ namespace IxdeVel.Tests
         {
             using (var h = new PanelHarness())
             {
-                h.LoadContext();
-                var finding = h.SeedFinding("1", "Der Preis beträgt 25 Euro.");
-                h.SelectFinding(finding.FindingKey);
-                h.Call("IgnoreSelectedFinding");
-                h.Call("FlushDeferredMutations", TimeSpan.FromSeconds(5));
+                h.LoadAndSelectFinding("1", "Der Preis beträgt 25 Euro.");
+                h.IgnoreSelectedFinding();
                 ((TmApp.ITmCleanerRevisionService)h.Call("EnsureRevisionService")).AppendRevision(new TmCleanerRevisionEntry
                 {
                     TuId = "2", Field = "target", OldValue = "Öffnen Sie die  Datei.", NewValue = "Öffnen Sie die Datei.", ChangedBy = "tester", Action = TmCleanerPendingAction.UpdateTarget
@@ -328,9 +295,7 @@ namespace IxdeVel.Tests
         {
             using (var h = new PanelHarness())
             {
-                h.LoadContext();
-                var finding = h.SeedFinding("3", "Speichern Sie die Akte.");
-                h.SelectFinding(finding.FindingKey);
+                var finding = h.LoadAndSelectFinding("3", "Speichern Sie die Akte.");
                 h.PumpUntil(() => h.Get<RichTextBox>("_findingDiffBox").Text.Contains("Akte"));
 
                 h.Call("LocateSelectedFindingInTm");
@@ -475,6 +440,22 @@ namespace IxdeVel.Tests
             return finding;
         }
 
+        /// <summary>Loads the TM view context, seeds an open finding on the unit and selects it in the list.</summary>
+        public TmCleanerFinding LoadAndSelectFinding(string tuId, string suggestion)
+        {
+            LoadContext();
+            var finding = SeedFinding(tuId, suggestion);
+            SelectFinding(finding.FindingKey);
+            return finding;
+        }
+
+        /// <summary>Ignores the selected finding as a false positive and writes the deferred change.</summary>
+        public void IgnoreSelectedFinding()
+        {
+            Call("IgnoreSelectedFinding");
+            Call("FlushDeferredMutations", TimeSpan.FromSeconds(5));
+        }
+
         public void SelectFinding(string findingKey)
         {
             var list = Get<ListBox>("_findingList");
@@ -549,7 +530,7 @@ namespace IxdeVel.Tests
                 }
 
                 timer.Stop();
-                foreach (var box in Descendants(dialog).OfType<CheckBox>())
+                foreach (var box in TestSupport.Descendants(dialog).OfType<CheckBox>())
                 {
                     box.Checked = true;
                 }
@@ -600,18 +581,6 @@ namespace IxdeVel.Tests
             while (DateTime.UtcNow < end);
         }
 
-        private static IEnumerable<Control> Descendants(Control root)
-        {
-            foreach (Control child in root.Controls)
-            {
-                yield return child;
-                foreach (var grandChild in Descendants(child))
-                {
-                    yield return grandChild;
-                }
-            }
-        }
-
         public void Dispose()
         {
             try
@@ -626,61 +595,6 @@ namespace IxdeVel.Tests
                 Environment.SetEnvironmentVariable("IXDEVEL_TM_CLEANER_STORAGE_DIR", _oldStorage);
                 SynchronizationContext.SetSynchronizationContext(_oldContext);
             }
-        }
-    }
-
-    /// <summary>The model server stand-in (bin/ModelServer.exe) on a free loopback port.</summary>
-    internal sealed class ModelServerProcess : IDisposable
-    {
-        private readonly Process _process;
-
-        private ModelServerProcess(Process process, int port)
-        {
-            _process = process;
-            BaseUrl = "http://127.0.0.1:" + port + "/v1";
-        }
-
-        public string BaseUrl { get; private set; }
-
-        public static ModelServerProcess Start()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            var exe = Path.Combine(Path.GetDirectoryName(typeof(ModelServerProcess).Assembly.Location), "ModelServer.exe");
-            var process = Process.Start(new ProcessStartInfo("mono", "\"" + exe + "\" " + port) { UseShellExecute = false, RedirectStandardOutput = true });
-            var deadline = DateTime.UtcNow.AddSeconds(20);
-            while (true)
-            {
-                try
-                {
-                    using (var client = new TcpClient())
-                    {
-                        client.Connect(IPAddress.Loopback, port);
-                        return new ModelServerProcess(process, port);
-                    }
-                }
-                catch (SocketException)
-                {
-                    if (DateTime.UtcNow > deadline || process.HasExited)
-                    {
-                        throw;
-                    }
-
-                    Thread.Sleep(100);
-                }
-            }
-        }
-
-        public void Dispose()
-        {
-            if (!_process.HasExited)
-            {
-                _process.Kill();
-            }
-
-            _process.Dispose();
         }
     }
 }

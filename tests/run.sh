@@ -3,7 +3,6 @@
 set -euo pipefail
 cd "$(dirname "$0")/.."
 dotnet build stubs/TradosStudio/Host/TradosStudio.csproj -nologo -v q
-dotnet build stubs/ModelServer/ModelServer.csproj -nologo -v q
 dotnet build tests/IxdeVel.Tests.csproj -nologo -v q
 PKG="$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')"
 export HOME="$(mktemp -d)" IXDEVEL_TM_CLEANER_STORAGE_DIR="$(mktemp -d)" MONO_IOMAP=all

@@ -1,9 +1,6 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Text;
-using Newtonsoft.Json;
 
 namespace IxdeVel.Copilot.TradosStudio
 {
@@ -63,37 +60,17 @@ namespace IxdeVel.Copilot.TradosStudio
 
         public static ApiProfileConfig LoadOrInitialize()
         {
-            string path = ApiProfileConfigPath;
-            if (!File.Exists(path))
-            {
-                var empty = ApiProfileConfig.CreateEmpty();
-                Save(empty);
-                return empty;
-            }
-
-            // An unreadable file is left on disk untouched, so a hand-edited file is not lost.
-            ApiProfileConfig config;
-            string error;
-            if (!TryImportFrom(path, out config, out error))
-            {
-                LocalLogger.AppendDebugLog("[ApiProfile] api_profiles.json unreadable: " + error);
-                return ApiProfileConfig.CreateEmpty();
-            }
-            return config;
+            return JsonConfigFile.LoadOrInitialize<ApiProfileConfig>(ApiProfileConfigPath, "[ApiProfile]", NoConfigError, Normalize);
         }
 
         public static void Save(ApiProfileConfig config)
         {
-            string error;
-            if (!TryExportTo(config ?? ApiProfileConfig.CreateEmpty(), ApiProfileConfigPath, out error))
-            {
-                throw new IOException(error);
-            }
+            JsonConfigFile.Save(config, ApiProfileConfigPath);
         }
 
         public static ApiProfileConfig Clone(ApiProfileConfig config)
         {
-            return Normalize(JsonConvert.DeserializeObject<ApiProfileConfig>(JsonConvert.SerializeObject(config ?? ApiProfileConfig.CreateEmpty())));
+            return JsonConfigFile.Clone(config, Normalize);
         }
 
         /// <summary>
@@ -105,8 +82,9 @@ namespace IxdeVel.Copilot.TradosStudio
             var merged = Clone(current);
             foreach (var profile in Clone(imported).Profiles)
             {
-                merged.Profiles.RemoveAll(p => SameId(p.ProfileId, profile.ProfileId));
-                merged.Profiles.Add(profile);
+                int index = merged.Profiles.FindIndex(p => SameId(p.ProfileId, profile.ProfileId));
+                if (index >= 0) merged.Profiles[index] = profile;
+                else merged.Profiles.Add(profile);
             }
             foreach (var binding in Clone(imported).Bindings)
             {
@@ -118,42 +96,12 @@ namespace IxdeVel.Copilot.TradosStudio
 
         public static bool TryImportFrom(string path, out ApiProfileConfig config, out string error)
         {
-            config = null;
-            error = null;
-            try
-            {
-                config = JsonConvert.DeserializeObject<ApiProfileConfig>(File.ReadAllText(path, Encoding.UTF8));
-                if (config == null)
-                {
-                    error = UiLanguageService.T("The file holds no API profile configuration.", "文件中没有 API Profile 配置。");
-                    return false;
-                }
-                Normalize(config);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                config = null;
-                error = ex.Message;
-                return false;
-            }
+            return JsonConfigFile.TryImportFrom(path, NoConfigError, Normalize, out config, out error);
         }
 
         public static bool TryExportTo(ApiProfileConfig config, string path, out string error)
         {
-            error = null;
-            try
-            {
-                string dir = Path.GetDirectoryName(path);
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(path, JsonConvert.SerializeObject(config ?? ApiProfileConfig.CreateEmpty(), Formatting.Indented), Encoding.UTF8);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                error = ex.Message;
-                return false;
-            }
+            return JsonConfigFile.TryExportTo(config, path, out error);
         }
 
         public static string NormalizeSource(string source)
@@ -212,9 +160,11 @@ namespace IxdeVel.Copilot.TradosStudio
             return config;
         }
 
+        private static string NoConfigError => UiLanguageService.T("The file holds no API profile configuration.", "文件中没有 API Profile 配置。");
+
         private static bool SameId(string a, string b)
         {
-            return string.Equals((a ?? string.Empty).Trim(), (b ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase);
+            return JsonConfigFile.SameId(a, b);
         }
     }
 }

@@ -1,10 +1,8 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using System.Text;
-using Newtonsoft.Json;
 
 namespace IxdeVel.Copilot.TradosStudio
 {
@@ -67,37 +65,17 @@ namespace IxdeVel.Copilot.TradosStudio
 
         public static StyleGuideConfig LoadOrInitialize()
         {
-            string path = StyleGuideConfigPath;
-            if (!File.Exists(path))
-            {
-                var empty = StyleGuideConfig.CreateEmpty();
-                Save(empty);
-                return empty;
-            }
-
-            // An unreadable file is left on disk untouched, so a hand-edited file is not lost.
-            StyleGuideConfig config;
-            string error;
-            if (!TryImportFrom(path, out config, out error))
-            {
-                LocalLogger.AppendDebugLog("[StyleGuide] style_guides.json unreadable: " + error);
-                return StyleGuideConfig.CreateEmpty();
-            }
-            return config;
+            return JsonConfigFile.LoadOrInitialize<StyleGuideConfig>(StyleGuideConfigPath, "[StyleGuide]", NoConfigError, Normalize);
         }
 
         public static void Save(StyleGuideConfig config)
         {
-            string error;
-            if (!TryExportTo(config ?? StyleGuideConfig.CreateEmpty(), StyleGuideConfigPath, out error))
-            {
-                throw new IOException(error);
-            }
+            JsonConfigFile.Save(config, StyleGuideConfigPath);
         }
 
         public static StyleGuideConfig Clone(StyleGuideConfig config)
         {
-            return Normalize(JsonConvert.DeserializeObject<StyleGuideConfig>(JsonConvert.SerializeObject(config ?? StyleGuideConfig.CreateEmpty())));
+            return JsonConfigFile.Clone(config, Normalize);
         }
 
         /// <summary>
@@ -109,8 +87,9 @@ namespace IxdeVel.Copilot.TradosStudio
             var merged = Clone(current);
             foreach (var profile in Clone(imported).Profiles)
             {
-                merged.Profiles.RemoveAll(p => SameId(p.ClientId, profile.ClientId));
-                merged.Profiles.Add(profile);
+                int index = merged.Profiles.FindIndex(p => SameId(p.ClientId, profile.ClientId));
+                if (index >= 0) merged.Profiles[index] = profile;
+                else merged.Profiles.Add(profile);
             }
             foreach (var binding in Clone(imported).Bindings)
             {
@@ -122,42 +101,12 @@ namespace IxdeVel.Copilot.TradosStudio
 
         public static bool TryImportFrom(string path, out StyleGuideConfig config, out string error)
         {
-            config = null;
-            error = null;
-            try
-            {
-                config = JsonConvert.DeserializeObject<StyleGuideConfig>(File.ReadAllText(path, Encoding.UTF8));
-                if (config == null)
-                {
-                    error = UiLanguageService.T("The file holds no style guide configuration.", "文件中没有风格指南配置。");
-                    return false;
-                }
-                Normalize(config);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                config = null;
-                error = ex.Message;
-                return false;
-            }
+            return JsonConfigFile.TryImportFrom(path, NoConfigError, Normalize, out config, out error);
         }
 
         public static bool TryExportTo(StyleGuideConfig config, string path, out string error)
         {
-            error = null;
-            try
-            {
-                string dir = Path.GetDirectoryName(path);
-                if (!string.IsNullOrEmpty(dir)) Directory.CreateDirectory(dir);
-                File.WriteAllText(path, JsonConvert.SerializeObject(config ?? StyleGuideConfig.CreateEmpty(), Formatting.Indented), Encoding.UTF8);
-                return true;
-            }
-            catch (Exception ex)
-            {
-                error = ex.Message;
-                return false;
-            }
+            return JsonConfigFile.TryExportTo(config, path, out error);
         }
 
         public static string NormalizeSource(string source)
@@ -251,9 +200,11 @@ namespace IxdeVel.Copilot.TradosStudio
             return config;
         }
 
+        private static string NoConfigError => UiLanguageService.T("The file holds no style guide configuration.", "文件中没有风格指南配置。");
+
         private static bool SameId(string a, string b)
         {
-            return string.Equals((a ?? string.Empty).Trim(), (b ?? string.Empty).Trim(), StringComparison.OrdinalIgnoreCase);
+            return JsonConfigFile.SameId(a, b);
         }
 
         private static void AppendLine(StringBuilder sb, string label, string value)

@@ -440,11 +440,11 @@ namespace IxdeVel.Copilot.TradosStudio
                 }
                 else
                 {
-                    // Between anchors the position is interpolated. With anchors at template 2→4
-                    // and 6→12, offset 4 gives ratio 0.5 and maps to 8.
-                    var ratio = (double)(templateOffset - lower.TemplateIndex) / (upper.TemplateIndex - lower.TemplateIndex);
+                    // Between anchors the position is interpolated from just after the lower anchor's
+                    // character. With anchors at template 2→4 and 6→12, offset 4 gives ratio 1/3 and maps to 7.
+                    var ratio = (double)(templateOffset - lower.TemplateIndex - 1) / (upper.TemplateIndex - lower.TemplateIndex - 1);
                     mapped = (int)Math.Round(
-                        lower.CandidateIndex + ratio * (upper.CandidateIndex - lower.CandidateIndex),
+                        lower.CandidateIndex + 1 + ratio * (upper.CandidateIndex - lower.CandidateIndex - 1),
                         MidpointRounding.AwayFromZero);
                 }
             }

@@ -210,7 +210,7 @@ namespace IxdeVel.Copilot.TradosStudio
                     cx.IsDelete = true;
                     cx.DisplayText = part.Replace("<del>", "").Replace("</del>", "");
                 }
-                else if (part.StartsWith("[#TAG"))
+                else if (part.StartsWith("[#TAG") || part == "[#/TAG#]")
                 {
                     cx.IsTagOnly = true;
                     // Tags are hidden in the preview but kept as raw text so BtnApply_Click puts

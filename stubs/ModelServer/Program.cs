@@ -5,7 +5,8 @@
 //   - connection probes ("Return OK." / "Reply with OK only.")      -> "OK"
 //   - editor polish / LQA (text after "[Current translation to process]") -> tidied text, or
 //     "未见错误" when nothing changes; translate -> tidied source; explain -> one plain sentence
-//   - batch polish (text after "Target" / "【译文】")               -> tidied target
+//   - batch polish (text after "Target" / "【译文】")               -> tidied target (tidied source
+//     when the target is empty)
 //   - AI QA segment check (system asks for {"issues":[]})           -> {"issues":[...]} per segment
 //   - AI QA rule-finding review (system asks for {"reviews":...})  -> {"reviews":[...]}
 //   - TM Cleaner audit (system asks for is_error / suggested_fix)    -> one verdict object
@@ -218,6 +219,8 @@ namespace ModelServer
             if (target != null)
             {
                 target = CutAt(target, "\nPolish the target into natural", "\n请将译文润色为");
+                if (target.Trim().Length == 0)
+                    target = After(user, "Source\n") ?? After(user, "【原文】\n") ?? string.Empty; // empty target: translate
                 return Tidy(target);
             }
 

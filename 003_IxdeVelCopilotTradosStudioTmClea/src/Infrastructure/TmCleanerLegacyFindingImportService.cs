@@ -80,7 +80,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
             result.TotalRead++;
             var tmPath = ReadString(row, "tm_path", string.Empty);
             var tuId = ReadString(row, "tu_id", string.Empty);
-            if (!MatchesActiveTm(tmPath, activeTmPath) || string.IsNullOrWhiteSpace(tuId) || !IsOpenError(row))
+            if (!TmCleanerLegacyProjectImportService.MatchesActiveTm(tmPath, activeTmPath) || string.IsNullOrWhiteSpace(tuId) || !IsOpenError(row))
             {
                 result.SkippedCount++;
                 return;
@@ -173,25 +173,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
 
             int score;
             int.TryParse(ReadString(row, "score", "0"), NumberStyles.Integer, CultureInfo.InvariantCulture, out score);
-            return score <= 2 ? TmCleanerFindingSeverity.High : score == 3 ? TmCleanerFindingSeverity.Medium : TmCleanerFindingSeverity.Low;
-        }
-
-        private static bool MatchesActiveTm(string legacyTmPath, string activeTmPath)
-        {
-            if (string.IsNullOrWhiteSpace(activeTmPath))
-            {
-                return true;
-            }
-
-            if (string.IsNullOrWhiteSpace(legacyTmPath))
-            {
-                return false;
-            }
-
-            var legacyFile = Path.GetFileName(legacyTmPath.Trim());
-            var activeFile = Path.GetFileName(activeTmPath.Trim());
-            return string.Equals(legacyTmPath.Trim(), activeTmPath.Trim(), StringComparison.OrdinalIgnoreCase) ||
-                   (legacyFile.Length > 0 && string.Equals(legacyFile, activeFile, StringComparison.OrdinalIgnoreCase));
+            return TmCleanerLegacyProjectImportService.ResolveSeverity(score);
         }
 
         private static string ReadString(JObject row, string key, string fallback)

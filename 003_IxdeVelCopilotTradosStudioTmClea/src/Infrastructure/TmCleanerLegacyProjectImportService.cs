@@ -204,7 +204,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
         /// example, C:\old\a.sdltm matches D:\new\A.sdltm. No active TM matches everything, and a
         /// row without a TM path never matches a set one.
         /// </summary>
-        private static bool MatchesActiveTm(string legacyTmPath, string activeTmPath)
+        internal static bool MatchesActiveTm(string legacyTmPath, string activeTmPath)
         {
             if (string.IsNullOrWhiteSpace(activeTmPath))
             {
@@ -225,7 +225,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
         /// Lower scores are more severe: 2 or less, including a missing score (0), is High; 3 is
         /// Medium; 4 and above is Low.
         /// </summary>
-        private static TmCleanerFindingSeverity ResolveSeverity(int score)
+        internal static TmCleanerFindingSeverity ResolveSeverity(int score)
         {
             if (score <= 2)
             {

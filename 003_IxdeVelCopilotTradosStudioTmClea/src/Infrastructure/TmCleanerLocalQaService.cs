@@ -154,7 +154,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                 {
                     var finding = new TmCleanerFinding
                     {
-                        FindingKey = "LocalQA|" + ruleId + "|" + (item.TuId ?? string.Empty) + "|" + StableHash(group.Key),
+                        FindingKey = "LocalQA|" + ruleId + "|" + (item.TuId ?? string.Empty) + "|" + TmCleanerRuleEngine.StableHash(group.Key),
                         TuId = item.TuId ?? string.Empty,
                         TuGuid = item.TuGuid ?? string.Empty,
                         Origin = "LocalQA",
@@ -248,24 +248,6 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
         private static string NormalizeConsistencyKey(string value)
         {
             return SpaceRegex.Replace(QACore.RemoveTagMarkers(value ?? string.Empty), " ").Trim().ToLowerInvariant();
-        }
-
-        /// <summary>
-        /// The same 31-based hash the rule engine uses for its finding keys.
-        /// </summary>
-        private static string StableHash(string value)
-        {
-            unchecked
-            {
-                int hash = 17;
-                string safeValue = value ?? string.Empty;
-                for (int i = 0; i < safeValue.Length; i++)
-                {
-                    hash = (hash * 31) + safeValue[i];
-                }
-
-                return Math.Abs(hash).ToString(CultureInfo.InvariantCulture);
-            }
         }
     }
 }

@@ -181,7 +181,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
         /// A 31-based polynomial hash over the UTF-16 chars, seeded with 17 and left to wrap inside
         /// unchecked. For "ab": 17*31+97 = 624, then 624*31+98 = 19442, which gives "19442".
         /// </summary>
-        private static string StableHash(string value)
+        internal static string StableHash(string value)
         {
             unchecked
             {

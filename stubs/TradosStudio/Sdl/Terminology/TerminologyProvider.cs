@@ -163,8 +163,8 @@ namespace Sdl.Terminology.TerminologyProvider.Core
                     var header = line.Substring(1).Split('\t');
                     if (lineNumber == 1 && header.Length >= 2)
                     {
-                        sourceCulture = ToCulture(header[0]);
-                        targetCulture = ToCulture(header[1]);
+                        sourceCulture = Sdl.LanguagePlatform.Core.LanguagePair.ToCulture(header[0]);
+                        targetCulture = Sdl.LanguagePlatform.Core.LanguagePair.ToCulture(header[1]);
                     }
 
                     continue;
@@ -245,23 +245,6 @@ namespace Sdl.Terminology.TerminologyProvider.Core
             return _targetLanguage.Locale != null && language.Locale != null &&
                    string.Equals(language.Locale.Name, _targetLanguage.Locale.Name, StringComparison.OrdinalIgnoreCase) &&
                    (_sourceLanguage.Locale == null || !string.Equals(language.Locale.Name, _sourceLanguage.Locale.Name, StringComparison.OrdinalIgnoreCase));
-        }
-
-        private static CultureInfo ToCulture(string name)
-        {
-            if (string.IsNullOrWhiteSpace(name))
-            {
-                return null;
-            }
-
-            try
-            {
-                return CultureInfo.GetCultureInfo(name.Trim());
-            }
-            catch (CultureNotFoundException)
-            {
-                return null;
-            }
         }
 
         public override string ToString()
