@@ -3,10 +3,17 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text.RegularExpressions;
+using System.Windows.Forms;
 using IxdeVel.Copilot.TradosStudio;
+using Sdl.Core.Globalization;
 using Sdl.Core.Settings;
+using Sdl.Desktop.IntegrationApi;
+using Sdl.ProjectAutomation.FileBased;
 using Sdl.StandIn;
+using Sdl.TranslationStudioAutomation.IntegrationApi;
+using Sdl.TranslationStudioAutomation.IntegrationApi.Internal;
 using Xunit;
 using static IxdeVel.Tests.TestSupport;
 
@@ -145,6 +152,117 @@ namespace IxdeVel.Tests
             Assert.All(keptPackages, p => Assert.True(File.Exists(Path.Combine(plugins, "Packages", p)), p));
         }
 
+        [Fact]
+        public void Style_guide_manager_adds_exports_and_imports_a_profile_and_auto_selects_it()
+        {
+            string export = Path.Combine(NewDir(), "style_guides.export.json");
+            var answers = new Dictionary<string, Action<Form>[]>
+            {
+                ["Style Guide Manager"] = new Action<Form>[]
+                {
+                    f => Press(f, "Add"),                 // editor below: name + project keyword
+                    f => Press(f, "Export..."),           // written to the path typed in the save dialog
+                    f => { Descendants(f).OfType<ListBox>().Single().SelectedIndex = 0; Press(f, "Delete"); },
+                    f => Press(f, "Import..."),           // read back: the profile returns
+                    f => Press(f, "OK"),
+                },
+                ["Add Style Guide Profile"] = new Action<Form>[]
+                {
+                    f =>
+                    {
+                        Descendants(f).OfType<TextBox>().ElementAt(1).Text = "Acme Guide";
+                        Descendants(f).OfType<TextBox>().Last().Text = "acme";
+                        Press(f, "OK");
+                    }
+                },
+            };
+            var boxes = RunSettingsPage(export, answers, page =>
+            {
+                Click(page, "btnStyleGuideManage");
+                Assert.Contains("Acme Guide", ((ComboBox)Field(page, "cmbStyleGuideProfile")).Text); // bound by project name
+            });
+
+            Assert.Equal(new[] { "Done", "Confirm Deletion", "Import Strategy" }, boxes);
+            Assert.Contains("Acme Guide", File.ReadAllText(export));
+            Assert.Contains("Acme Guide", File.ReadAllText(StyleGuideManager.StyleGuideConfigPath));
+        }
+
+        [Fact]
+        public void Api_profile_manager_adds_exports_and_imports_a_profile_and_auto_applies_it()
+        {
+            string export = Path.Combine(NewDir(), "api_profiles.export.json");
+            var answers = new Dictionary<string, Action<Form>[]>
+            {
+                ["API Profile Manager"] = new Action<Form>[]
+                {
+                    f => Press(f, "Add"),
+                    f => Press(f, "Export..."),
+                    f => Press(f, "Delete"),              // the only profile is selected
+                    f => Press(f, "Import..."),
+                    f => Press(f, "OK"),
+                },
+                ["Add API Profile"] = new Action<Form>[]
+                {
+                    f =>
+                    {
+                        var boxes = Descendants(f).OfType<TextBox>().ToList();
+                        boxes[1].Text = "Acme API";
+                        boxes[2].Text = "http://127.0.0.1:7/v1";
+                        boxes[3].Text = "acme-model";
+                        boxes.Last().Text = "acme";
+                        Press(f, "OK");
+                    }
+                },
+            };
+            var shown = RunSettingsPage(export, answers, page =>
+            {
+                Click(page, "btnApiProfileManage");
+                Assert.Contains("Acme API", ((ComboBox)Field(page, "cmbApiProfile")).Text); // bound by project name
+                Assert.Equal("http://127.0.0.1:7/v1", ((TextBox)Field(page, "txtBaseUrl")).Text);
+            });
+
+            Assert.Equal(new[] { "Done", "Confirm Deletion", "Import Strategy" }, shown);
+            Assert.Contains("acme-model", File.ReadAllText(export));
+            Assert.Contains("acme-model", File.ReadAllText(ApiProfileManager.ApiProfileConfigPath));
+        }
+
+        [Fact]
+        public void Global_config_export_writes_a_file_that_import_reads_back_into_the_page()
+        {
+            string file = Path.Combine(NewDir(), "ai_helper_settings_test.json");
+            Action<Form>[] ok = { f => Press(f, "OK") };
+            var answers = new Dictionary<string, Action<Form>[]>
+            {
+                ["Export Global Config - Module Selection"] = ok,
+                ["Import Global Config - Module Selection"] = ok,
+            };
+            var shown = RunSettingsPage(file, answers, page =>
+            {
+                var fuzzy = (NumericUpDown)Field(page, "numFuzzyLowerBound");
+                fuzzy.Value = 85;
+                Press(page, "Export Global Config...");
+                fuzzy.Value = 70;
+                Press(page, "Import Global Config...");
+                Assert.Equal(85, fuzzy.Value);
+            });
+
+            Assert.Contains("\"FuzzyLowerBound\":85", File.ReadAllText(file));
+            Assert.Equal(new[] { "Done", "Import Strategy", "Done" }, shown);
+        }
+
+        [Fact]
+        public void Qa_settings_page_opens_the_first_run_guide()
+        {
+            int steps = 0;
+            var answers = new Dictionary<string, Action<Form>[]>
+            {
+                ["First-run Setup Guide"] = new Action<Form>[] { f => { steps = Descendants(f).OfType<Label>().Count(l => Regex.IsMatch(l.Text, "^[1-7]\\. ")); Press(f, "Close"); } }
+            };
+            RunSettingsPage(null, answers, page =>
+                Press(page, "First-Run Guide..."), typeof(AILLMQATask));
+            Assert.Equal(7, steps);
+        }
+
         // ---- rules ----
 
         [Fact]
@@ -259,6 +377,57 @@ namespace IxdeVel.Tests
         }
 
         // ---- helpers ----
+
+        private const BindingFlags Private = BindingFlags.Instance | BindingFlags.NonPublic;
+
+        private static object Field(object target, string name)
+        {
+            return target.GetType().GetField(name, Private).GetValue(target);
+        }
+
+        private static void Press(Form form, string text)
+        {
+            Descendants(form).OfType<Button>().First(b => b.Text == text).PerformClick();
+        }
+
+        private static void Click(AbstractSettingsPage page, string buttonField)
+        {
+            ((Button)Field(page, buttonField)).PerformClick();
+        }
+
+        private static void Press(AbstractSettingsPage page, string text)
+        {
+            Descendants((Control)page.GetControl()).OfType<Button>().Single(b => b.Text == text).PerformClick();
+        }
+
+        /// <summary>
+        /// Opens the settings page of task (AIBatchTask) for project "Acme Pharma 2026" in the host's dialog, runs body on it
+        /// (it clicks the page's buttons) with the dialogs they open answered (AnswerDialogs), then closes it unsaved (the
+        /// page's own save is tested above; the global settings file stays as it was). Returns the captions of the message boxes.
+        /// </summary>
+        private static List<string> RunSettingsPage(string filePath, Dictionary<string, Action<Form>[]> answers, Action<AbstractSettingsPage> body, Type task = null)
+        {
+            var previous = ApplicationHost<SdlTradosStudioApplication>.Application;
+            var studio = new SdlTradosStudioApplication();
+            ApplicationHost<SdlTradosStudioApplication>.Application = studio;
+            studio.GetController<ProjectsController>().CurrentProject = new FileBasedProject("Acme Pharma 2026", NewDir(), new Language("en-US"), new[] { new Language("de-DE") });
+            try
+            {
+                return AnswerDialogs(answers, filePath, () =>
+                {
+                    using (var dialog = SettingsPageDialog.Create(task ?? typeof(AIBatchTask), new SettingsBundle()))
+                    {
+                        dialog.Show();
+                        body(dialog.Page);
+                        dialog.Close();
+                    }
+                });
+            }
+            finally
+            {
+                ApplicationHost<SdlTradosStudioApplication>.Application = previous;
+            }
+        }
 
         private static string NewHome(string baseUrl)
         {

@@ -99,6 +99,59 @@ namespace IxdeVel.Tests
         }
 
         [Fact]
+        public void Qa_settings_action_saves_the_settings_form()
+        {
+            WriteModelSettings(Shared, "http://127.0.0.1:9/v1");
+            var answers = new Dictionary<string, Action<Form>[]>
+            {
+                ["IxdeVel Copilot for Trados Studio - Settings"] = new Action<Form>[]
+                {
+                    f =>
+                    {
+                        ((TextBox)Field(f, "txtModelName")).Text = "qa-model";
+                        Descendants(f).OfType<Button>().Single(b => b.Text == "Save Settings").PerformClick();
+                    }
+                }
+            };
+            var boxes = AnswerDialogs(answers, null, () => AddInLoader.FromAssembly(typeof(ProductBranding).Assembly).FindAction("IxdeVelAiQaSettings").Run());
+
+            Assert.Equal(new[] { "Saved" }, boxes);
+            Assert.Contains("\"ModelName\":\"qa-model\"", File.ReadAllText(Path.Combine(Shared, "config.json")));
+        }
+
+        [Fact]
+        public void Qa_rules_form_saves_llm_qa_settings_and_the_page_shows_the_new_prompt()
+        {
+            WriteModelSettings(Shared, "http://127.0.0.1:9/v1");
+            var answers = new Dictionary<string, Action<Form>[]>
+            {
+                ["IxdeVel Copilot AI QA Settings"] = new Action<Form>[]
+                {
+                    f =>
+                    {
+                        ((TextBox)Field(f, "txtCustomPrompt")).Text = "Check units and dosages.";
+                        Descendants(f).OfType<Button>().Single(b => b.Text == "Save").PerformClick();
+                    }
+                }
+            };
+            string shownPrompt = null;
+            var boxes = AnswerDialogs(answers, null, () =>
+            {
+                using (var dialog = SettingsPageDialog.Create(typeof(AILLMQATask), new SettingsBundle()))
+                {
+                    dialog.Show();
+                    Descendants(dialog).OfType<Button>().Single(b => b.Text == "IxdeVel Copilot AI QA Rules/Templates...").PerformClick();
+                    shownPrompt = ((TextBox)typeof(AIBatchSettingsUI).GetField("txtPromptTier1", Private).GetValue(dialog.Page)).Text;
+                    dialog.Close();
+                }
+            });
+
+            Assert.Equal(new[] { "IxdeVel Copilot AI QA" }, boxes);
+            Assert.Equal("Check units and dosages.", shownPrompt); // the page reloads what the form saved
+            Assert.Contains("Check units and dosages.", File.ReadAllText(LLMQASettingsStore.ConfigPath));
+        }
+
+        [Fact]
         public void Verifier_reports_empty_target_number_date_operator_and_path_problems()
         {
             LLMQASettingsStore.Save(new LLMQASettings());

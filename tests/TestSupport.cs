@@ -140,6 +140,66 @@ namespace IxdeVel.Tests
             }
         }
 
+        /// <summary>
+        /// Runs body with a WinForms synchronization context and answers, as a user would, each dialog it opens: by caption
+        /// the steps in answers (one step per timer tick, run after the tick so a step may open a modal dialog), Mono's file
+        /// dialogs with filePath typed in, other boxes with Yes/OK. A form left waiting 5 s is closed and reported as
+        /// "stuck: caption". Returns the captions of the boxes answered.
+        /// </summary>
+        public static List<string> AnswerDialogs(Dictionary<string, Action<Form>[]> answers, string filePath, Action body)
+        {
+            var boxes = new List<string>();
+            var done = new Dictionary<Form, int>();
+            var idle = new Dictionary<Form, int>();
+            var timer = new System.Windows.Forms.Timer { Interval = 100 };
+            timer.Tick += (s, e) =>
+            {
+                var form = Application.OpenForms.Cast<Form>().LastOrDefault(f => !(f is SettingsPageDialog) && !(f is LoadingDialog));
+                if (form == null || !form.Visible) return;
+                int step;
+                done.TryGetValue(form, out step);
+                Action<Form>[] steps;
+                Action<Form> next = null;
+                if (answers.TryGetValue(form.Text, out steps)) next = step < steps.Length ? steps[step] : null;
+                else if (step == 0 && form.GetType().FullName == "System.Windows.Forms.CommonDialog+DialogForm")
+                    next = f =>
+                    {
+                        Descendants(f).OfType<ComboBox>().First(c => c.GetType() == typeof(ComboBox) && c.DropDownStyle == ComboBoxStyle.DropDown).Text = filePath;
+                        ((Button)f.AcceptButton).PerformClick();
+                    };
+                else if (step == 0)
+                    next = f =>
+                    {
+                        boxes.Add(f.Text);
+                        var yes = Descendants(f).OfType<Button>().FirstOrDefault(b => b.Text == "Yes" || b.Text == "OK");
+                        if (yes != null) yes.PerformClick(); else f.Close();
+                    };
+                if (next == null)
+                {
+                    int waited;
+                    idle[form] = waited = (idle.TryGetValue(form, out waited) ? waited : 0) + 1;
+                    if (waited > 50) { boxes.Add("stuck: " + form.Text); form.Close(); }
+                    return;
+                }
+                done[form] = step + 1;
+                form.BeginInvoke(next, form);
+            };
+            var previous = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(new WindowsFormsSynchronizationContext());
+            timer.Start();
+            try
+            {
+                body();
+            }
+            finally
+            {
+                timer.Stop();
+                timer.Dispose();
+                SynchronizationContext.SetSynchronizationContext(previous);
+            }
+            return boxes;
+        }
+
         public static IEnumerable<Control> Descendants(Control root)
         {
             foreach (Control child in root.Controls)
