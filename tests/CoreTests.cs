@@ -1,10 +1,14 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Net;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
 using IxdeVel.Copilot.TradosStudio;
+using Sdl.StandIn;
 using Xunit;
 
 namespace IxdeVel.Tests
@@ -94,6 +98,29 @@ namespace IxdeVel.Tests
             Assert.NotNull(LicenseLeaseManager.Evaluate("ANY-LICENSE-KEY", true));
             Assert.False(LicenseLeaseManager.SynchronizeAsync("ANY-LICENSE-KEY", CancellationToken.None).GetAwaiter().GetResult().IsUsableForLicenseApi);
             Assert.True(FeaturePolicyResolver.GetCurrentPolicy("ANY-LICENSE-KEY").IsFree);
+        }
+
+        [Fact]
+        public void Settings_form_asks_the_access_mode_first_then_opens_help_and_control_center()
+        {
+            SettingsManager.SaveConfig(new AppConfig { ApiKey = "sk-core-test-key", BaseUrl = "http://127.0.0.1:9/v1", ModelName = "stand-in" });
+            string status = null;
+            bool help = false;
+            Action<Form> press(string text) => f => TestSupport.Descendants(f).OfType<Button>().First(b => b.Text == text).PerformClick();
+            var answers = new Dictionary<string, Action<Form>[]>
+            {
+                ["Plugin Access"] = new Action<Form>[] { f => { TestSupport.Descendants(f).OfType<RadioButton>().First(r => r.Text == "Use Free / Trial access").Checked = true; press("OK")(f); } },
+                ["IxdeVel Copilot for Trados Studio - Settings"] = new[] { press("Quick Help"), press("Control Center"), f => f.Close() },
+                ["IxdeVel Copilot for Trados Studio - Quick Help"] = new Action<Form>[] { f => { help = true; f.Close(); } },
+                ["IxdeVel Copilot for Trados Studio - Control Center"] = new Action<Form>[] { f => { status = TestSupport.Descendants(f).OfType<TextBox>().Single().Text; f.Close(); } }
+            };
+            var boxes = TestSupport.AnswerDialogs(answers, null, () => AddInLoader.FromAssembly(typeof(ProductBranding).Assembly).FindAction("IxdeVelAiPolishSettings").Run());
+
+            Assert.Empty(boxes);
+            Assert.Equal("Free", SettingsManager.LoadConfig().AuthMode); // the first-run choice is saved at once
+            Assert.True(help);
+            Assert.Contains("Access mode: Free", status);
+            Assert.Contains("Free", status.Split('\n').First(l => l.StartsWith("License: ")));
         }
 
         [Fact]

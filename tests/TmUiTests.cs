@@ -306,6 +306,38 @@ namespace IxdeVel.Tests
         }
 
         [Fact]
+        public void FindingAddedToTheLearningStoreIsSuppressedForTheTmLanguagePair()
+        {
+            using (var h = new PanelHarness())
+            {
+                var finding = h.LoadAndSelectFinding("2", "Öffnen Sie die Datei.");
+                h.Call("AddSelectedFindingsToLearningStore");
+
+                var store = (TmApp.ITmCleanerFalsePositiveStore)h.Call("EnsureFalsePositiveStore");
+                Assert.True(store.IsSuppressed(h.TmPath, finding, "en-US", "de-DE", "Generic"));
+            }
+        }
+
+        [Fact]
+        public void NativeEditInTheTmViewIsRecordedAsARevision()
+        {
+            using (var h = new PanelHarness())
+            {
+                h.LoadContext();
+                var tm = new FileBasedTranslationMemory(h.TmPath);
+                var unit = tm.LanguageDirection.GetTranslationUnit(h.PageUnits()[1].ResourceId);
+                unit.TargetSegment = new Sdl.LanguagePlatform.Core.Segment();
+                unit.TargetSegment.Add("Öffnen Sie die Datei.");
+                tm.LanguageDirection.UpdateTranslationUnitsMasked(new[] { unit }, new[] { true });
+                h.View.ActiveSession.Refresh();
+
+                h.Call("RefreshFromStudioContext");
+                var revisions = (TmApp.ITmCleanerRevisionService)h.Call("EnsureRevisionService");
+                h.PumpUntil(() => revisions.ListRevisions().Any(x => x.TuId == "2" && x.NewValue == "Öffnen Sie die Datei."));
+            }
+        }
+
+        [Fact]
         public void ResetSettingsRestoresTheDefaults()
         {
             using (var h = new PanelHarness())

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Web.Script.Serialization;
 
 namespace IxdeVel.Copilot.TradosStudio
 {
@@ -25,6 +26,8 @@ namespace IxdeVel.Copilot.TradosStudio
         public string Name { get; set; }
         public string BaseUrl { get; set; }
         public string ModelName { get; set; }
+        // Left out of the global settings export package (JavaScriptSerializer), which promises no keys.
+        [ScriptIgnore]
         public string ApiKey { get; set; }
         public int? RequestTimeoutSeconds { get; set; }
         public bool Enabled { get; set; } = true;

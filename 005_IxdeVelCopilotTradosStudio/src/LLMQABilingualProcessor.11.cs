@@ -113,10 +113,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 : base("AI QA auto-apply failed and the original target could not be restored. Write failure: "
                     + (writeFailure?.Message ?? "unknown") + "; restore failure: " + (restoreFailure?.Message ?? "unknown"), writeFailure)
             {
-                RestoreFailure = restoreFailure;
             }
-
-            public Exception RestoreFailure { get; private set; }
         }
 
         /// <summary>

@@ -14,8 +14,10 @@ namespace IxdeVel.Copilot.TradosStudio
     /// </summary>
     public static class QACore
     {
+        // Numbered markers carry only name="value" attributes (or one bare word before "/>"), so
+        // plain comparisons such as "ALT < 3 and AST > 2" stay text.
         private static readonly Regex TagMarkerRegex =
-            new Regex(@"\[#.*?#\]|<\s*/?\s*[1-9]\d*(?=\s|/|>)[^>]*>", RegexOptions.Compiled);
+            new Regex(@"\[#.*?#\]|<\s*/?\s*[1-9]\d*(?:\s+[\w:-]+\s*=\s*""[^""]*"")*\s*/?\s*>|<[1-9]\d*\s+[^<>\s]+/>", RegexOptions.Compiled);
 
         private const string MonthNamePattern =
             @"January|February|March|April|May|June|July|August|September|October|November|December|Jan|Feb|Mar|Apr|Jun|Jul|Aug|Sept|Sep|Oct|Nov|Dec";

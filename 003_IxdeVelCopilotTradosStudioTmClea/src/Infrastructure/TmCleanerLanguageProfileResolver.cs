@@ -9,7 +9,6 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
     /// </summary>
     public sealed class TmCleanerLanguageProfile
     {
-        public string CultureName { get; set; }
         public bool IsLatin { get; set; }
         public bool IsCjk { get; set; }
     }
@@ -46,7 +45,6 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                 var isOther = !latinScript && (cyrillicScript || OtherScriptLanguages.Contains(language));
                 return new TmCleanerLanguageProfile
                 {
-                    CultureName = culture,
                     IsCjk = isCjk,
                     IsLatin = !isCjk && !isOther
                 };
@@ -70,7 +68,6 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
 
             return new TmCleanerLanguageProfile
             {
-                CultureName = string.Empty,
                 IsCjk = hasCjk,
                 IsLatin = hasLatin
             };

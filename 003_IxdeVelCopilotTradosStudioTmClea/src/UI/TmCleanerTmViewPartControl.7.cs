@@ -41,6 +41,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                     try
                     {
                         RefreshContextSnapshot(true);
+                        RecordNativeEditsFromContext();
                     }
                     finally
                     {

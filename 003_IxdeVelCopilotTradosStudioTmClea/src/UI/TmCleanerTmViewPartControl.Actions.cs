@@ -242,7 +242,8 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             var tmPath = _context == null ? string.Empty : _context.TmPath ?? string.Empty;
             foreach (var finding in findings)
             {
-                EnsureFalsePositiveStore().RecordIgnoredFinding(tmPath, finding);
+                var cultures = ResolveLearningCultures(finding);
+                EnsureFalsePositiveStore().RecordIgnoredFinding(tmPath, finding, cultures.SourceCulture, cultures.TargetCulture, "Generic");
             }
 
             RefreshLearningStoreList();
