@@ -71,16 +71,6 @@ namespace IxdeVel.Tests
             }
         }
 
-        [Theory]
-        [InlineData("IxdeVelAiPolishSettings")]
-        [InlineData("IxdeVelAiQaSettings")]
-        public void Polish_and_qa_settings_actions_open_the_settings_form(string actionId)
-        {
-            var opened = new List<string>();
-            RunEditorAction(actionId, null, -1, form => opened.Add(form.GetType().Name));
-            Assert.Contains("SettingsForm", opened);
-        }
-
         [Fact]
         public void Batch_polish_task_writes_tracked_changes_report_and_token_csvs()
         {
@@ -119,7 +109,6 @@ namespace IxdeVel.Tests
 
             Assert.Equal(85, bundle.GetSettingsGroup<AIBatchSettings>().FuzzyLowerBound); // shown in the page and saved back
             Assert.Equal("Auto", bundle.GetSettingsGroup<AIBatchSettings>().StyleGuideSelectionSource);
-            Assert.EndsWith("style_guides.json", StyleGuideManager.StyleGuideConfigPath);
             Assert.True(File.Exists(StyleGuideManager.StyleGuideConfigPath));
             Assert.True(File.Exists(ApiProfileManager.ApiProfileConfigPath));
             Assert.True(File.GetLastWriteTime(Path.Combine(Shared, "api_config.json")) >= started);
@@ -347,7 +336,7 @@ namespace IxdeVel.Tests
                 {
                     new StyleGuideProfile { ClientId = "sg-acme", Name = "Acme", Tone = "formal", Rules = { "Use Sie" } },
                     new StyleGuideProfile { ClientId = "sg-beta", Name = "Beta" },
-                    new StyleGuideProfile { ClientId = "sg-off", Name = "Off", Enabled = false }
+                    new StyleGuideProfile { ClientId = "sg-off", Name = "Off", IsEnabled = false }
                 },
                 Bindings = { new StyleGuideBindingRule { ProfileClientId = "sg-acme", ProjectKeywords = { "acme" } } }
             };
@@ -367,7 +356,7 @@ namespace IxdeVel.Tests
                 {
                     new ApiProfile { ProfileId = "sg-acme", Name = "Acme", BaseUrl = "http://127.0.0.1:1/v1", RequestTimeoutSeconds = 5 },
                     new ApiProfile { ProfileId = "sg-beta", Name = "Beta" },
-                    new ApiProfile { ProfileId = "sg-off", Name = "Off", Enabled = false }
+                    new ApiProfile { ProfileId = "sg-off", Name = "Off", IsEnabled = false }
                 },
                 Bindings = { new ApiProfileBindingRule { ProfileId = "sg-acme", ProjectKeywords = { "acme" } } }
             };

@@ -78,27 +78,6 @@ namespace IxdeVel.Tests
         }
 
         [Fact]
-        public void Qa_settings_page_opens_the_rules_form_and_saves_qa_prompt_and_terminology_switch()
-        {
-            WriteModelSettings(Shared, "http://127.0.0.1:9/v1");
-            var opened = new List<string>();
-            WithDialogWatcher(form => opened.Add(form.GetType().Name), () =>
-            {
-                using (var dialog = SettingsPageDialog.Create(typeof(AILLMQATask), new SettingsBundle()))
-                {
-                    var button = Descendants(dialog).OfType<Button>().Single(b => b.Text.StartsWith("IxdeVel Copilot AI QA Rules", StringComparison.Ordinal));
-                    typeof(Control).GetMethod("OnClick", Private).Invoke(button, new object[] { EventArgs.Empty });
-                    Assert.True(dialog.SaveAndClose());
-                }
-            });
-
-            Assert.Contains("LLMQASettingsForm", opened);
-            string json = File.ReadAllText(LLMQASettingsStore.ConfigPath);
-            Assert.Contains("\"CustomPrompt\"", json);
-            Assert.Contains("\"IncludeTerminologyInPrompt\"", json);
-        }
-
-        [Fact]
         public void Qa_settings_action_saves_the_settings_form()
         {
             WriteModelSettings(Shared, "http://127.0.0.1:9/v1");

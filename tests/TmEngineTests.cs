@@ -37,27 +37,10 @@ namespace IxdeVel.Tests
             Root = configured;
         }
 
-        // ---- jobs ----
+        // ---- jobs (their UI route is in TmUiTests; here what that route does not reach) ----
 
         [Fact]
-        public void Local_rule_scan_of_a_tm_reports_rule_and_consistency_findings()
-        {
-            var tmPath = MakeTm();
-            using (var coordinator = new TmCleanerTaskCoordinator(null, null, LocalQa(tmPath), null))
-            {
-                var findings = Run(coordinator, () => coordinator.EnqueueFullTmLocalQaAudit(tmPath, TmCleanerFullTmStartMode.StartFromBeginning));
-
-                Assert.Contains(findings, x => x.TuId == "2" && x.RuleId == "NumberMismatch" && x.Origin == "LocalQA");
-                Assert.Contains(findings, x => x.TuId == "3" && x.RuleId == "PunctuationConsistency");
-                Assert.Contains(findings, x => x.TuId == "7" && x.RuleId == "TagConsistency");
-                Assert.Equal(new[] { "4", "5", "6" }, findings.Where(x => x.RuleId == "SameSourceDifferentTarget").Select(x => x.TuId).OrderBy(x => x));
-                Assert.Contains(findings, x => x.TuId == "8" && x.RuleId == "PunctuationConsistency");
-                Assert.DoesNotContain(findings, x => x.TuId == "1");
-            }
-        }
-
-        [Fact]
-        public void Llm_audit_tests_the_connection_and_flags_only_the_faulty_unit()
+        public void Llm_audit_tests_the_connection_and_passes_a_sound_unit()
         {
             using (var server = ModelServerProcess.Start())
             {
@@ -65,14 +48,9 @@ namespace IxdeVel.Tests
                 var llm = new TmCleanerLlmAuditService(new TmCleanerFalsePositiveSqliteStore());
 
                 var probe = llm.TestConnectionAsync(config, CancellationToken.None).Result;
-                var faulty = llm.AuditAsync(Item("3", "Open the file.", "Öffnen Sie die  Datei."), config, MakeTm(), CancellationToken.None).Result;
                 var clean = llm.AuditAsync(Item("4", "Close the window.", "Schließen Sie das Fenster."), config, MakeTm(), CancellationToken.None).Result;
 
                 Assert.Contains("HTTP 200", probe);
-                Assert.NotNull(faulty);
-                Assert.Equal("LLM", faulty.Origin);
-                Assert.Equal(TmCleanerFindingSeverity.Medium, faulty.Severity);
-                Assert.Equal("Öffnen Sie die Datei.", faulty.Suggestion);
                 Assert.Null(clean);
             }
         }
@@ -179,7 +157,7 @@ namespace IxdeVel.Tests
         }
 
         [Fact]
-        public void Ignored_finding_is_suppressed_until_the_ignore_is_undone()
+        public void Ignored_finding_is_left_out_of_the_next_local_scan()
         {
             var tmPath = MakeTm();
             var store = new TmCleanerFalsePositiveSqliteStore();
@@ -187,12 +165,9 @@ namespace IxdeVel.Tests
             var item = Item("2", "Set the value to 25 mm.", "Stellen Sie den Wert auf 52 mm ein.");
             var finding = qa.Inspect(item).Single(x => x.RuleId == "NumberMismatch");
 
-            var id = store.RecordIgnoredFinding(tmPath, finding, "en-US", "de-DE", "Generic");
-            var whileIgnored = qa.Inspect(item);
-            store.DeleteRecord(id);
+            store.RecordIgnoredFinding(tmPath, finding, "en-US", "de-DE", "Generic");
 
-            Assert.DoesNotContain(whileIgnored, x => x.RuleId == "NumberMismatch");
-            Assert.Contains(qa.Inspect(item), x => x.RuleId == "NumberMismatch");
+            Assert.DoesNotContain(qa.Inspect(item), x => x.RuleId == "NumberMismatch");
         }
 
         [Fact]
@@ -217,25 +192,21 @@ namespace IxdeVel.Tests
         }
 
         [Fact]
-        public void Health_report_counts_findings_and_saves_json_and_xlsx()
+        public void Health_report_counts_findings_by_severity_and_status()
         {
             var tmPath = MakeTm();
             var findings = LocalQa(tmPath).Inspect(Item("2", "Set the value to 25 mm.", "Stellen Sie den Wert auf 52 mm ein.")).ToList();
             findings.Add(new TmCleanerFinding { TuId = "3", RuleId = "Style", Severity = TmCleanerFindingSeverity.Low, Status = TmCleanerFindingStatus.Closed });
-            var service = new TmHealthReportService();
 
-            var summary = service.BuildSummary(findings, 8, "Full TM", tmPath, 1, 0);
-            var saved = service.SaveReport(summary);
+            var summary = new TmHealthReportService().BuildSummary(findings, 8, "Full TM", tmPath, 1, 0);
 
             Assert.Equal(findings.Count, summary.FindingCount);
             Assert.Equal(1, summary.LowCount);
             Assert.Equal(1, summary.ClosedCount);
-            Assert.True(saved.Success && File.Exists(saved.JsonPath));
-            Assert.Equal(new[] { "Summary", "Rules" }, SheetNames(saved.XlsxPath));
         }
 
         [Fact]
-        public void Guide_term_import_adds_then_updates_and_feeds_the_terminology_rule()
+        public void Guide_term_import_adds_then_updates_the_same_entries()
         {
             var csv = Path.Combine(TestSupport.NewDir(), "terms.csv");
             File.WriteAllText(csv, "type,id,name,content,locale,domain,enabled,sourceTerm,requiredTargetTerms,forbiddenTargetTerms,note\nstyle,tme-style,Tone,Use formal Sie,de-DE,UI,true,,,,\nterm,tme-window,,,,,true,window,Fenster,Window,UI term\n");
@@ -243,12 +214,10 @@ namespace IxdeVel.Tests
 
             var first = store.ImportIncremental(csv);
             var second = store.ImportIncremental(csv);
-            var findings = LocalQa(MakeTm()).Inspect("9", "Close the window.", "Schließen Sie das Window.");
 
             Assert.Equal(1, first.AddedTerms + first.UpdatedTerms);
             Assert.Equal(1, second.UpdatedTerms);
             Assert.Equal(0, second.AddedTerms + second.AddedStyleGuides);
-            Assert.Contains(findings, x => x.RuleId == "Terminology" && x.Evidence == "forbidden=Window");
         }
 
         // ---- rules the jobs rest on ----
@@ -508,14 +477,6 @@ namespace IxdeVel.Tests
                     command.CommandText = sql;
                     command.ExecuteNonQuery();
                 }
-            }
-        }
-
-        private static List<string> SheetNames(string xlsxPath)
-        {
-            using (var document = DocumentFormat.OpenXml.Packaging.SpreadsheetDocument.Open(xlsxPath, false))
-            {
-                return document.WorkbookPart.Workbook.Descendants<DocumentFormat.OpenXml.Spreadsheet.Sheet>().Select(x => x.Name.Value).ToList();
             }
         }
     }

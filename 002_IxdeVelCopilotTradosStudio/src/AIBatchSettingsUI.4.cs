@@ -366,7 +366,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 // Disabled and null profiles are left out, so a manual id pointing to a disabled
                 // profile finds no match in the combo and falls back to index 0.
                 var items = (_styleGuideConfig?.Profiles ?? new List<StyleGuideProfile>())
-                    .Where(item => item != null && item.Enabled)
+                    .Where(item => item != null && item.IsEnabled)
                     .OrderBy(item => item.Name ?? string.Empty, StringComparer.OrdinalIgnoreCase);
                 foreach (var profile in items)
                 {

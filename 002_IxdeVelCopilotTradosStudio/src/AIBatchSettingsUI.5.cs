@@ -45,7 +45,7 @@ namespace IxdeVel.Copilot.TradosStudio
                         .ToList();
                     foreach (var profile in ordered)
                     {
-                        string enabledText = profile.Enabled ? "Enabled" : "Disabled";
+                        string enabledText = profile.IsEnabled ? "Enabled" : "Disabled";
                         // A blank or whitespace version shows as "N/A"; otherwise it is trimmed,
                         // so "  2.1 " shows as "2.1".
                         string versionText = string.IsNullOrWhiteSpace(profile.Version)
@@ -425,7 +425,7 @@ namespace IxdeVel.Copilot.TradosStudio
                     Text = Localize("Enable this profile", "启用该 Profile"),
                     Location = new Point(inputLeft, top),
                     Size = new Size(200, 20),
-                    Checked = existingProfile == null || existingProfile.Enabled
+                    Checked = existingProfile == null || existingProfile.IsEnabled
                 };
                 dialog.Controls.Add(chkEnabled);
 
@@ -517,7 +517,7 @@ namespace IxdeVel.Copilot.TradosStudio
                             ? new List<string>(existingProfile.Terminology)
                             : new List<string>(),
                         UpdatedAt = DateTime.Now,
-                        Enabled = chkEnabled.Checked
+                        IsEnabled = chkEnabled.Checked
                     };
 
                     List<string> projectKeywords = ParseMultilineItems(txtProjectKeywords.Text);
@@ -530,7 +530,7 @@ namespace IxdeVel.Copilot.TradosStudio
                         {
                             ProfileClientId = clientId,
                             ProjectKeywords = projectKeywords,
-                            Enabled = true
+                            IsEnabled = true
                         };
                     }
                 };
@@ -780,7 +780,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 });
 
                 foreach (ApiProfile profile in (_apiProfileConfig?.Profiles ?? new List<ApiProfile>())
-                    .Where(profile => profile != null && profile.Enabled)
+                    .Where(profile => profile != null && profile.IsEnabled)
                     .OrderBy(profile => profile.Name ?? string.Empty, StringComparer.OrdinalIgnoreCase))
                 {
                     // A blank name falls back to ProfileId for display.

@@ -392,7 +392,7 @@ namespace IxdeVel.Copilot.TradosStudio
                     Text = Localize("Enable this profile", "启用该 Profile"),
                     Location = new Point(inputLeft, y),
                     Size = new Size(180, 20),
-                    Checked = existingProfile == null ? true : existingProfile.Enabled
+                    Checked = existingProfile == null ? true : existingProfile.IsEnabled
                 };
                 dialog.Controls.Add(chkProfileEnabled);
 
@@ -401,7 +401,7 @@ namespace IxdeVel.Copilot.TradosStudio
                     Text = Localize("Enable auto-match rule", "启用自动匹配规则"),
                     Location = new Point(inputLeft + 190, y),
                     Size = new Size(180, 20),
-                    Checked = existingBinding == null ? true : existingBinding.Enabled
+                    Checked = existingBinding == null ? true : existingBinding.IsEnabled
                 };
                 dialog.Controls.Add(chkBindingEnabled);
 
@@ -484,7 +484,7 @@ namespace IxdeVel.Copilot.TradosStudio
                         ModelName = model,
                         ApiKey = (txtApiKeyEditor.Text ?? "").Trim(),
                         RequestTimeoutSeconds = timeout,
-                        Enabled = chkProfileEnabled.Checked
+                        IsEnabled = chkProfileEnabled.Checked
                     };
 
                     // A binding is created only when at least one keyword is given. With no
@@ -496,7 +496,7 @@ namespace IxdeVel.Copilot.TradosStudio
                         {
                             ProfileId = profileId,
                             ProjectKeywords = keywords,
-                            Enabled = chkBindingEnabled.Checked
+                            IsEnabled = chkBindingEnabled.Checked
                         };
                     }
                 };

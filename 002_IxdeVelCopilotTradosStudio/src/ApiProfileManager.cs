@@ -30,14 +30,14 @@ namespace IxdeVel.Copilot.TradosStudio
         [ScriptIgnore]
         public string ApiKey { get; set; }
         public int? RequestTimeoutSeconds { get; set; }
-        public bool Enabled { get; set; } = true;
+        public bool IsEnabled { get; set; } = true;
     }
 
     public class ApiProfileBindingRule
     {
         public string ProfileId { get; set; }
         public List<string> ProjectKeywords { get; set; } = new List<string>();
-        public bool Enabled { get; set; } = true;
+        public bool IsEnabled { get; set; } = true;
     }
 
     public class ApiProfileRuntimeContext
@@ -124,7 +124,7 @@ namespace IxdeVel.Copilot.TradosStudio
         /// </summary>
         public static ApiProfileRuntimeContext ResolveRuntimeContext(ApiProfileConfig config, string projectName, string clientCode, string manualProfileId, string selectionSource)
         {
-            var profiles = (config?.Profiles ?? new List<ApiProfile>()).Where(p => p != null && p.Enabled).ToList();
+            var profiles = (config?.Profiles ?? new List<ApiProfile>()).Where(p => p != null && p.IsEnabled).ToList();
             string source = NormalizeSource(selectionSource);
             if (source == StyleGuideSelectionSource.Manual)
             {
@@ -138,7 +138,7 @@ namespace IxdeVel.Copilot.TradosStudio
             }
 
             string name = projectName ?? string.Empty;
-            foreach (var rule in (config?.Bindings ?? new List<ApiProfileBindingRule>()).Where(b => b != null && b.Enabled))
+            foreach (var rule in (config?.Bindings ?? new List<ApiProfileBindingRule>()).Where(b => b != null && b.IsEnabled))
             {
                 var profile = profiles.FirstOrDefault(p => SameId(p.ProfileId, rule.ProfileId));
                 string keyword = profile == null ? null : (rule.ProjectKeywords ?? new List<string>())

@@ -33,14 +33,14 @@ namespace IxdeVel.Copilot.TradosStudio
         public List<string> DoNot { get; set; } = new List<string>();
         public List<string> Terminology { get; set; } = new List<string>();
         public DateTime UpdatedAt { get; set; }
-        public bool Enabled { get; set; } = true;
+        public bool IsEnabled { get; set; } = true;
     }
 
     public class StyleGuideBindingRule
     {
         public string ProfileClientId { get; set; }
         public List<string> ProjectKeywords { get; set; } = new List<string>();
-        public bool Enabled { get; set; } = true;
+        public bool IsEnabled { get; set; } = true;
     }
 
     public class StyleGuideRuntimeContext
@@ -159,7 +159,7 @@ namespace IxdeVel.Copilot.TradosStudio
         /// </summary>
         public static StyleGuideRuntimeContext ResolveRuntimeContext(StyleGuideConfig config, string projectName, string clientCode, string manualClientId, string selectionSource)
         {
-            var profiles = (config?.Profiles ?? new List<StyleGuideProfile>()).Where(p => p != null && p.Enabled).ToList();
+            var profiles = (config?.Profiles ?? new List<StyleGuideProfile>()).Where(p => p != null && p.IsEnabled).ToList();
             string source = NormalizeSource(selectionSource);
             if (source == StyleGuideSelectionSource.Manual)
             {
@@ -168,7 +168,7 @@ namespace IxdeVel.Copilot.TradosStudio
             }
 
             string name = projectName ?? string.Empty;
-            foreach (var rule in (config?.Bindings ?? new List<StyleGuideBindingRule>()).Where(b => b != null && b.Enabled))
+            foreach (var rule in (config?.Bindings ?? new List<StyleGuideBindingRule>()).Where(b => b != null && b.IsEnabled))
             {
                 var profile = profiles.FirstOrDefault(p => SameId(p.ClientId, rule.ProfileClientId));
                 string keyword = profile == null ? null : (rule.ProjectKeywords ?? new List<string>())

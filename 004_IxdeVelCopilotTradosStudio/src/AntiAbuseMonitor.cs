@@ -435,8 +435,7 @@ namespace IxdeVel.Copilot.TradosStudio
         private static bool IsPlaceholderLicenseGateway()
         {
             return string.IsNullOrWhiteSpace(CurrentCommercialBackendBaseUrl) ||
-                   CurrentCommercialBackendBaseUrl.IndexOf("your-cloud-gateway.com", StringComparison.OrdinalIgnoreCase) >= 0 ||
-                   CurrentCommercialBackendBaseUrl.IndexOf("license-gateway.example", StringComparison.OrdinalIgnoreCase) >= 0;
+                   CurrentCommercialBackendBaseUrl.IndexOf("your-cloud-gateway.com", StringComparison.OrdinalIgnoreCase) >= 0;
         }
 
         private static bool FixedTimeEquals(string left, string right)

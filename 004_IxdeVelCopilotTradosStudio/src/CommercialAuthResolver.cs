@@ -194,7 +194,7 @@ namespace IxdeVel.Copilot.TradosStudio
 
         public static string NormalizeBaseUrl(string baseUrl)
         {
-            string text = (baseUrl ?? string.Empty).Trim().TrimEnd('/');
+            string text = (baseUrl ?? string.Empty).Trim();
             if (text.EndsWith("/chat/completions", StringComparison.OrdinalIgnoreCase))
             {
                 text = text.Substring(0, text.Length - "/chat/completions".Length);

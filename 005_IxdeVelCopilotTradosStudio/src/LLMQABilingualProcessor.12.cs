@@ -14,16 +14,10 @@ namespace IxdeVel.Copilot.TradosStudio
         /// "Mar 24" or "March'24".
         /// </summary>
         private static readonly Regex MonthYearTwoDigitRegex = new Regex(
-            @"\b(?<mon>January|February|March|April|May|June|July|August|September|October|November|December|Jan|Feb|Mar|Apr|Jun|Jul|Aug|Sept|Sep|Oct|Nov|Dec)\.?[\s\-/']{0,2}(?<yy>\d{2})\b(?![\-/.:]\d)",
+            @"\b(?<mon>" + QACore.MonthNamePattern + @")\.?[\s\-/']{0,2}(?<yy>\d{2})\b(?![\-/.:]\d)",
             RegexOptions.IgnoreCase | RegexOptions.Compiled);
 
-        private static readonly Dictionary<string, int> EnglishMonthMap = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
-        {
-            { "January", 1 }, { "Jan", 1 }, { "February", 2 }, { "Feb", 2 }, { "March", 3 }, { "Mar", 3 },
-            { "April", 4 }, { "Apr", 4 }, { "May", 5 }, { "June", 6 }, { "Jun", 6 }, { "July", 7 }, { "Jul", 7 },
-            { "August", 8 }, { "Aug", 8 }, { "September", 9 }, { "Sept", 9 }, { "Sep", 9 }, { "October", 10 }, { "Oct", 10 },
-            { "November", 11 }, { "Nov", 11 }, { "December", 12 }, { "Dec", 12 }
-        };
+        private static readonly Dictionary<string, int> EnglishMonthMap = QACore.MonthMap;
 
         /// <summary>
         /// Sorts the ranges by Start, clips them to [0, textLength), drops empty ones and merges

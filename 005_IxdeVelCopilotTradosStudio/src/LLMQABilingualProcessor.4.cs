@@ -1,3 +1,6 @@
+using DocumentFormat.OpenXml;
+using DocumentFormat.OpenXml.Packaging;
+using DocumentFormat.OpenXml.Spreadsheet;
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -10,6 +13,7 @@ using System.Web.Script.Serialization;
 using Sdl.FileTypeSupport.Framework.NativeApi;
 using Sdl.FileTypeSupport.Framework.BilingualApi;
 using ST = Sdl.FileTypeSupport.Framework.NativeApi;
+using Tuple = System.Tuple;
 
 namespace IxdeVel.Copilot.TradosStudio
 {

@@ -19,10 +19,10 @@ namespace IxdeVel.Copilot.TradosStudio
         private static readonly Regex TagMarkerRegex =
             new Regex(@"\[#.*?#\]|<\s*/?\s*[1-9]\d*(?:\s+[\w:-]+\s*=\s*""[^""]*"")*\s*/?\s*>|<[1-9]\d*\s+[^<>\s]+/>", RegexOptions.Compiled);
 
-        private const string MonthNamePattern =
+        internal const string MonthNamePattern =
             @"January|February|March|April|May|June|July|August|September|October|November|December|Jan|Feb|Mar|Apr|Jun|Jul|Aug|Sept|Sep|Oct|Nov|Dec";
 
-        private static readonly Dictionary<string, int> MonthMap = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
+        internal static readonly Dictionary<string, int> MonthMap = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase)
         {
             { "january", 1 }, { "jan", 1 }, { "february", 2 }, { "feb", 2 }, { "march", 3 }, { "mar", 3 },
             { "april", 4 }, { "apr", 4 }, { "may", 5 }, { "june", 6 }, { "jun", 6 }, { "july", 7 }, { "jul", 7 },

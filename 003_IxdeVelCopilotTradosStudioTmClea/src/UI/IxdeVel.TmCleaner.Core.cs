@@ -12,10 +12,12 @@ using Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Extensions;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.LanguagePlatform.Core;
+using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Application;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure;
+using Action = System.Action;
 
 namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 {

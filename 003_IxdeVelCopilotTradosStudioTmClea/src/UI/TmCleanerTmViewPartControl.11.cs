@@ -10,10 +10,12 @@ using System.Windows.Forms;
 using Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.LanguagePlatform.Core;
+using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Core;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure;
+using Action = System.Action;
 
 namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 {

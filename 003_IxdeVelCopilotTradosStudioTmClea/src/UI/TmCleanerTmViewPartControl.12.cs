@@ -17,6 +17,7 @@ using System.Windows.Forms;
 using SdlDesktopControls = Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.LanguagePlatform.Core;
+using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
 using DocumentFormat.OpenXml;
 using DocumentFormat.OpenXml.Packaging;

@@ -10,12 +10,14 @@ using System.Threading.Tasks;
 using Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.TranslationStudioAutomation.IntegrationApi;
+using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
 using Sdl.LanguagePlatform.Core;
 using Newtonsoft.Json.Linq;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Application;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
+using Action = System.Action;
 namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 {
     public sealed partial class TmCleanerTmViewPartControl : UserControl, IUIControl

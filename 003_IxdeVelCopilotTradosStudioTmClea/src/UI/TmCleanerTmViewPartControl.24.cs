@@ -4,6 +4,7 @@ using System.Runtime.Serialization.Json;
 using System.Windows.Forms;
 using Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Interfaces;
+using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
 using Sdl.LanguagePlatform.Core;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;

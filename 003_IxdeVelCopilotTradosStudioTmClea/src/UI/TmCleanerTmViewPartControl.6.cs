@@ -1,6 +1,7 @@
 using Sdl.Desktop.IntegrationApi;
 using Sdl.Desktop.IntegrationApi.Interfaces;
 using Sdl.LanguagePlatform.Core;
+using Sdl.LanguagePlatform.TranslationMemory;
 using Sdl.LanguagePlatform.TranslationMemoryApi;
 using Sdl.TranslationStudioAutomation.IntegrationApi;
 using System;
@@ -15,6 +16,7 @@ using IxdeVel.Copilot.TradosStudio.TmCleaner.Application;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure;
 using Trados = Sdl.LanguagePlatform.TranslationMemoryApi;
+using Action = System.Action;
 
 namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 {

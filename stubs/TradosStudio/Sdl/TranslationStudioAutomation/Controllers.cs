@@ -20,9 +20,6 @@ namespace Sdl.TranslationStudioAutomation.IntegrationApi
             TermRecognitionResultsController = new TermRecognitionResultsController(this);
         }
 
-        /// <summary>Raised when a document is opened or closed.</summary>
-        public event EventHandler ActiveDocumentChanged;
-
         public Document ActiveDocument { get; private set; }
 
         /// <summary>Term recognition of the active segment against the project's termbases.</summary>
@@ -32,7 +29,6 @@ namespace Sdl.TranslationStudioAutomation.IntegrationApi
         public void Open(Document document)
         {
             ActiveDocument = document;
-            ActiveDocumentChanged?.Invoke(this, EventArgs.Empty);
         }
     }
 

@@ -179,8 +179,6 @@ namespace Sdl.LanguagePlatform.TranslationMemory
 
         public int PositionFrom { get; set; }
 
-        public int PositionTo { get; set; }
-
         public int ProcessedTranslationUnits { get; set; }
     }
 

@@ -121,8 +121,6 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
             TargetCultureName = row.TargetLanguage;
         }
 
-        public FileBasedTranslationMemory TranslationProvider => _tm;
-
         internal int DirectionId => _directionId;
 
         public string Name { get; }
@@ -151,7 +149,6 @@ namespace Sdl.LanguagePlatform.TranslationMemoryApi
             if (page.Count > 0)
             {
                 iterator.PositionFrom = page[page.Count - 1].ResourceId.Id;
-                iterator.PositionTo = page[page.Count - 1].ResourceId.Id;
                 iterator.ProcessedTranslationUnits += page.Count;
             }
 
