@@ -94,24 +94,60 @@ namespace IxdeVel.Tests
         }
 
         [Fact]
-        public void Batch_settings_page_saves_and_creates_profile_and_style_guide_files()
+        public void Batch_settings_page_values_and_picked_api_profile_reach_the_task_run()
         {
-            var bundle = new SettingsBundle();
-            bundle.GetSettingsGroup<AIBatchSettings>().FuzzyLowerBound = 85;
-            DateTime started = DateTime.Now.AddSeconds(-1);
-            WithDialogWatcher(form => { }, () =>
+            using (var server = ModelServerProcess.Start())
             {
-                using (var dialog = SettingsPageDialog.Create(typeof(AIBatchTask), bundle))
-                {
-                    Assert.True(dialog.SaveAndClose());
-                }
-            });
+                var profiles = ApiProfileManager.LoadOrInitialize();
+                profiles.Profiles.RemoveAll(p => p.ProfileId == "page-run");
+                profiles.Profiles.Add(new ApiProfile { ProfileId = "page-run", Name = "Page Run", BaseUrl = server.BaseUrl, ModelName = "profile-model", ApiKey = "sk-profile-key", RequestTimeoutSeconds = 90 });
+                ApiProfileManager.Save(profiles);
+                string file = WriteXliff(NewDir(), "page.xlf", Unit("1", "Good day.", "Guten Tag Tag."));
+                var project = new FileBasedProject("page", Path.GetDirectoryName(file), new Language("en-US"), new[] { new Language("de-DE") });
 
-            Assert.Equal(85, bundle.GetSettingsGroup<AIBatchSettings>().FuzzyLowerBound); // shown in the page and saved back
-            Assert.Equal("Auto", bundle.GetSettingsGroup<AIBatchSettings>().StyleGuideSelectionSource);
-            Assert.True(File.Exists(StyleGuideManager.StyleGuideConfigPath));
-            Assert.True(File.Exists(ApiProfileManager.ApiProfileConfigPath));
-            Assert.True(File.GetLastWriteTime(Path.Combine(Shared, "api_config.json")) >= started);
+                // The project's settings bundle, as the host keeps it: the Polish page, then OK on the QA page.
+                var bundle = ProjectSettingsFile.Load(project);
+                WithDialogWatcher(form => { }, () =>
+                {
+                    using (var dialog = SettingsPageDialog.Create(typeof(AIBatchTask), bundle))
+                    {
+                        ((NumericUpDown)Field(dialog.Page, "numFuzzyLowerBound")).Value = 60;
+                        ((CheckBox)Field(dialog.Page, "chkProcessStatusDraft")).Checked = true;
+                        ((CheckBox)Field(dialog.Page, "chkUseContext")).Checked = true;
+                        var combo = (ComboBox)Field(dialog.Page, "cmbApiProfile");
+                        combo.SelectedIndex = combo.Items.Cast<object>().ToList().FindIndex(i => i.ToString().Contains("Page Run"));
+                        Assert.Equal("profile-model", ((TextBox)Field(dialog.Page, "txtModelName")).Text);
+                        Assert.Equal(90, ((NumericUpDown)Field(dialog.Page, "numRequestTimeout")).Value);
+                        Assert.True(dialog.SaveAndClose());
+                    }
+                });
+                ProjectSettingsFile.Save(project, bundle);
+                bundle = ProjectSettingsFile.Load(project);
+                WithDialogWatcher(form => { }, () =>
+                {
+                    using (var dialog = SettingsPageDialog.Create(typeof(AILLMQATask), bundle))
+                    {
+                        Assert.True(dialog.SaveAndClose());
+                    }
+                });
+                ProjectSettingsFile.Save(project, bundle);
+
+                string profileJson = File.ReadAllText(ApiProfileManager.ApiProfileConfigPath);
+                Assert.DoesNotContain("sk-profile-key", profileJson);
+                Assert.Contains("dpapi:v1:", profileJson);
+                Assert.Contains("\"FuzzyLowerBound\":60", File.ReadAllText(Path.Combine(Shared, "api_config.json"))); // kept by OK on the QA page
+
+                string home = Environment.GetEnvironmentVariable("HOME");
+                Assert.Contains("[host] saved: ", RunHost(home, "--run-task", "AIHelperPolishTask", file));
+                string log = File.ReadAllText(Path.Combine(Shared, "batch_report.txt"));
+                log = log.Substring(log.LastIndexOf("task started", StringComparison.Ordinal));
+                Assert.Contains("FuzzyLowerBound: 60%", log);
+                Assert.Contains("UseContext: True", log);
+                Assert.Matches("Confirmation status scope.*Draft", log);
+                Assert.Contains("EffectiveModel=profile-model", log);
+                Assert.Contains(",profile-model,", File.ReadAllText(Path.Combine(Shared, "ai_token_usage.csv")));
+                Assert.Matches("<target>Guten<mrk mtype=\"x-delete\"[^>]*> Tag</mrk> Tag.</target>", File.ReadAllText(file));
+            }
         }
 
         [Fact]

@@ -17,19 +17,21 @@ namespace IxdeVel.Copilot.TradosStudio
         private void ApplyResolvedApiProfileToControls(ApiProfileRuntimeContext context)
         {
             if (context == null || !context.HasProfile) return;
-            if (!_apiProfileOverrideApiKey && !string.IsNullOrWhiteSpace(context.ApiKey))
+            // Each box's TextChanged recomputes the flags, so they are read once, before any box changes.
+            bool keepApiKey = _apiProfileOverrideApiKey, keepBaseUrl = _apiProfileOverrideBaseUrl, keepModelName = _apiProfileOverrideModelName, keepRequestTimeout = _apiProfileOverrideRequestTimeout;
+            if (!keepApiKey && !string.IsNullOrWhiteSpace(context.ApiKey))
             {
                 txtApiKey.Text = context.ApiKey;
             }
-            if (!_apiProfileOverrideBaseUrl && !string.IsNullOrWhiteSpace(context.BaseUrl))
+            if (!keepBaseUrl && !string.IsNullOrWhiteSpace(context.BaseUrl))
             {
                 txtBaseUrl.Text = context.BaseUrl;
             }
-            if (!_apiProfileOverrideModelName && !string.IsNullOrWhiteSpace(context.ModelName))
+            if (!keepModelName && !string.IsNullOrWhiteSpace(context.ModelName))
             {
                 txtModelName.Text = context.ModelName;
             }
-            if (!_apiProfileOverrideRequestTimeout && context.RequestTimeoutSeconds.HasValue)
+            if (!keepRequestTimeout && context.RequestTimeoutSeconds.HasValue)
             {
                 int timeout = ApiProfileManager.NormalizeTimeout(context.RequestTimeoutSeconds.Value);
                 // NormalizeTimeout's range may differ from the control's range. The clamp keeps

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Web.Script.Serialization;
+using Newtonsoft.Json;
 
 namespace IxdeVel.Copilot.TradosStudio
 {
@@ -27,8 +28,11 @@ namespace IxdeVel.Copilot.TradosStudio
         public string BaseUrl { get; set; }
         public string ModelName { get; set; }
         // Left out of the global settings export package (JavaScriptSerializer), which promises no keys.
-        [ScriptIgnore]
+        [ScriptIgnore, JsonIgnore]
         public string ApiKey { get; set; }
+        // api_profiles.json and its export hold the key protected, as every other stored key (dpapi:v1:).
+        [ScriptIgnore, JsonProperty("ApiKey")]
+        public string ProtectedApiKey { get { return ProtectedSettings.Protect(ApiKey); } set { ApiKey = ProtectedSettings.Unprotect(value); } }
         public int? RequestTimeoutSeconds { get; set; }
         public bool IsEnabled { get; set; } = true;
     }

@@ -4,7 +4,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using Sdl.Core.Settings;
 using Sdl.ProjectAutomation.FileBased;
 using Sdl.StandIn;
 using Sdl.TranslationStudioAutomation.IntegrationApi;
@@ -48,11 +47,11 @@ namespace TradosStudio.Host
             };
         }
 
-        /// <summary>Runs the automatic task headless; every task message goes to stdout.</summary>
+        /// <summary>Runs the automatic task headless with the project's settings file; every task message goes to stdout.</summary>
         public static bool RunTask(AddInLoader addIn, FileBasedProject project, string taskId, IList<string> files)
         {
             Program.Log("[host] task " + taskId + " over " + files.Count + " file(s)");
-            var result = new AutomaticTaskRunner(addIn.Types).Run(taskId, project, files, null, line => Program.Log("[task] " + line));
+            var result = new AutomaticTaskRunner(addIn.Types).Run(taskId, project, files, ProjectSettingsFile.Load(project), line => Program.Log("[task] " + line));
             foreach (var saved in result.SavedFiles)
             {
                 Program.Log("[host] saved: " + saved);
@@ -63,14 +62,16 @@ namespace TradosStudio.Host
         }
 
         /// <summary>
-        /// Shows the settings page of a task in the host's dialog. With --exit-after N the host's own dialog is saved
-        /// and closed after N seconds (screenshot first when asked); a window of the add-in still open then ends the process.
+        /// Shows the settings page of a task in the host's dialog over the project's settings file, written back on OK.
+        /// With --exit-after N the host's own dialog is saved and closed after N seconds (screenshot first when asked);
+        /// a window of the add-in still open then ends the process.
         /// </summary>
         public static bool ShowSettingsPage(AddInLoader addIn, FileBasedProject project, string taskId, Options options)
         {
             var taskType = new AutomaticTaskRunner(addIn.Types).FindTask(taskId)
                            ?? throw new ArgumentException("No [AutomaticTask] with id " + taskId);
-            using (var dialog = SettingsPageDialog.Create(taskType, new SettingsBundle()))
+            var bundle = ProjectSettingsFile.Load(project);
+            using (var dialog = SettingsPageDialog.Create(taskType, bundle))
             {
                 var timer = new Timer { Interval = Math.Max(1, options.ExitAfterSeconds * 1000) };
                 timer.Tick += (s, e) =>
@@ -102,6 +103,11 @@ namespace TradosStudio.Host
                     }
                 };
                 bool saved = dialog.ShowDialog() == DialogResult.OK;
+                if (saved)
+                {
+                    ProjectSettingsFile.Save(project, bundle);
+                }
+
                 Program.Log("[host] settings page " + (saved ? "saved" : "closed without saving"));
                 return true;
             }

@@ -158,7 +158,20 @@ namespace TradosStudio.Host
             }
 
             RunAction(action);
-            SaveDocument();
+            SaveWhenActionDone();
+        }
+
+        /// <summary>The editor actions go on after Run returns, while the model answers: saves once the add-in's loading dialog has closed.</summary>
+        private void SaveWhenActionDone()
+        {
+            if (Application.OpenForms.Cast<Form>().Any(f => f.GetType().Name == "LoadingDialog"))
+            {
+                StartTimer(200, SaveWhenActionDone);
+            }
+            else
+            {
+                SaveDocument();
+            }
         }
 
         private void RunAction(AddInAction action)

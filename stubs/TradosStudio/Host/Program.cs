@@ -10,14 +10,15 @@
 //                    [--action ACTIONID] [--segment N] [--screenshot out.png] [--exit-after N]
 //   file.xlf          XLIFF 1.2 document opened in the editor; saved back on close and after --action.
 //   --tm              .sdltm shown in the Translation Memories view and used as the project TM.
-//   --termbase        tab-separated term pairs, the project termbase.
+//   --termbase        tab-separated term pairs, the project termbase; an optional first line "#en-US<TAB>de-DE" names
+//                     its languages, else they are the project's.
 //   --source/--target project languages (default: the document's, else en-US / zh-CN).
 //   --run-task        runs the automatic task TASKID headless over the files, prints its messages, exits.
 //   --settings-page   shows the settings page of task TASKID in the host's dialog, exits when it closes
 //                     (with --exit-after N the host saves and closes its own dialog after N seconds).
 //   --verify          runs the [GlobalVerifier]s over the file, prints their messages, exits.
 //   --action          runs the action ACTIONID on the open document (active segment: --segment N, 1-based,
-//                     default 1), then saves the document.
+//                     default 1), then saves the document once the action has finished (its loading dialog closed).
 //   --screenshot      saves a picture of the screen to out.png (at --exit-after, else 3 s after start).
 //   --exit-after      closes the program after N seconds (saving the document); a window the add-in still has
 //                     open (MessageBox, dialog) is not touched: the process just ends.
@@ -214,6 +215,7 @@ namespace TradosStudio.Host
             }
 
             var project = new FileBasedProject(name, folder, new Language(source ?? "en-US"), new[] { new Language(target ?? "zh-CN") });
+            Sdl.Terminology.TerminologyProvider.Core.TabSeparatedTerminologyProvider.ProjectLanguages = new[] { source ?? "en-US", target ?? "zh-CN" };
             if (options.Tm != null)
             {
                 project.TranslationMemories.Add(Path.GetFullPath(options.Tm));

@@ -101,6 +101,9 @@ namespace Sdl.Core.Settings
             _values[id] = value;
         }
 
+        /// <summary>The values set on this group, by setting id (the project's settings file keeps them).</summary>
+        internal Dictionary<string, object> Values => _values;
+
         private void EnsureDefaults()
         {
             if (_collected)
@@ -126,6 +129,11 @@ namespace Sdl.Core.Settings
     {
         private readonly Dictionary<Type, ISettingsGroup> _groups = new Dictionary<Type, ISettingsGroup>();
 
+        /// <summary>Values read from the project's settings file, by group type name and setting id; a group takes its own when it is made.</summary>
+        internal Dictionary<string, Dictionary<string, string>> Stored { get; } = new Dictionary<string, Dictionary<string, string>>(StringComparer.Ordinal);
+
+        internal IEnumerable<KeyValuePair<Type, ISettingsGroup>> Groups => _groups;
+
         public T GetSettingsGroup<T>() where T : ISettingsGroup, new()
         {
             return (T)GetSettingsGroup(typeof(T));
@@ -138,6 +146,14 @@ namespace Sdl.Core.Settings
             {
                 group = (ISettingsGroup)Activator.CreateInstance(groupType);
                 _groups[groupType] = group;
+                Dictionary<string, string> stored;
+                if (group is SettingsGroup settingsGroup && Stored.TryGetValue(groupType.FullName, out stored))
+                {
+                    foreach (var pair in stored)
+                    {
+                        settingsGroup.Values[pair.Key] = pair.Value;
+                    }
+                }
             }
 
             return group;

@@ -179,9 +179,18 @@ namespace Sdl.Terminology.TerminologyProvider.Core
                 _pairs.Add(new KeyValuePair<int, string[]>(lineNumber, new[] { parts[0].Trim(), parts[1].Trim() }));
             }
 
+            if (sourceCulture == null && targetCulture == null && ProjectLanguages != null)
+            {
+                sourceCulture = Sdl.LanguagePlatform.Core.LanguagePair.ToCulture(ProjectLanguages[0]);
+                targetCulture = Sdl.LanguagePlatform.Core.LanguagePair.ToCulture(ProjectLanguages[1]);
+            }
+
             _sourceLanguage = new DefinitionLanguage { Locale = sourceCulture, Name = sourceCulture == null ? "Source" : sourceCulture.EnglishName };
             _targetLanguage = new DefinitionLanguage { Locale = targetCulture, Name = targetCulture == null ? "Target" : targetCulture.EnglishName };
         }
+
+        /// <summary>The source and target language names of a file without a "#source&lt;TAB&gt;target" first line: the project's, set by the host.</summary>
+        public static string[] ProjectLanguages { get; set; }
 
         public string FilePath { get; }
 
