@@ -13,9 +13,9 @@ namespace Sdl.StandIn
 {
     public static class ProjectSettingsFile
     {
-        public const string FileName = "project.settings.xml";
+        private const string FileName = "project.settings.xml";
 
-        public static string PathOf(FileBasedProject project)
+        private static string PathOf(FileBasedProject project)
         {
             return Path.Combine(project.GetProjectInfo().LocalProjectFolder, FileName);
         }
