@@ -131,9 +131,16 @@ namespace IxdeVel.Copilot.TradosStudio
                 // IsDisposed check covers a window closed before the queued call runs.
                 form.BeginInvoke(new Action(() =>
                 {
-                    if (!form.IsDisposed)
+                    try
                     {
-                        TmCleanerBootstrap.InvokeInitialize(control);
+                        if (!form.IsDisposed)
+                        {
+                            TmCleanerBootstrap.InvokeInitialize(control);
+                        }
+                    }
+                    catch (Exception initEx)
+                    {
+                        TmCleanerBootstrap.LogDebug("[TmCleaner] On-demand window initialize failed: " + initEx.Message);
                     }
                 }));
             }
@@ -229,7 +236,10 @@ namespace IxdeVel.Copilot.TradosStudio
                         ? coreAssembly
                         : EnsureCoreRuntimeExtracted(pluginDirectory);
 
-                    CleanupOldRuntimeDirectories(Path.GetDirectoryName(runtimeAssemblyPath));
+                    if (!string.Equals(runtimeAssemblyPath, coreAssembly, StringComparison.OrdinalIgnoreCase))
+                    {
+                        CleanupOldRuntimeDirectories(Path.GetDirectoryName(runtimeAssemblyPath));
+                    }
                 }
 
                 stopwatch.Stop();
@@ -355,7 +365,10 @@ namespace IxdeVel.Copilot.TradosStudio
                 // Putting the runtime folder on this process's PATH lets native DLLs shipped in
                 // the payload be found there.
                 AddRuntimeDirectoryToPath(_runtimeDirectory);
-                CleanupOldRuntimeDirectories(_runtimeDirectory);
+                if (!string.Equals(corePath, Path.Combine(pluginDirectory, "IxdeVel.TmCleaner.Core.dll"), StringComparison.OrdinalIgnoreCase))
+                {
+                    CleanupOldRuntimeDirectories(_runtimeDirectory);
+                }
 
                 var assemblyLoadStopwatch = Stopwatch.StartNew();
                 var assembly = Assembly.LoadFrom(corePath);
