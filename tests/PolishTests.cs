@@ -330,7 +330,8 @@ namespace IxdeVel.Tests
             {
                 string dir = NewDir();
                 string file = WriteXliff(dir, "tags.xlf",
-                    Unit("1", "Press <x id=\"2\"/> and <g id=\"3\">save <g id=\"4\">now</g></g>.", "Drücken Sie <x id=\"2\"/> und und <g id=\"3\">speichern <g id=\"4\">jetzt</g></g>."));
+                    Unit("1", "Press <x id=\"2\"/> and <g id=\"3\">save <g id=\"4\">now</g></g>.", "Drücken Sie <x id=\"2\"/> und und <g id=\"3\">speichern <g id=\"4\">jetzt</g></g>."),
+                    Unit("2", "Call <mrk mtype=\"x-note\">N</mrk> now.", "Rufen <mrk mtype=\"x-note\">N</mrk> Sie Sie an."));
 
                 RunPolishTask(server, file);
 
@@ -338,6 +339,7 @@ namespace IxdeVel.Tests
                 string accepted = AcceptRevisions(File.ReadAllText(file));
                 Assert.Contains("<g id=\"3\">speichern <g id=\"4\">jetzt</g></g>.</target>", accepted);
                 Assert.Matches("<target>Drücken Sie ?<x id=\"2\" /> ?und <g", accepted);
+                Assert.Matches("<target>Rufen ?<mrk mtype=\"x-note\">N</mrk> ?Sie an\\.</target>", accepted); // later text stays outside the marker
             }
         }
 

@@ -234,8 +234,8 @@ namespace IxdeVel.Tests
         {
             string path = null;
             var run = RunProcessor(
-                new[] { "This is fine.", "Open <g id=\"1\">Settings</g> and <x id=\"2\"/> now." },
-                new[] { "Das ist ist gut.", "Öffne <g id=\"1\">Einstellungen</g> jetzt." },
+                new[] { "This is fine.", "Open <g id=\"1\">Settings</g> and <x id=\"2\"/> now.", "Call <mrk mtype=\"x-note\">N</mrk> now." },
+                new[] { "Das ist ist gut.", "Öffne <g id=\"1\">Einstellungen</g> jetzt.", "Rufen <mrk mtype=\"x-note\">N</mrk> Sie Sie an." },
                 qa => { qa.RunRuleChecks = false; qa.AutoApplyTrackedChanges = true; },
                 p => path = p);
             object processor = run.Processor;
@@ -246,6 +246,8 @@ namespace IxdeVel.Tests
             apply.Invoke(processor, new[] { good, segments[0] });
             object tagLoss = NewIssue(processor, "Öffne Einstellungen und jetzt.");
             apply.Invoke(processor, new[] { tagLoss, segments[1] });
+            object afterMarker = NewIssue(processor, "Rufen Sie an.");
+            apply.Invoke(processor, new[] { afterMarker, segments[2] });
             run.Document.Save();
 
             Assert.True((bool)Prop(good, "AutoApplied"), (string)Prop(good, "SkipReason"));
@@ -254,6 +256,7 @@ namespace IxdeVel.Tests
             string saved = File.ReadAllText(path);
             Assert.Matches("<target>Das<mrk mtype=\"x-delete\"[^>]*> ist</mrk> ist gut.</target>", saved);
             Assert.Contains("<target>Öffne <g id=\"1\">Einstellungen</g> jetzt.</target>", saved);
+            Assert.Matches("<mrk mtype=\"x-note\">N</mrk><mrk mtype=\"x-delete\"[^>]*> Sie</mrk> Sie an.</target>", saved); // later text stays outside the marker
         }
 
         // ---- helpers ----

@@ -113,7 +113,7 @@ namespace IxdeVel.Copilot.TradosStudio
                     string placeholder = $"[#TAG{tagCount++}#]";
                     if (!tagDict.ContainsKey(placeholder))
                         tagDict[placeholder] = (IAbstractMarkupData)((ICloneable)item).Clone();
-                    result += placeholder;
+                    result += item is IOtherMarker ? placeholder + "[#/TAG#]" : placeholder;
                 }
                 else if (item is IAbstractMarkupDataContainer subContainer)
                 {

@@ -487,7 +487,7 @@ namespace IxdeVel.Copilot.TradosStudio
                     {
                         tagDict[placeholder] = (IAbstractMarkupData)((System.ICloneable)item).Clone();
                     }
-                    sb.Append(placeholder);
+                    sb.Append(item is IOtherMarker ? placeholder + "[#/TAG#]" : placeholder);
                 }
                 else if (item is IAbstractMarkupDataContainer nestedContainer)
                 {
