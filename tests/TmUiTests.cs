@@ -248,6 +248,7 @@ namespace IxdeVel.Tests
                 var csv = File.ReadAllBytes(Path.Combine(h.Home, "revisions.csv"));
                 Assert.Equal(new byte[] { 0xEF, 0xBB, 0xBF }, csv.Take(3).ToArray());
                 Assert.Contains("Öffnen Sie die Datei.", System.Text.Encoding.UTF8.GetString(csv));
+                Assert.Contains("Whitespace changed.", System.Text.Encoding.UTF8.GetString(csv));
                 var learning = Newtonsoft.Json.Linq.JArray.Parse(File.ReadAllText(Path.Combine(h.Home, "learning.json")));
                 Assert.Single(learning);
             }

@@ -93,6 +93,10 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                 result.Add(new TmCleanerTextDiffRun(TmCleanerTextDiffKind.Unchanged, "Added: "));
                 result.Add(new TmCleanerTextDiffRun(TmCleanerTextDiffKind.Added, TruncateSummaryFragment(added)));
             }
+            if (result.Count == 0)
+            {
+                result.Add(new TmCleanerTextDiffRun(TmCleanerTextDiffKind.Unchanged, "Whitespace changed."));
+            }
 
             return result;
         }
