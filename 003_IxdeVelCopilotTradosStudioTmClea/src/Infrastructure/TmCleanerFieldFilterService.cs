@@ -36,7 +36,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
             {
                 var obj = JObject.Parse(fieldValuesJson);
                 foreach (var prop in obj.Properties())
-                    map[prop.Name] = prop.Value == null ? string.Empty : prop.Value.ToString(Formatting.None).Trim('"');
+                    map[prop.Name] = prop.Value == null ? string.Empty : prop.Value.Type == JTokenType.String ? (string)prop.Value ?? string.Empty : prop.Value.ToString(Formatting.None).Trim('"');
             }
             catch
             {
