@@ -88,6 +88,12 @@ namespace IxdeVel.Tests
             Assert.Equal(0, result.SavedCount);
             Assert.Contains("existing TU 4|", result.SkippedItems.Single().ReasonDetail);
             Assert.Equal("Fenster schließen.", ReadUnits(tmPath).Single(x => x.TuId == "6").Target);
+
+            // a duplicate whose text holds a double space is found too
+            var nine = SdltmFile.AddTranslationUnit(new FileBasedTranslationMemory(tmPath), "Open the file.", "Datei öffnen.");
+            var spaced = new TmCleanerTmWriteService().Save(tmPath, new[] { Update(ReadUnits(tmPath).Single(x => x.TuId == nine.Id.ToString()), "Öffnen Sie die  Datei.") }, "alice");
+            Assert.Equal(0, spaced.SavedCount);
+            Assert.Contains("existing TU 3|", spaced.SkippedItems.Single().ReasonDetail);
         }
 
         [Fact]

@@ -513,7 +513,8 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
         /// <summary>
         /// Picks the longest tag-free run of the text as the LIKE needle. For "Press
         /// &lt;1&gt;Save&lt;/1&gt; now" the runs are "Press", "Save" and "now", so the needle is
-        /// "Press". Whitespace is collapsed and the needle is capped at 180 characters.
+        /// "Press". Runs are also split at tabs, line breaks and repeated spaces, so the needle
+        /// keeps the text exactly as written, and it is capped at 180 characters.
         /// OrderByDescending is stable, so on equal lengths the run that comes first in the text
         /// wins.
         /// </summary>
@@ -527,9 +528,10 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
             List<string> candidates = TradosTagMarkerRegex
                 .Replace(value, "\u001f")
                 .Split(new [] { '\u001f' }, StringSplitOptions.RemoveEmptyEntries)
+                .SelectMany(item => Regex.Split(item ?? string.Empty, @"[^\S ]|\s{2,}"))
                 .Select(delegate(string item)
                 {
-                    return Regex.Replace(item ?? string.Empty, @"\s+", " ").Trim();
+                    return (item ?? string.Empty).Trim();
                 })
                 .Where(delegate(string item)
                 {
