@@ -260,15 +260,19 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                 using (SQLiteConnection connection = OpenConnection())
                 using (SQLiteCommand command = connection.CreateCommand())
                 {
-                    // tu_guid and status narrow the match only when given. Otherwise every finding
-                    // for the TU id in the workspace is returned, newest first.
+                    // tu_id, tu_guid and status narrow the match only when given. Matching
+                    // findings in the workspace are returned newest first.
                     command.CommandText =
-                        "select payload_json from tmcleaner_findings where workspace_key=@workspace and tu_id=@tu_id" +
+                        "select payload_json from tmcleaner_findings where workspace_key=@workspace" +
+                        (string.IsNullOrWhiteSpace(tuId) ? string.Empty : " and tu_id=@tu_id") +
                         (string.IsNullOrWhiteSpace(tuGuid) ? string.Empty : " and tu_guid=@tu_guid") +
                         (status.HasValue ? " and status=@status" : string.Empty) +
                         " order by created_at_utc desc, rowid desc;";
                     command.Parameters.AddWithValue("@workspace", NormalizeWorkspaceKey(workspaceKey));
-                    command.Parameters.AddWithValue("@tu_id", tuId ?? string.Empty);
+                    if (!string.IsNullOrWhiteSpace(tuId))
+                    {
+                        command.Parameters.AddWithValue("@tu_id", tuId ?? string.Empty);
+                    }
                     if (!string.IsNullOrWhiteSpace(tuGuid))
                     {
                         command.Parameters.AddWithValue("@tu_guid", tuGuid.Trim());
