@@ -224,6 +224,13 @@ namespace IxdeVel.Tests
             Assert.Equal(1, first.AddedTerms + first.UpdatedTerms);
             Assert.Equal(1, second.UpdatedTerms);
             Assert.Equal(0, second.AddedTerms + second.AddedStyleGuides);
+
+            // a stored file that can't be read is not replaced by the next import
+            var stored = Path.Combine(TestSupport.NewDir(), "terms.json");
+            var truncated = "{\"Terminology\":[{\"Id\":\"keep\",\"SourceTerm\":\"door\",\"RequiredTargetTerms\":\"Tür\"}";
+            File.WriteAllText(stored, truncated);
+            Assert.ThrowsAny<Exception>(() => new TmCleanerGuideTermConfigStore(stored).ImportIncremental(csv));
+            Assert.Equal(truncated, File.ReadAllText(stored));
         }
 
         // ---- rules the jobs rest on ----

@@ -64,7 +64,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
 
             lock (_syncRoot)
             {
-                var config = LoadUnsafe();
+                var config = LoadForWriteUnsafe();
                 var normalized = NormalizeStyleGuide(entry);
                 // Matching is by id first, then by name ignoring case. The first match is replaced
                 // entirely, so fields absent from the incoming entry are lost.
@@ -96,7 +96,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
 
             lock (_syncRoot)
             {
-                var config = LoadUnsafe();
+                var config = LoadForWriteUnsafe();
                 var normalized = NormalizeTerminology(entry);
                 var index = config.Terminology.FindIndex(x => SameId(x.Id, normalized.Id));
                 if (index < 0)
@@ -129,7 +129,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
 
             lock (_syncRoot)
             {
-                var config = LoadUnsafe();
+                var config = LoadForWriteUnsafe();
                 // Ids compare trimmed and case-insensitively, and every match is removed. The file
                 // is rewritten only when something was removed.
                 var removed = config.StyleGuides.RemoveAll(x => SameId(x.Id, id)) > 0;
@@ -151,7 +151,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
 
             lock (_syncRoot)
             {
-                var config = LoadUnsafe();
+                var config = LoadForWriteUnsafe();
                 var removed = config.Terminology.RemoveAll(x => SameId(x.Id, id)) > 0;
                 if (removed)
                 {
@@ -176,7 +176,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
             {
                 // Load, merge and save happen under one lock, so concurrent upserts in this
                 // instance cannot interleave with the import.
-                var merged = MergeIncremental(LoadUnsafe(), imported);
+                var merged = MergeIncremental(LoadForWriteUnsafe(), imported);
                 SaveUnsafe(merged.Config);
                 return merged;
             }
@@ -353,6 +353,19 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
             {
                 return new TmCleanerGuideTermConfig();
             }
+        }
+
+        private TmCleanerGuideTermConfig LoadForWriteUnsafe()
+        {
+            // Used before a write: a missing file gives an empty config, but read or parse
+            // failures propagate so the stored file is not replaced.
+            if (!File.Exists(_configPath))
+            {
+                return new TmCleanerGuideTermConfig();
+            }
+
+            var json = File.ReadAllText(_configPath, Encoding.UTF8);
+            return Normalize(JsonConvert.DeserializeObject<TmCleanerGuideTermConfig>(json));
         }
 
         private void SaveUnsafe(TmCleanerGuideTermConfig config)

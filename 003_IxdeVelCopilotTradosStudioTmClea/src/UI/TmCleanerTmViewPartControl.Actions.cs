@@ -316,8 +316,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             target.Domain = values[2];
             target.Content = values[3];
             target.UpdatedAtUtc = DateTime.UtcNow;
-            EnsureGuideTermConfigStore().UpsertStyleGuide(target);
-            RefreshGuideTermConfigList();
+            ChangeGuideTermConfig(() => EnsureGuideTermConfigStore().UpsertStyleGuide(target));
         }
 
         private void EditTerminology(TmCleanerTerminologyEntry entry)
@@ -337,8 +336,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             target.ForbiddenTargetTerms = values[2];
             target.Note = values[3];
             target.UpdatedAtUtc = DateTime.UtcNow;
-            EnsureGuideTermConfigStore().UpsertTerminology(target);
-            RefreshGuideTermConfigList();
+            ChangeGuideTermConfig(() => EnsureGuideTermConfigStore().UpsertTerminology(target));
         }
 
         private void ToggleSelectedStyleGuide()
@@ -348,8 +346,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             {
                 entry.Enabled = !entry.Enabled;
                 entry.UpdatedAtUtc = DateTime.UtcNow;
-                EnsureGuideTermConfigStore().UpsertStyleGuide(entry);
-                RefreshGuideTermConfigList();
+                ChangeGuideTermConfig(() => EnsureGuideTermConfigStore().UpsertStyleGuide(entry));
             }
         }
 
@@ -360,8 +357,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             {
                 entry.Enabled = !entry.Enabled;
                 entry.UpdatedAtUtc = DateTime.UtcNow;
-                EnsureGuideTermConfigStore().UpsertTerminology(entry);
-                RefreshGuideTermConfigList();
+                ChangeGuideTermConfig(() => EnsureGuideTermConfigStore().UpsertTerminology(entry));
             }
         }
 
@@ -370,8 +366,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             var entry = GetSelectedGridEntry<TmCleanerStyleGuideEntry>(_styleGuideGrid);
             if (entry != null)
             {
-                EnsureGuideTermConfigStore().DeleteStyleGuide(entry.Id);
-                RefreshGuideTermConfigList();
+                ChangeGuideTermConfig(() => EnsureGuideTermConfigStore().DeleteStyleGuide(entry.Id));
             }
         }
 
@@ -380,9 +375,26 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             var entry = GetSelectedGridEntry<TmCleanerTerminologyEntry>(_terminologyGrid);
             if (entry != null)
             {
-                EnsureGuideTermConfigStore().DeleteTerminology(entry.Id);
-                RefreshGuideTermConfigList();
+                ChangeGuideTermConfig(() => EnsureGuideTermConfigStore().DeleteTerminology(entry.Id));
             }
+        }
+
+        /// <summary>
+        /// Runs one change to the stored style guides and terms. A file that can't be read is
+        /// left as it is and the failure is shown; the list is reloaded either way.
+        /// </summary>
+        private void ChangeGuideTermConfig(Action change)
+        {
+            try
+            {
+                change();
+            }
+            catch (Exception ex)
+            {
+                ShowActionError(L("保存风格指南和术语失败", "Saving style guides and terms failed"), ex);
+            }
+
+            RefreshGuideTermConfigList();
         }
 
         private void ImportGuideTerms()
