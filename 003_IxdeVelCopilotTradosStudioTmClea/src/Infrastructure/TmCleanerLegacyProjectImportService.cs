@@ -244,9 +244,8 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
         private static string ReadString(JObject payload, string key, string fallback)
         {
             var token = payload?[key];
-            // A token present with a JSON null value is a JToken, not a C# null, so it returns its
-            // string form rather than the fallback.
-            return token != null ? token.ToString() : (fallback ?? string.Empty);
+            // A token present with a JSON null value counts as missing, so it returns the fallback.
+            return token != null && token.Type != JTokenType.Null ? token.ToString() : (fallback ?? string.Empty);
         }
 
         private static int ReadInt(JObject payload, string key, int fallback)

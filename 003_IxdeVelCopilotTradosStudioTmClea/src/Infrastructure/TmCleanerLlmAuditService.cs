@@ -766,7 +766,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
         private static string ReadString(JObject payload, string key, string fallback)
         {
             JToken token = payload?[key];
-            return token != null ? token.ToString() : (fallback ?? string.Empty);
+            return token != null && token.Type != JTokenType.Null ? token.ToString() : (fallback ?? string.Empty);
         }
 
         private static int ReadInt(JObject payload, string key, int fallback)
