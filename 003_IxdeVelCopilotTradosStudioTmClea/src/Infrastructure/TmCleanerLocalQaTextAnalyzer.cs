@@ -9,7 +9,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
     internal static class TmCleanerLocalQaTextAnalyzer
     {
         private const string NumberPattern = @"(?<![A-Za-z0-9])(?:\d{1,3}(?:,\d{3})+(?:\.\d+)?|\d+(?:\.\d+)?|\d+,\d+)";
-        private const string AmountPattern = @"\d{1,3}(?:,\d{3})+(?:\.\d+)?|\d+(?:\.\d+)?|\d+,\d+";
+        private const string AmountPattern = @"\d{1,3}(?:,\d{3})+(?:\.\d+)?|\d+,\d+|\d+(?:\.\d+)?";
         private const string CurrencyCodePattern = @"USD|CNY|RMB|EUR|GBP|JPY|HKD|AUD|CAD|SGD";
         private const string LocalQaMonthNamePattern = @"January|Jan|February|Feb|March|Mar|April|Apr|May|June|Jun|July|Jul|August|Aug|September|Sep|Sept|October|Oct|November|Nov|December|Dec|Janvier|Fevrier|Février|Mars|Avril|Mai|Juin|Juillet|Aout|Août|Septembre|Octobre|Novembre|Decembre|Décembre";
         private const string UnitPattern = @"(?<![A-Za-z])(?:mg/kg|mg/mL|U/L|IU|mmHg|kg|mg|g|ug|mcg|mL|ml|L|cm|mm|m|h|sec|min|%|°C|℃)(?![A-Za-z])";
@@ -199,7 +199,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
             // The lookbehind also excludes '.' and ',', so the tail of 1.5 or 1,000 is never
             // matched again as a separate number. An empty normalized value makes AddMatches skip
             // the match.
-            AddMatches(values, safeText, @"(?<![A-Za-z0-9.,])(?:\d{1,3}(?:,\d{3})+(?:\.\d+)?|\d+(?:\.\d+)?|\d+,\d+)", RegexOptions.IgnoreCase, match =>
+            AddMatches(values, safeText, @"(?<![A-Za-z0-9.,])(?:\d{1,3}(?:,\d{3})+(?:\.\d+)?|\d+,\d+|\d+(?:\.\d+)?)", RegexOptions.IgnoreCase, match =>
                 IsInsideAnySpan(match.Index, match.Length, dateSpans) || IsNumericMonthContext(safeText, match.Index, match.Length) || IsNumericWeekdayContext(safeText, match.Index, match.Length)
                     ? string.Empty
                     : NormalizeNumber(match.Value));
@@ -432,7 +432,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
 
         private static void AddMonthOccurrences(List<TmCleanerTokenOccurrence> values, string text, IEnumerable<TmCleanerTokenOccurrence> dateSpans)
         {
-            foreach (Match match in Regex.Matches(text ?? string.Empty, @"\b(?:January|Jan|February|Feb|March|Mar|April|Apr|May|June|Jun|July|Jul|August|Aug|September|Sep|Sept|October|Oct|November|Nov|December|Dec|Janvier|Fevrier|Février|Mars|Avril|Mai|Juin|Juillet|Aout|Août|Septembre|Octobre|Novembre|Decembre|Décembre)\b", RegexOptions.IgnoreCase))
+            foreach (Match match in Regex.Matches(text ?? string.Empty, @"\b(?:January|Jan|February|Feb|March|Mar|April|Apr|(?-i:May)|June|Jun|July|Jul|August|Aug|September|Sep|Sept|October|Oct|November|Nov|December|Dec|Janvier|Fevrier|Février|Mars|Avril|Mai|Juin|Juillet|Aout|Août|Septembre|Octobre|Novembre|Decembre|Décembre)\b", RegexOptions.IgnoreCase))
             {
                 // Month names already covered by a full date are skipped, so "March 3, 2024"
                 // yields only the date token.
