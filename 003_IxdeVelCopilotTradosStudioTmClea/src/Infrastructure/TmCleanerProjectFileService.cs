@@ -333,9 +333,9 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
             TmCleanerProjectModel model = new TmCleanerProjectModel();
 
             string rawProjectPath = ReadString(root, "project_path");
-            // When project_path is missing or blank, the path of the file actually opened is used.
-            // A relative stored value is resolved against the folder that holds the file.
-            model.ProjectPath = ResolvePath(string.IsNullOrWhiteSpace(rawProjectPath) ? projectFilePath : rawProjectPath, projectDirectory);
+            // The path of the file actually opened is always used. The stored project_path is
+            // still read, so a non-string value fails the load as before.
+            model.ProjectPath = ResolvePath(projectFilePath, projectDirectory);
             model.SdltmPath = ResolvePath(ReadString(root, "sdltm_path"), projectDirectory);
             model.TermPath = ResolvePath(ReadString(root, "term_path"), projectDirectory);
             model.SdltmPaths = ResolvePathList(ReadStringList(root, "sdltm_paths"), projectDirectory);
