@@ -177,6 +177,7 @@ namespace IxdeVel.Tests
         [InlineData("Open the file now.", "Öffne die die Datei jetzt.", "[Minor/Grammar]")]
         [InlineData("Open the file (now).", "Öffne die Datei (jetzt.", "[Minor/Punctuation]")]
         [InlineData("Open the file now.", "Öffne die Datei jetzt!", "[Minor/Punctuation]")]
+        [InlineData("Open “Settings” now.", "Öffne jetzt „Einstellungen“.", "")]
         [InlineData("Use Word™ today.", "Nutze Word heute.", "™")]
         [InlineData("Use Word™ today.", "Nutze Word™ heute.", "")]
         [InlineData("Install the Beta today.", "Heute die Testversion installieren.", "Regex checklist")]

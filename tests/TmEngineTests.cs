@@ -268,6 +268,7 @@ namespace IxdeVel.Tests
         [InlineData("PunctuationConsistency", "Is it  done?", "Ist es  fertig?", false)]
         [InlineData("BracketConsistency", "Use the tool (see manual).", "Verwenden Sie das Werkzeug (siehe Handbuch.", true)]
         [InlineData("BracketConsistency", "Use the tool (see manual).", "Verwenden Sie das Werkzeug (siehe Handbuch).", false)]
+        [InlineData("BracketConsistency", "Click “Save” now.", "Klicken Sie jetzt auf „Speichern“.", false)]
         [InlineData("DrugDoseConsistency", "Give 5 mg daily.", "Geben Sie täglich 50 mg.", true)]
         [InlineData("DrugDoseConsistency", "Give 5 mg daily.", "Geben Sie täglich 5 mg.", false)]
         [InlineData("RegulationNumberConsistency", "See ISO 9001 for details.", "Siehe ISO 9002 für Details.", true)]

@@ -83,6 +83,8 @@ namespace IxdeVel.Copilot.TradosStudio
                 Tuple.Create('“', '”')
             };
 
+            // A low quotation mark „ opens a quote that “ (German) or ” (Polish) closes.
+            targetPlain = Regex.Replace(targetPlain, "„([^“”„]*)“", "“$1”").Replace('„', '“');
             // Pairs are compared by count only, not by order, so ")(" passes. The loop stops after
             // the first unbalanced pair, so each segment gets at most one punctuation issue.
             foreach (var pair in pairs)

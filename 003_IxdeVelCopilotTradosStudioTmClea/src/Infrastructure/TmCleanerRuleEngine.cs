@@ -1126,6 +1126,12 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                 {
                     var ch = safeText[i];
                     BracketClass bracketClass;
+                    // A left curly quote closes a low-high quotation that opened with "„".
+                    if (ch == '“' && stack.Count > 0 && stack.Peek().Token == '„')
+                    {
+                        stack.Pop();
+                        continue;
+                    }
                     if (TryGetOpenClass(ch, out bracketClass))
                     {
                         // A "<" next to a letter, digit or "=" is taken as an operator and never
@@ -1249,6 +1255,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                         bracketClass = BracketClass.Angle;
                         return true;
                     case '“':
+                    case '„':
                     case '「':
                     case '『':
                         bracketClass = BracketClass.Quote;
