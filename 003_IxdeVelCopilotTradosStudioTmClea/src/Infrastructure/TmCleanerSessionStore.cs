@@ -162,9 +162,10 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                             if (string.Equals(change.TuId ?? string.Empty, tuId ?? string.Empty, StringComparison.OrdinalIgnoreCase) &&
                                 change.Action == action)
                             {
-                                // The delete runs on a second connection while the reader on the
-                                // first is still open; the method returns straight after, so the
+                                // The reader is closed before the delete runs on a second
+                                // connection; the method returns straight after, so the
                                 // reader never continues past a deleted row.
+                                reader.Close();
                                 DeleteRecordByRowIdUnsafe(rowId);
                                 // Pending state is recounted from the database after the delete
                                 // instead of decremented, so session and workflow counts match the
