@@ -78,6 +78,20 @@ namespace IxdeVel.Tests
         }
 
         [Fact]
+        public void Full_tm_local_qa_checks_the_whole_tm_again_after_a_complete_run()
+        {
+            var tmPath = MakeTm();
+            using (var coordinator = new TmCleanerTaskCoordinator(new TmCleanerLlmAuditService(), null, LocalQa(tmPath), null))
+            {
+                var first = Run(coordinator, () => coordinator.EnqueueFullTmLocalQaAudit(tmPath, TmCleanerFullTmStartMode.StartFromBeginning));
+                var second = Run(coordinator, () => coordinator.EnqueueFullTmLocalQaAudit(tmPath, TmCleanerFullTmStartMode.Auto));
+
+                Assert.Contains(first, x => x.TuId == "2" && x.RuleId == "NumberMismatch");
+                Assert.Contains(second, x => x.TuId == "2" && x.RuleId == "NumberMismatch");
+            }
+        }
+
+        [Fact]
         public void Write_refuses_an_update_that_duplicates_another_unit_found_in_the_sdltm()
         {
             var tmPath = MakeTm();

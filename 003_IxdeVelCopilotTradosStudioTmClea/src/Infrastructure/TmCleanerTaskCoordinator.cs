@@ -1137,6 +1137,16 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                     }
                     finally
                     {
+                        // Batches already started are awaited before the gate is disposed, so
+                        // their release never hits a disposed gate.
+                        try
+                        {
+                            await Task.WhenAll(batchTasks).ConfigureAwait(false);
+                        }
+                        catch
+                        {
+                        }
+
                         batchGate.Dispose();
                     }
 
@@ -1306,6 +1316,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
             var processed = startPlan.InitialProcessedCount;
             var auditedTuCountThisRun = 0;
             var hitPerRunTuLimit = false;
+            var scanCompleted = false;
             // Without a limit the total is 0, and ExecuteLocalQaAuditAsync reports 0, an unknown
             // total, instead of the page size.
             var progressTotal = safeMaxTuCount > 0
@@ -1348,6 +1359,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                 }
                 if (units == null || units.Length == 0)
                 {
+                    scanCompleted = true;
                     break;
                 }
 
@@ -1415,6 +1427,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                     {
                         continue;
                     }
+                    scanCompleted = true;
                     break;
                 }
 
@@ -1456,6 +1469,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                 {
                     continue;
                 }
+                scanCompleted = true;
                 break;
             }
 
@@ -1467,6 +1481,10 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                     resumeAfterTuId,
                     TmCleanerFullTmAuditKind.LocalQa);
                 EmitLog("Local QA Full TM reached the per-run TU limit; checkpoint retained for the next run.");
+            }
+            else if (scanCompleted)
+            {
+                TmCleanerFullTmAuditCheckpointStore.Reset(tmPath, TmCleanerFullTmAuditKind.LocalQa);
             }
             EmitProgress("Local QA Full TM", processed, progressTotal);
             EmitLog("Local QA Full TM completed: processed " + processed.ToString(CultureInfo.InvariantCulture) + " rows.");
