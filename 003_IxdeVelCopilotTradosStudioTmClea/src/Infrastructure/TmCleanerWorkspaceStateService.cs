@@ -29,6 +29,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
         private List<TmCleanerRevisionEntry> _revisions;
         private List<TmCleanerFinding> _findings;
         private DateTime _lastFindingBatchSaveUtc;
+        private bool _legacyFindingsImportFailed;
 
         public TmCleanerWorkspaceStateService()
             : this(ResolveDefaultStateRootDirectory())
@@ -393,6 +394,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
             // State is reset before reading so a missing, empty, unreadable or invalid file leaves
             // the workspace with empty lists and a fresh session rather than data from the
             // previous workspace.
+            _legacyFindingsImportFailed = false;
             _session = new TmCleanerSessionContext();
             _pending = new List<TmCleanerPendingChange>();
             _revisions = new List<TmCleanerRevisionEntry>();
@@ -493,7 +495,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                     Session = CloneSession(_session),
                     Pending = _pending.Select(ClonePending).ToList(),
                     Revisions = _revisions.Select(CloneRevision).ToList(),
-                    Findings = new List<TmCleanerFinding>(),
+                    Findings = _legacyFindingsImportFailed ? _findings.Select(CloneFinding).ToList() : new List<TmCleanerFinding>(),
                     UpdatedAtUtc = DateTime.UtcNow
                 };
 
@@ -562,6 +564,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
             }
             catch (Exception ex)
             {
+                _legacyFindingsImportFailed = true;
                 LogDebug("[TmCleaner] Failed to import legacy findings into SQLite audit store: " + ex.Message);
             }
         }
