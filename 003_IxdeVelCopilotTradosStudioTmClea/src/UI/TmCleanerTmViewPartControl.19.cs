@@ -645,6 +645,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                 return;
             }
 
+            var previousEnabledStates = _diffVisualTokens.Select(item => item != null && item.Enabled).ToList();
             foreach (var token in _diffVisualTokens)
             {
                 if (token != null && token.Kind != DiffOpKind.Unchanged)
@@ -662,9 +663,12 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             {
                 if (!TryRenderDiffAdjustedTargetWithNativeTags(suggestion))
                 {
-                    foreach (var token in _diffVisualTokens.Where(item => item != null && item.Kind != DiffOpKind.Unchanged))
+                    for (var i = 0; i < _diffVisualTokens.Count; i++)
                     {
-                        token.Enabled = !accept;
+                        if (_diffVisualTokens[i] != null && _diffVisualTokens[i].Kind != DiffOpKind.Unchanged)
+                        {
+                            _diffVisualTokens[i].Enabled = previousEnabledStates[i];
+                        }
                     }
                     RenderCurrentDiffVisualTokens();
                     return;
