@@ -144,6 +144,20 @@ namespace IxdeVel.Tests
             }
         }
 
+        [Fact]
+        public void WritePreviewWithADeleteKeepsContinueDisabledUntilTheRiskBoxIsTicked()
+        {
+            var dialogType = typeof(TmCleanerTmViewPartControl).Assembly.GetType("IxdeVel.Copilot.TradosStudio.TmCleaner.UI.TmCleanerWritePreviewDialog");
+            var preview = new TmCleanerWritePreviewResult { TotalCount = 1, WritableCount = 1, DeleteCount = 1 };
+            using (var dialog = (Form)Activator.CreateInstance(dialogType, BindingFlags.Instance | BindingFlags.NonPublic, null, new object[] { preview, true, "en-US" }, null))
+            {
+                Func<string, object> field = name => dialogType.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic).GetValue(dialog);
+                Assert.False(((Button)field("_okButton")).Enabled);
+                ((CheckBox)field("_confirmRiskBox")).Checked = true;
+                Assert.True(((Button)field("_okButton")).Enabled);
+            }
+        }
+
         [Theory]
         [InlineData("All", "All", "All", "TU ↑", "1,2,3")]
         [InlineData("All", "LocalQA", "All", "TU ↓", "3,1")]

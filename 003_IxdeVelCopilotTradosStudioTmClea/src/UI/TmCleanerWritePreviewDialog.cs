@@ -233,7 +233,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
         /// </summary>
         private void UpdateOkEnabled()
         {
-            _okButton.Enabled = !_allowConfirm || (_preview.WritableCount > 0 && (!_confirmRiskBox.Visible || _confirmRiskBox.Checked));
+            _okButton.Enabled = !_allowConfirm || (_preview.WritableCount > 0 && ((_preview.HighRiskCount == 0 && _preview.DeleteCount == 0) || _confirmRiskBox.Checked));
         }
 
         /// <summary>
