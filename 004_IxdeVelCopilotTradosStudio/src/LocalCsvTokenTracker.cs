@@ -131,11 +131,11 @@ namespace IxdeVel.Copilot.TradosStudio
             lock (_lockObject)
             {
                 var sb = new StringBuilder();
-                // Fields are joined with bare commas, so a comma inside a name would shift every
-                // later column when the row is split again.
+                // Fields are joined with bare commas, so commas inside the project id and name are
+                // replaced to keep every later column in place when the row is split again.
                 sb.Append($"{usage.Timestamp:yyyy-MM-dd HH:mm:ss},");
-                sb.Append($"{usage.ProjectId},");
-                sb.Append($"{usage.ProjectName},");
+                sb.Append($"{usage.ProjectId?.Replace(',', ';')},");
+                sb.Append($"{usage.ProjectName?.Replace(',', ';')},");
                 sb.Append($"{usage.Mode},");
                 sb.Append($"{usage.PromptTokens},");
                 sb.Append($"{usage.PromptCacheHitTokens},");
@@ -159,7 +159,7 @@ namespace IxdeVel.Copilot.TradosStudio
             {
                 var sb = new StringBuilder();
                 sb.Append($"{fileUsage.Timestamp:yyyy-MM-dd HH:mm:ss},");
-                sb.Append($"{fileUsage.ProjectName},");
+                sb.Append($"{fileUsage.ProjectName?.Replace(',', ';')},");
                 sb.Append($"{fileUsage.FileName},");
                 sb.Append($"{fileUsage.TotalSegments},");
                 sb.Append($"{fileUsage.EstimatedTokens},");
