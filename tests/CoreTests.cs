@@ -53,6 +53,20 @@ namespace IxdeVel.Tests
         }
 
         [Fact]
+        public void Settings_prompt_upgrade_keeps_the_api_config_values()
+        {
+            Directory.CreateDirectory(SharedDir);
+            File.WriteAllText(Path.Combine(SharedDir, "config.json"), "{\"ConfigVersion\":\"0.9\",\"AuthMode\":\"Free\",\"BaseUrl\":\"http://127.0.0.1:8/v1\",\"ModelName\":\"old-model\"}");
+            File.WriteAllText(Path.Combine(SharedDir, "api_config.json"), "{\"BaseUrl\":\"http://127.0.0.1:9/v1\",\"ModelName\":\"stand-in\"}");
+
+            AppConfig loaded = SettingsManager.LoadConfig();
+
+            Assert.Equal(new AppConfig().ConfigVersion, loaded.ConfigVersion); // the upgrade ran and was saved
+            Assert.Equal("stand-in", loaded.ModelName);
+            Assert.Equal("stand-in", SettingsManager.LoadConfig().ModelName);
+        }
+
+        [Fact]
         public void Model_client_gets_content_and_tokens_from_the_model_server()
         {
             using (var server = ModelServerProcess.Start())

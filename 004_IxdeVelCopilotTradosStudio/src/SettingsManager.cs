@@ -38,6 +38,9 @@ namespace IxdeVel.Copilot.TradosStudio
                         config.LicenseKey = ProtectedSettings.Unprotect(config.LicenseKey);
                         config.AuthMode = CommercialAuthModes.Normalize(config.AuthMode);
                         config.UiLanguage = UiLanguageCodes.Normalize(config.UiLanguage);
+                        // The api_config.json values are applied before any save below, so they
+                        // override config.json in memory and are kept when the upgrade is saved.
+                        ApplyApiConfigOverrides(config);
                         // A version mismatch in either direction triggers the prompt upgrade.
                         // Prompts the user has customised are kept, and the new version is written
                         // straight back so the upgrade runs once.
@@ -48,11 +51,8 @@ namespace IxdeVel.Copilot.TradosStudio
                             config.TranslatePrompt = UpgradePromptIfSafe(config.TranslatePrompt, freshDefaults.TranslatePrompt);
                             config.ExplainPrompt = UpgradePromptIfSafe(config.ExplainPrompt, freshDefaults.ExplainPrompt);
                             config.ConfigVersion = freshDefaults.ConfigVersion;
-                            SaveConfig(config);
+                            try { SaveConfig(config); } catch { }
                         }
-                        // The api_config.json values are applied after any save above, so they
-                        // override config.json in memory but are not written back here.
-                        ApplyApiConfigOverrides(config);
                         return config;
                     }
                 }
