@@ -190,6 +190,8 @@ namespace IxdeVel.Tests
         [InlineData("Click the link now.", "Jetzt den Link klicken.", "Forbidden term: click=>klicken")]
         [InlineData("Open it now.||Open it now.", "Öffne es jetzt.||Mach es jetzt auf.", "Consistency")]
         [InlineData("Open it now.||Open it now.", "Öffne es jetzt.||Öffne es jetzt.", "")]
+        [InlineData("Show pages.||Show images.", "Bilder zeigen.||Bilder zeigen.", "[Minor/Consistency]")]
+        [InlineData("Show page.||Show pages.", "Seiten zeigen.||Seiten zeigen.", "[Moderate/Grammar]")]
         public void Local_rule_family_flags_the_bad_pair_and_passes_the_good_one(string sources, string targets, string expected)
         {
             var messages = RunProcessor(sources.Split(new[] { "||" }, StringSplitOptions.None), targets.Split(new[] { "||" }, StringSplitOptions.None), qa =>

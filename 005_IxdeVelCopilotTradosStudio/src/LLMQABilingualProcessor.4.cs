@@ -440,7 +440,7 @@ namespace IxdeVel.Copilot.TradosStudio
             }
 
             // e.g. Lecture / Lectures. High-confidence enough for UI text.
-            return variants.Count <= 2 && changedCount > 0;
+            return variants.Count == 1 && changedCount > 0;
         }
 
         /// <summary>
@@ -463,9 +463,9 @@ namespace IxdeVel.Copilot.TradosStudio
                 // Do not remove s from very short words. Keep this intentionally simple and fast.
                 if (w.EndsWith("ies", StringComparison.OrdinalIgnoreCase) && w.Length > 4)
                     words[i] = w.Substring(0, w.Length - 3) + "y";
-                else if (w.EndsWith("es", StringComparison.OrdinalIgnoreCase) && w.Length > 4)
+                else if (Regex.IsMatch(w, "(ss|x|z|ch|sh)es$", RegexOptions.IgnoreCase) && w.Length > 4)
                     words[i] = w.Substring(0, w.Length - 2);
-                else if (w.EndsWith("s", StringComparison.OrdinalIgnoreCase) && w.Length > 3)
+                else if (w.EndsWith("s", StringComparison.OrdinalIgnoreCase) && !w.EndsWith("ss", StringComparison.OrdinalIgnoreCase) && w.Length > 3)
                     words[i] = w.Substring(0, w.Length - 1);
             }
 
