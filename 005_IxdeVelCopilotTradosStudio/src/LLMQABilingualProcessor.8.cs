@@ -213,7 +213,7 @@ namespace IxdeVel.Copilot.TradosStudio
         private Dictionary<string, int> BuildIssueTypeCounts()
         {
             return _issues
-                .GroupBy(issue => string.IsNullOrWhiteSpace(issue.IssueType) ? "Other" : issue.IssueType)
+                .GroupBy(issue => string.IsNullOrWhiteSpace(issue.IssueType) ? "Other" : issue.IssueType, StringComparer.OrdinalIgnoreCase)
                 .ToDictionary(group => group.Key, group => group.Count(), StringComparer.OrdinalIgnoreCase);
         }
 
