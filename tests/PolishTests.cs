@@ -158,15 +158,17 @@ namespace IxdeVel.Tests
             Directory.CreateDirectory(current);
             foreach (string file in Directory.GetFiles(BinDir))
                 File.Copy(file, Path.Combine(current, Path.GetFileName(file)));
-            string[] stale = { Path.Combine(plugins, "Unpacked", "IxdeVel Copilot old"), Path.Combine(plugins, "Unpacked", "Trados Studio AI Helper") };
-            string[] kept = { Path.Combine(plugins, "Unpacked", "OtherVendor.Plugin") };
+            string[] stale = { Path.Combine(plugins, "Unpacked", "IxdeVel.Copilot.TradosStudio 1.9"), Path.Combine(plugins, "Unpacked", "Trados Studio AI Helper") };
+            // another add-in of the maker, and other vendors' folders beside the add-in's own (the TM Cleaner warm-up at 20 s)
+            string[] kept = { Path.Combine(plugins, "Unpacked", "OtherVendor.Plugin"), Path.Combine(plugins, "Unpacked", "IxdeVel.Copilot.Glossary"),
+                              Path.Combine(plugins, "Unpacked", "vendor.a"), Path.Combine(plugins, "Unpacked", "vendor.b"), Path.Combine(plugins, "Unpacked", "vendor.c") };
             foreach (string d in stale.Concat(kept)) Directory.CreateDirectory(d);
             Directory.CreateDirectory(Path.Combine(plugins, "Packages"));
             string[] stalePackages = { "IxdeVel Copilot for Trados Studio 3.sdlplugin", "IxdeVel.Copilot.TradosStudio 2.sdlplugin" };
             string[] keptPackages = { "IxdeVel.Copilot.TradosStudio.sdlplugin", "OtherVendor.sdlplugin" };
             foreach (string p in stalePackages.Concat(keptPackages)) File.WriteAllText(Path.Combine(plugins, "Packages", p), "zip");
 
-            var host = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(current, "TradosStudio.exe") + "\" --exit-after 13") { UseShellExecute = false, RedirectStandardOutput = true });
+            var host = Process.Start(new ProcessStartInfo("mono", "\"" + Path.Combine(current, "TradosStudio.exe") + "\" --exit-after 25") { UseShellExecute = false, RedirectStandardOutput = true });
             string output = host.StandardOutput.ReadToEnd();
             host.WaitForExit();
 

@@ -241,12 +241,11 @@ namespace IxdeVel.Copilot.TradosStudio
         /// <summary>
         /// Lowercases, keeps letters and digits only, and turns each run of other characters into
         /// one space, with no leading or trailing space. For example "IxdeVel.Copilot_TradosStudio
-        /// (2).sdlplugin" becomes "ixdevel copilot tradosstudio 2". The extension is dropped
-        /// first, so a name with a dot loses its last segment.
+        /// (2)" becomes "ixdevel copilot tradosstudio 2".
         /// </summary>
         private static string NormalizePluginIdentity(string name)
         {
-            string candidate = Path.GetFileNameWithoutExtension(name ?? string.Empty) ?? string.Empty;
+            string candidate = name ?? string.Empty;
             var sb = new System.Text.StringBuilder(candidate.Length);
             // Starting as true stops a leading separator from producing a leading space.
             bool lastWasSeparator = true;

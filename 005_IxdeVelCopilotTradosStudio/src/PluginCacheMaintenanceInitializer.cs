@@ -222,13 +222,12 @@ namespace IxdeVel.Copilot.TradosStudio
         }
 
         /// <summary>
-        /// Drops one extension, lowercases, and turns each run of non-alphanumerics into one space.
-        /// "My_Plugin--2.0.sdlplugin" gives "my plugin 2 0"; the folder "Foo 2.1" loses ".1" and
-        /// gives "foo 2".
+        /// Lowercases, and turns each run of non-alphanumerics into one space.
+        /// "My_Plugin--2.0" gives "my plugin 2 0"; the folder "Foo 2.1" gives "foo 2 1".
         /// </summary>
         private static string NormalizePluginIdentity(string name)
         {
-            string raw = Path.GetFileNameWithoutExtension(name ?? string.Empty) ?? string.Empty;
+            string raw = name ?? string.Empty;
             var sb = new StringBuilder(raw.Length);
             // Starting at true keeps leading separators from producing a space.
             bool lastWasSeparator = true;
