@@ -279,10 +279,10 @@ namespace IxdeVel.Copilot.TradosStudio
                         responseText = AgentTextSafety.StripModelAddedTrailingTerminator(sourceText, responseText);
                     }
 
-                    // Tag checking runs only for non-translation results. The set of placeholders
-                    // registered during extraction must match the tags found after rehydration
-                    // exactly.
-                    if (!isTranslation)
+                    // Tag checking runs only for non-translation results that are written back, not
+                    // for explanations. The set of placeholders registered during extraction must
+                    // match the tags found after rehydration exactly.
+                    if (!isTranslation && mode != "explain")
                     {
                         var preRehydrateTags = new SortedSet<string>(_tagDict.Keys, System.StringComparer.Ordinal);
                         responseText = AgentTextSafety.RehydrateTags(responseText, _tagDict);
@@ -317,10 +317,10 @@ namespace IxdeVel.Copilot.TradosStudio
                 }
 
                 // 7. 处理写回模式 (纯数据驱动更新，复刻原油版绝不重置 AI 常驻面板)
-                if (mode == "translate")
+                if (mode == "translate" && string.IsNullOrWhiteSpace(targetText))
                 {
-                    // In translate mode the reply is appended after the existing target. When the
-                    // target was empty, this simply yields the reply on its own.
+                    // In translate mode an existing target is never kept in front of the reply. When
+                    // the target was empty, this simply yields the reply on its own.
                     responseText = targetText + responseText;
                 }
 
