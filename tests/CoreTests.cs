@@ -15,7 +15,7 @@ using Xunit;
 namespace IxdeVel.Tests
 {
     /// <summary>
-    /// Shared core (folder 004): settings, model client, licence client, usage meter, policy.
+    /// Shared core: settings, model client, licence client, usage meter, policy.
     /// Run with HOME set to a temporary folder (README). The model-server tests start the
     /// ModelServer stand-in (ModelServer.exe beside the test assembly) on a free loopback port.
     /// </summary>

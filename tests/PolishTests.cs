@@ -20,7 +20,7 @@ using static IxdeVel.Tests.TestSupport;
 namespace IxdeVel.Tests
 {
     /// <summary>
-    /// AI Polish (folder 002): editor Polish/Explain/Settings actions, the AIHelperPolishTask batch task, its settings
+    /// AI Polish: editor Polish/Explain/Settings actions, the AIHelperPolishTask batch task, its settings
     /// page and the start-up cache clean-up, joined as the host stand-in joins them, against the ModelServer stand-in
     /// (Free mode, own key). Run with HOME set to a temporary folder (README).
     /// </summary>

@@ -17,7 +17,7 @@ using static IxdeVel.Tests.TestSupport;
 namespace IxdeVel.Tests
 {
     /// <summary>
-    /// AI QA (folder 005): the AIHelperLLMQATask batch task, editor AI LQA, AI QA settings action and page, the Verify
+    /// AI QA: the AIHelperLLMQATask batch task, editor AI LQA, AI QA settings action and page, the Verify
     /// checker, then the local QA rules, model reply parsing and the guarded write-back, joined as the host stand-in
     /// joins them, against the ModelServer stand-in (Free mode, own key). Run with HOME set to a temporary folder (README).
     /// </summary>

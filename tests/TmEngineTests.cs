@@ -15,7 +15,7 @@ using Xunit;
 namespace IxdeVel.Tests
 {
     /// <summary>
-    /// TM Cleaner engine (folder 003). Its jobs sit behind the tm-cleaner entitlement, which nothing
+    /// TM Cleaner engine. Its jobs sit behind the tm-cleaner entitlement, which nothing
     /// grants, so they are called directly here on small .sdltm files made through the TM stand-in.
     /// Storage goes to IXDEVEL_TM_CLEANER_STORAGE_DIR (a temporary folder); the LLM tests start the
     /// ModelServer stand-in (ModelServer.exe beside the test assembly) on a free loopback port.

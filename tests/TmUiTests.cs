@@ -18,7 +18,7 @@ using TmApp = IxdeVel.Copilot.TradosStudio.TmCleaner.Application;
 namespace IxdeVel.Tests
 {
     /// <summary>
-    /// The TM Cleaner window (folder 003 UI). Free mode keeps it disabled; every other test works
+    /// The TM Cleaner window. Free mode keeps it disabled; every other test works
     /// behind the licence gate by switching the panel's own feature flags on, as the gate would for
     /// a tm-cleaner licence, and drives the panel's handlers on a small .sdltm shown in the TM view.
     /// </summary>

@@ -195,7 +195,7 @@ namespace ModelServer
             if (system.Contains("is_error") && system.Contains("suggested_fix"))
                 return TmVerdict(user);
 
-            // Editor actions (002 SegmentProcessor: BuildAdvancedPromptContentAsync labels).
+            // Editor actions (SegmentProcessor: BuildAdvancedPromptContentAsync labels).
             string current = After(user, "[Current translation to process]:\n") ?? After(user, "【需处理当前译文】:\n");
             if (current != null)
             {
@@ -214,7 +214,7 @@ namespace ModelServer
             if (toTranslate != null)
                 return Tidy(toTranslate);
 
-            // Batch polish (002 AIBatchBilingualProcessor: "Source\n…\n\nTarget\n…").
+            // Batch polish (AIBatchBilingualProcessor: "Source\n…\n\nTarget\n…").
             string target = After(user, "\n\nTarget\n") ?? After(user, "\n\n【译文】\n");
             if (target != null)
             {

@@ -1,5 +1,5 @@
 // Stand-in for the Trados Studio host/SDK (Sdl.TranslationStudioAutomation.IntegrationApi.TranslationMemoriesViewController),
-// written from the add-in's callers only (003 TM Cleaner). Studio's Translation Memories view: the units of the open TM, shown
+// written from the add-in's callers only (TM Cleaner). Studio's Translation Memories view: the units of the open TM, shown
 // page by page, with an active row and a row selection. The TM Cleaner panel reads the public members and, by reflection,
 // the private field _tmManagementService → ActiveMaintenanceSession (TmLanguageDirectionManagementObject.TranslationMemory,
 // CurrentPage, NumberOfTranslationUnitsToDisplay, GetActivePageTranslationUnits(), GoToPage(int), Refresh(),
