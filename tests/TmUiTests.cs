@@ -223,7 +223,7 @@ namespace IxdeVel.Tests
             }
         }
 
-        // ---- Issue 8: the remaining buttons ----
+        // ---- the remaining buttons ----
 
         [Fact]
         public void QaReportExportWritesTheFindingsWorkbookAndTheHealthReport()

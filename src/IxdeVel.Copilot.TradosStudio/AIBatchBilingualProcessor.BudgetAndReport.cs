@@ -77,7 +77,7 @@ namespace IxdeVel.Copilot.TradosStudio
         /// </summary>
         private void LogTermSearchIssue(string message)
         {
-            if (_termSearchErrorSampleLogs >= 40) return;
+            if (_termSearchErrorSampleLogs >= TermSearchErrorSampleLimit) return;
             _termSearchErrorSampleLogs++;
             LocalLogger.AppendBatchLog(message);
         }
@@ -389,8 +389,7 @@ namespace IxdeVel.Copilot.TradosStudio
         private int NormalizeCustomFuzzyRangeMin()
         {
             // The value is clamped into 0..100, so -5 becomes 0 and 130 becomes 100.
-            var min = Math.Max(0, Math.Min(100, _settings.FuzzyRangeMin));
-            return min;
+            return Math.Max(0, Math.Min(100, _settings.FuzzyRangeMin));
         }
 
         private int NormalizeCustomFuzzyRangeMax(int min)
@@ -446,10 +445,10 @@ namespace IxdeVel.Copilot.TradosStudio
             // enabled.
             report.AppendLine(Localize($"  - Tier 3 (No match <{_settings.FuzzyLowerBound}%): {_tier3Count}", $"  - Tier 3 (NoMatch <{_settings.FuzzyLowerBound}%): {_tier3Count}"));
             report.AppendLine(Localize($"  - Tier routing rule: {BuildTierRouteRuleDescription()}", $"  - Tier 路由规则: {BuildTierRouteRuleDescription()}"));
-            report.AppendLine(Localize($"  - Tier routing sample logs: up to {5} per tier (prefix [TierRoute])", $"  - Tier 路由样本日志: 每个Tier最多{5}条（前缀 [TierRoute]）"));
+            report.AppendLine(Localize($"  - Tier routing sample logs: up to {TierRouteSampleLimit} per tier (prefix [TierRoute])", $"  - Tier 路由样本日志: 每个Tier最多{TierRouteSampleLimit}条（前缀 [TierRoute]）"));
             // The sample counters are capped at 5 for display, matching the per-tier log limit
             // stated on the line above.
-            report.AppendLine(Localize($"  - Tier routing sample counts: T1={Math.Min(_tier1RouteSamples, 5)}, T2={Math.Min(_tier2RouteSamples, 5)}, T3={Math.Min(_tier3RouteSamples, 5)}", $"  - Tier 路由样本计数: T1={Math.Min(_tier1RouteSamples, 5)}, T2={Math.Min(_tier2RouteSamples, 5)}, T3={Math.Min(_tier3RouteSamples, 5)}"));
+            report.AppendLine(Localize($"  - Tier routing sample counts: T1={Math.Min(_tier1RouteSamples, TierRouteSampleLimit)}, T2={Math.Min(_tier2RouteSamples, TierRouteSampleLimit)}, T3={Math.Min(_tier3RouteSamples, TierRouteSampleLimit)}", $"  - Tier 路由样本计数: T1={Math.Min(_tier1RouteSamples, TierRouteSampleLimit)}, T2={Math.Min(_tier2RouteSamples, TierRouteSampleLimit)}, T3={Math.Min(_tier3RouteSamples, TierRouteSampleLimit)}"));
             report.AppendLine(Localize($"  - Confirmation status scope: {_settings.GetSelectedConfirmationStatusesText()}", $"  - 处理确认状态: {_settings.GetSelectedConfirmationStatusesText()}"));
             report.AppendLine(Localize($"  - Legacy compatibility mode (ProcessDraft=False): {_legacyProcessAllByDraftFlag}", $"  - 兼容模式(legacy ProcessDraft=False): {_legacyProcessAllByDraftFlag}"));
             report.AppendLine(Localize($"  - Skip 100% matches: {_settings.FilterHundredPercent}", $"  - 跳过 100% 匹配: {_settings.FilterHundredPercent}"));

@@ -274,8 +274,8 @@ namespace IxdeVel.Copilot.TradosStudio
                 var seg = _pendingSegments[i];
                 // The window covers up to two segments before and two after the current one,
                 // clamped at the list ends; the segment itself is skipped.
-                int start = Math.Max(0, i - 2);
-                int end = Math.Min(_pendingSegments.Count - 1, i + 2);
+                int start = Math.Max(0, i - ContextWindowSize);
+                int end = Math.Min(_pendingSegments.Count - 1, i + ContextWindowSize);
 
                 // Each segment gets its own character budget of ContextMaxChars. Every added line
                 // costs its length plus 1 for the joining newline.
@@ -451,7 +451,6 @@ namespace IxdeVel.Copilot.TradosStudio
             // Only the first five routings per tier are logged. The counters are shared and
             // increment atomically, so the limit holds across concurrent calls; unknown tier names
             // count toward tier3.
-            const int MaxSamplesPerTier = 5;
             int sampleCount;
             switch (tier)
             {
@@ -466,7 +465,7 @@ namespace IxdeVel.Copilot.TradosStudio
                     break;
             }
 
-            if (sampleCount > MaxSamplesPerTier)
+            if (sampleCount > TierRouteSampleLimit)
             {
                 return;
             }

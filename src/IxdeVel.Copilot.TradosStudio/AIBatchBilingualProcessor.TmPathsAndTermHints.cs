@@ -355,7 +355,7 @@ namespace IxdeVel.Copilot.TradosStudio
         {
             // Caps this log at 40 entries per processor instance so that a failing TM search on
             // every segment cannot flood the batch log.
-            if (_tmSearchErrorSampleLogs >= 40) return;
+            if (_tmSearchErrorSampleLogs >= TmSearchErrorSampleLimit) return;
             _tmSearchErrorSampleLogs++;
             LocalLogger.AppendBatchLog(message);
         }

@@ -440,7 +440,7 @@ namespace IxdeVel.Copilot.TradosStudio
             }
 
             // Structural hint for the target segment; cross-segment context is added later.
-            string currentTierHint = BuildStructureHint(segmentPair);
+            string structureHint = BuildStructureHint(segmentPair);
 
             string termHint = GetTerminologyHint(sourceText);
             List<string> termTargets = ParseTerminologyTargets(termHint);
@@ -460,7 +460,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 TargetText = targetText,
                 PlainSourceText = plainSourceText,
                 PlainTargetText = plainTargetText,
-                StructureHint = currentTierHint,
+                StructureHint = structureHint,
                 ContextHint = "",
                 TagDict = tagDict,
                 TagIdMap = tagIdMap,

@@ -1117,7 +1117,7 @@ namespace IxdeVel.Copilot.TradosStudio
 
             _scrollHost.Controls.Add(grpOriginControl);
 
-            int settingsLayoutY = 10;
+            int settingsLayoutLeft = 10;
             // The reflow starts at the first settings group. That is the QA workflow box when it
             // exists, otherwise the status filter box. The description label and the language box
             // above it keep their positions.
@@ -1143,7 +1143,7 @@ namespace IxdeVel.Copilot.TradosStudio
             };
             // Runs after every group has been added to _scrollHost, so each group's final Top and
             // Size are in place before they are restacked.
-            ReflowSettingsModules(settingsLayoutY, settingsLayoutTop, settingsWidth, settingsModules);
+            ReflowSettingsModules(settingsLayoutLeft, settingsLayoutTop, settingsWidth, settingsModules);
 
             // Called before ResumeLayout, once all child controls exist, so it reaches every
             // control currently in the scroll host.

@@ -5,7 +5,6 @@ using System.Linq;
 using System.Windows.Forms;
 using Sdl.Core.Settings;
 using IxdeVel.Copilot;
-using SystemEnv = System.Environment;
 
 namespace IxdeVel.Copilot.TradosStudio
 {
@@ -456,8 +455,8 @@ namespace IxdeVel.Copilot.TradosStudio
                     txtTone.Text = existingProfile.Tone ?? "";
                     txtLocale.Text = existingProfile.Locale ?? "";
                     txtDomain.Text = existingProfile.Domain ?? "";
-                    txtRules.Text = string.Join(SystemEnv.NewLine, existingProfile.Rules ?? new List<string>());
-                    txtDoNot.Text = string.Join(SystemEnv.NewLine, existingProfile.DoNot ?? new List<string>());
+                    txtRules.Text = string.Join(Environment.NewLine, existingProfile.Rules ?? new List<string>());
+                    txtDoNot.Text = string.Join(Environment.NewLine, existingProfile.DoNot ?? new List<string>());
                 }
                 else
                 {
@@ -466,7 +465,7 @@ namespace IxdeVel.Copilot.TradosStudio
 
                 if (existingBinding != null)
                 {
-                    txtProjectKeywords.Text = string.Join(SystemEnv.NewLine, existingBinding.ProjectKeywords ?? new List<string>());
+                    txtProjectKeywords.Text = string.Join(Environment.NewLine, existingBinding.ProjectKeywords ?? new List<string>());
                 }
 
                 btnOk.Click += (sender, e) =>
@@ -715,7 +714,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 return;
             }
 
-            string storedValue = string.IsNullOrWhiteSpace(_apiProfileSelectionSource)
+            string source = string.IsNullOrWhiteSpace(_apiProfileSelectionSource)
                 ? "Auto"
                 : _apiProfileSelectionSource.Trim();
             string selectedId = _persistedApiProfileId ?? "";
@@ -725,7 +724,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 _currentProjectName,
                 string.Empty,
                 selectedId,
-                storedValue);
+                source);
             // A null result becomes the empty context so the code below can read it without null
             // checks.
             _apiProfileRuntimeContext = runtimeContext ?? ApiProfileRuntimeContext.Empty;

@@ -16,8 +16,7 @@ namespace IxdeVel.Copilot.TradosStudio
         /// </summary>
         private static readonly Lazy<HttpClient> _instance = new Lazy<HttpClient>(() =>
         {
-            var client = new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
-            return client;
+            return new HttpClient { Timeout = Timeout.InfiniteTimeSpan };
         });
 
         /// <summary>

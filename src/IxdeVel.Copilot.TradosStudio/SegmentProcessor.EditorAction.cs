@@ -60,18 +60,16 @@ namespace IxdeVel.Copilot.TradosStudio
                     return;
                 }
 
-                string pureOrig = ExtractTextAndTags(seg);
-                string pureTrans = ExtractTextAndTags(targetSeg);
-                string originalRawTranslation = pureTrans;
-                string originalCleanTranslation = pureTrans;
+                string taggedSourceText = ExtractTextAndTags(seg);
+                string taggedTargetText = ExtractTextAndTags(targetSeg);
                 // True only when the source carries [#TAG placeholders and the target carries
                 // none. In polish mode that makes the target's plain text travel as
                 // protectedSourceText.
-                bool hadTranslationBeforeAction = pureOrig.Contains("[#TAG") && !pureTrans.Contains("[#TAG");
+                bool sourceTagsMissingFromTarget = taggedSourceText.Contains("[#TAG") && !taggedTargetText.Contains("[#TAG");
                 bool usedProtectedEmptyTarget = false;
                 string protectedSourceText = "";
 
-                if (mode == "polish" && hadTranslationBeforeAction)
+                if (mode == "polish" && sourceTagsMissingFromTarget)
                 {
                     protectedSourceText = ExtractPureText(targetSeg);
                     usedProtectedEmptyTarget = true;
@@ -216,8 +214,8 @@ namespace IxdeVel.Copilot.TradosStudio
                 // 再生成覆盖使用
                 string finalResult = IxdeVelTagProtection.ReapplyTagLayoutFromBestTemplate(
                     apiResult,
-                    pureOrig,
-                    originalCleanTranslation,
+                    taggedSourceText,
+                    taggedTargetText,
                     out int restoredInlineTags);
 
                 if (restoredInlineTags > 0)
@@ -252,7 +250,7 @@ namespace IxdeVel.Copilot.TradosStudio
                         {
                             // The diff is taken against the raw text captured before the action,
                             // so the tracked revision reflects the whole change.
-                            string finalWithDiff = GenerateDiffString(originalRawTranslation, finalResult);
+                            string finalWithDiff = GenerateDiffString(taggedTargetText, finalResult);
                             AppendRevisionToTargetSegment(document, segmentPair, finalWithDiff);
                         }
                     }
@@ -272,7 +270,7 @@ namespace IxdeVel.Copilot.TradosStudio
 
                     // The diff is computed before the reference lookups, which read only the
                     // segment pair.
-                    string revisedString = GenerateDiffString(originalRawTranslation, finalResult);
+                    string revisedString = GenerateDiffString(taggedTargetText, finalResult);
                     List<string> tbHits = new List<string>();
                     List<string> tmHits = new List<string>();
 

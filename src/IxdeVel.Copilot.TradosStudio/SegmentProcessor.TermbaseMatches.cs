@@ -64,12 +64,12 @@ namespace IxdeVel.Copilot.TradosStudio
                     // five-line limit.
                     if (result == null || string.IsNullOrEmpty(result.Text)) continue;
 
-                    string tb = result.Text;
-                    string tgt = "";
+                    string sourceTerm = result.Text;
+                    string targetTerm = "";
                     int score = result.Score;
                     string tbName = result.Termbase?.Name ?? "未知术语库";
 
-                    _debugMessages.Add($"[DEBUG TB] 识别术语: Source='{tb}', Score={score}, Termbase='{tbName}'");
+                    _debugMessages.Add($"[DEBUG TB] 识别术语: Source='{sourceTerm}', Score={score}, Termbase='{tbName}'");
 
                     // 按目标语言过滤术语
                     if (result.Entry != null && result.Entry.Languages != null)
@@ -81,8 +81,8 @@ namespace IxdeVel.Copilot.TradosStudio
                             {
                                 // Only the first term of the matching language is taken; synonyms
                                 // listed after it are ignored.
-                                tgt = lang.Terms[0].Value ?? "";
-                                _debugMessages.Add($"[DEBUG TB] 找到目标术语: '{tgt}' (语言={lang.Name})");
+                                targetTerm = lang.Terms[0].Value ?? "";
+                                _debugMessages.Add($"[DEBUG TB] 找到目标术语: '{targetTerm}' (语言={lang.Name})");
                                 break;
                             }
                         }
@@ -91,7 +91,7 @@ namespace IxdeVel.Copilot.TradosStudio
                     // Fallback only when the target-language pass found nothing: the first term of
                     // the language whose name equals the entry's target index is used. An empty
                     // index name skips this pass.
-                    if (string.IsNullOrEmpty(tgt) && result.Entry != null && result.Entry.Languages != null)
+                    if (string.IsNullOrEmpty(targetTerm) && result.Entry != null && result.Entry.Languages != null)
                     {
                         string targetIndexName = result.TargetIndex?.Name ?? "";
                         if (!string.IsNullOrEmpty(targetIndexName))
@@ -101,23 +101,23 @@ namespace IxdeVel.Copilot.TradosStudio
                                 if (lang != null && lang.Name == targetIndexName
                                     && lang.Terms != null && lang.Terms.Count > 0)
                                 {
-                                    tgt = lang.Terms[0].Value ?? "";
-                                    _debugMessages.Add($"[DEBUG TB] 通过 TargetIndex 找到目标术语: '{tgt}' (语言={lang.Name})");
+                                    targetTerm = lang.Terms[0].Value ?? "";
+                                    _debugMessages.Add($"[DEBUG TB] 通过 TargetIndex 找到目标术语: '{targetTerm}' (语言={lang.Name})");
                                     break;
                                 }
                             }
                         }
                     }
 
-                    if (!string.IsNullOrEmpty(tgt))
+                    if (!string.IsNullOrEmpty(targetTerm))
                     {
-                        matchedTerms.Add($"{tb} ➔ {tgt} ({score}%) [{tbName}]");
+                        matchedTerms.Add($"{sourceTerm} ➔ {targetTerm} ({score}%) [{tbName}]");
                     }
                     else
                     {
                         // A hit with no target term is still listed, with a placeholder, so the
                         // source term stays visible.
-                        matchedTerms.Add($"{tb} ➔ [待确认] ({score}%) [{tbName}]");
+                        matchedTerms.Add($"{sourceTerm} ➔ [待确认] ({score}%) [{tbName}]");
                         _debugMessages.Add($"[DEBUG TB] 未找到目标语言术语，仅记录源术语");
                     }
 

@@ -201,8 +201,7 @@ namespace IxdeVel.Copilot.TradosStudio
                                 try
                                 {
                                     _debugMessages.Add($"[DEBUG TM] 调用 SearchText()...");
-                                    var results = languageDirection.SearchText(searchSettings, searchText);
-                                    return results;
+                                    return languageDirection.SearchText(searchSettings, searchText);
                                 }
                                 catch (Exception searchEx)
                                 {
