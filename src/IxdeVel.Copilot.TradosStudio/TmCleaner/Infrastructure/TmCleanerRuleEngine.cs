@@ -754,7 +754,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                 }
 
                 var evidence = DifferenceEvidence("native tag signature", sourceSignature, targetSignature);
-                var context2 = "sourceTagCount=" + sourceMarkers.Count.ToString(CultureInfo.InvariantCulture) +
+                var tagCountEvidence = "sourceTagCount=" + sourceMarkers.Count.ToString(CultureInfo.InvariantCulture) +
                                "; targetTagCount=" + targetMarkers.Count.ToString(CultureInfo.InvariantCulture) +
                                "; native tag markers are protected and omitted from TM Cleaner review text.";
                 return new[]
@@ -762,9 +762,9 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                     Finding(
                         context,
                         evidence,
-                        context2,
-                        "源文和译文中的 RWS 原生 Tag 序列不一致。Tag 是受保护结构，请在 Trados 原生 TM 界面核对位置。证据：" + context2,
-                        "Native TM tag sequences differ between source and target. Review the tag placement in the Trados native TM view before writeback. Evidence: " + context2)
+                        tagCountEvidence,
+                        "源文和译文中的 RWS 原生 Tag 序列不一致。Tag 是受保护结构，请在 Trados 原生 TM 界面核对位置。证据：" + tagCountEvidence,
+                        "Native TM tag sequences differ between source and target. Review the tag placement in the Trados native TM view before writeback. Evidence: " + tagCountEvidence)
                 };
             }
 

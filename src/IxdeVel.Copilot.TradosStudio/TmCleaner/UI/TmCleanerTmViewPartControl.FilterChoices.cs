@@ -152,11 +152,11 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI {
       this._findingSortBox.Items.Clear();
       // The item keys are fixed, invariant strings, and only the labels are localised through L.
       // The saved selection is matched by key, so it survives a change of language.
-      this._findingSortBox.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("IssueCount", L("同类数量", "Issue count")));
-      this._findingSortBox.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("TU ↑", "TU ↑"));
-      this._findingSortBox.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("TU ↓", "TU ↓"));
-      this._findingSortBox.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("Severity", L("严重级别", "Severity")));
-      this._findingSortBox.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("Rule", L("规则", "Rule")));
+      this._findingSortBox.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("IssueCount", L("同类数量", "Issue count")));
+      this._findingSortBox.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("TU ↑", "TU ↑"));
+      this._findingSortBox.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("TU ↓", "TU ↓"));
+      this._findingSortBox.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("Severity", L("严重级别", "Severity")));
+      this._findingSortBox.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("Rule", L("规则", "Rule")));
       int selectedIndex = 0;
       if (!string.IsNullOrWhiteSpace(currentValue)) {
         for (int i = 0; i < this._findingSortBox.Items.Count; ++i) {
@@ -184,9 +184,9 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI {
       string currentValue = this.GetFilterValue(this._findingCategoryFilter);
       this._findingCategoryFilter.BeginUpdate();
       this._findingCategoryFilter.Items.Clear();
-      this._findingCategoryFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("All", L("全部", "All")));
+      this._findingCategoryFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("All", L("全部", "All")));
       foreach (string category in categories) {
-        this._findingCategoryFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice(category, this.TranslateRuntimeText(category)));
+        this._findingCategoryFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice(category, this.TranslateRuntimeText(category)));
       }
       int selectedIndex = 0;
       if (!string.IsNullOrWhiteSpace(currentValue)) {
@@ -205,10 +205,10 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI {
       string currentValue = this.GetFilterValue(this._findingOriginFilter);
       this._findingOriginFilter.BeginUpdate();
       this._findingOriginFilter.Items.Clear();
-      this._findingOriginFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("All", L("全部", "All")));
-      this._findingOriginFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("LLM", L("AI整库", "Full-TM AI")));
-      this._findingOriginFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("LocalQA", L("规则预筛", "Rule Precheck")));
-      this._findingOriginFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("LocalQAReview", L("AI复核规则结果", "AI Rule Review")));
+      this._findingOriginFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("All", L("全部", "All")));
+      this._findingOriginFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("LLM", L("AI整库", "Full-TM AI")));
+      this._findingOriginFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("LocalQA", L("规则预筛", "Rule Precheck")));
+      this._findingOriginFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("LocalQAReview", L("AI复核规则结果", "AI Rule Review")));
       int selectedIndex = 0;
       if (!string.IsNullOrWhiteSpace(currentValue)) {
         for (int i = 0; i < this._findingOriginFilter.Items.Count; ++i) {
@@ -245,15 +245,15 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI {
         .ToList();
       this._findingIssueFilter.BeginUpdate();
       this._findingIssueFilter.Items.Clear();
-      this._findingIssueFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("All", L("全部", "All")));
+      this._findingIssueFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("All", L("全部", "All")));
       // The selected signature gets its own "Same as selected" entry right after "All".
       if (!string.IsNullOrWhiteSpace(selectedSignature))
-        this._findingIssueFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice(selectedSignature, L("筛选当前同类", "Same as selected")));
+        this._findingIssueFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice(selectedSignature, L("筛选当前同类", "Same as selected")));
       foreach (var issue in issueGroups) {
         // The loop skips the selected group because it already appears above. The selected group
         // therefore never shows its count label.
         if (string.IsNullOrWhiteSpace(selectedSignature) || !string.Equals(issue.Signature, selectedSignature, StringComparison.OrdinalIgnoreCase))
-          this._findingIssueFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice(issue.Signature, issue.Label + " (" + issue.Count.ToString((IFormatProvider) CultureInfo.InvariantCulture) + ")"));
+          this._findingIssueFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice(issue.Signature, issue.Label + " (" + issue.Count.ToString(CultureInfo.InvariantCulture) + ")"));
       }
       // If the previous key is no longer among the items, the selection falls back to index 0,
       // which is "All". The other dropdowns restore their selection the same way.
@@ -282,9 +282,9 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI {
       string currentValue = this.GetFilterValue(this._findingSeverityFilter);
       this._findingSeverityFilter.BeginUpdate();
       this._findingSeverityFilter.Items.Clear();
-      this._findingSeverityFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("All", L("全部", "All")));
+      this._findingSeverityFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("All", L("全部", "All")));
       foreach (string severity in severities) {
-        this._findingSeverityFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice(severity, this.TranslateSeverityLabel(severity)));
+        this._findingSeverityFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice(severity, this.TranslateSeverityLabel(severity)));
       }
       int selectedIndex = 0;
       if (!string.IsNullOrWhiteSpace(currentValue)) {
@@ -303,18 +303,18 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI {
       string currentValue = this.GetFilterValue(this._findingReviewFilter);
       this._findingReviewFilter.BeginUpdate();
       this._findingReviewFilter.Items.Clear();
-      this._findingReviewFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("All", L("全部状态", "All Statuses")));
+      this._findingReviewFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("All", L("全部状态", "All Statuses")));
       // "All" and HumanTodo are always offered. The other review states appear only when at least
       // one open finding falls in that bucket.
-      this._findingReviewFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("HumanTodo", L("待人工处理", "Needs Human Review")));
+      this._findingReviewFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("HumanTodo", L("待人工处理", "Needs Human Review")));
       if (TmCleanerTmViewPartControl.HasReviewBucket(openFindings, TmCleanerTmViewPartControl.FindingReviewBucket.AiReviewing))
-        this._findingReviewFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("AiReviewing", L("规则结果复核中", "Rule Review In Progress")));
+        this._findingReviewFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("AiReviewing", L("规则结果复核中", "Rule Review In Progress")));
       if (TmCleanerTmViewPartControl.HasReviewBucket(openFindings, TmCleanerTmViewPartControl.FindingReviewBucket.AiConfirmed))
-        this._findingReviewFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("AiConfirmed", L("AI已确认错误", "AI Confirmed Issues")));
+        this._findingReviewFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("AiConfirmed", L("AI已确认错误", "AI Confirmed Issues")));
       if (TmCleanerTmViewPartControl.HasReviewBucket(openFindings, TmCleanerTmViewPartControl.FindingReviewBucket.RulePendingReview))
-        this._findingReviewFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("RulePendingReview", L("规则待复核", "Rule Findings Pending AI Review")));
+        this._findingReviewFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("RulePendingReview", L("规则待复核", "Rule Findings Pending AI Review")));
       if (TmCleanerTmViewPartControl.HasReviewBucket(openFindings, TmCleanerTmViewPartControl.FindingReviewBucket.DirectAiFindings))
-        this._findingReviewFilter.Items.Add((object) new TmCleanerTmViewPartControl.FindingFilterChoice("DirectAiFindings", L("AI直接审校结果", "Direct AI Review Findings")));
+        this._findingReviewFilter.Items.Add(new TmCleanerTmViewPartControl.FindingFilterChoice("DirectAiFindings", L("AI直接审校结果", "Direct AI Review Findings")));
       int selectedIndex = 0;
       if (!string.IsNullOrWhiteSpace(currentValue)) {
         for (int i = 0; i < this._findingReviewFilter.Items.Count; ++i) {

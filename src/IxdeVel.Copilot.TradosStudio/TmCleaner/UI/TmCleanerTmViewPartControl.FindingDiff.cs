@@ -17,7 +17,6 @@ using Sdl.TranslationStudioAutomation.IntegrationApi;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure;
 using DrawingColor = System.Drawing.Color;
-using DrawingFont = System.Drawing.Font;
 using DrawingPoint = System.Drawing.Point;
 using TField = System.Reflection.FieldInfo;
 using TMethod = System.Reflection.MethodInfo;
@@ -419,9 +418,9 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                 return;
             }
 
-            _diffFontRegular = new DrawingFont(baseFont, FontStyle.Regular);
-            _diffFontStrikeout = new DrawingFont(baseFont, FontStyle.Strikeout);
-            _diffFontUnderline = new DrawingFont(baseFont, FontStyle.Underline);
+            _diffFontRegular = new Font(baseFont, FontStyle.Regular);
+            _diffFontStrikeout = new Font(baseFont, FontStyle.Strikeout);
+            _diffFontUnderline = new Font(baseFont, FontStyle.Underline);
             _diffFontCacheKey = cacheKey;
         }
 
@@ -452,7 +451,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             // The bound is on the (n+1)×(m+1) table size of the token diff. For example, 1000 and
             // 2000 tokens give 1001×2001 = 2,003,001, which is allowed, while about 1581 tokens on
             // each side exceeds 2,500,000. The long cast avoids int overflow in the product.
-            if ((long)(left.Count + 1) * (right.Count + 1) > 2500000)
+            if ((long)(left.Count + 1) * (right.Count + 1) > MaxDetailedFindingDiffCells)
             {
                 return new List<DiffVisualToken>();
             }

@@ -226,7 +226,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             {
                 TmCleanerSessionPage<TmCleanerFinding> page = EnsureFindingService().ListFindingPage(
                     offset,
-                    500,
+                    FindingListPageSize,
                     TmCleanerFindingStatus.Open);
                 if (page == null || page.Items == null || page.Items.Count == 0)
                 {
@@ -237,7 +237,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                 // If the page reports no limit, the offset advances by the item count instead.
                 // This keeps the loop from re-requesting the same offset.
                 offset += page.Limit > 0 ? page.Limit : page.Items.Count;
-                if (offset >= page.TotalCount || firstPage.Count >= 300)
+                if (offset >= page.TotalCount || firstPage.Count >= FindingListInitialVisibleCount)
                 {
                     _findingCachePartial = offset < page.TotalCount;
                     break;

@@ -294,7 +294,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                 SetRichTextPlain(_sourceTextBox, string.Empty);
                 SetRichTextPlain(_targetTextBox, string.Empty);
                 UpdateActiveTuTagHint(null, null);
-                ApplyFindingHighlights((TmCleanerFinding)null);
+                ApplyFindingHighlights(null);
                 RenderFindingDiff(null, string.Empty, string.Empty);
                 return;
             }
@@ -497,7 +497,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 
         private void LoadMoreFindingsFromList()
         {
-            _findingListVisibleLimit = Math.Max(300, _findingListVisibleLimit) + 500;
+            _findingListVisibleLimit = Math.Max(FindingListInitialVisibleCount, _findingListVisibleLimit) + FindingListLoadMoreCount;
             int previousTopIndex = _findingList.TopIndex;
             _isSyncingFindingSelection = true;
             try
@@ -516,7 +516,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 
         private void ResetFindingListVisibleLimit()
         {
-            _findingListVisibleLimit = 300;
+            _findingListVisibleLimit = FindingListInitialVisibleCount;
         }
 
         #endregion
@@ -561,7 +561,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             }
         }
 
-        private static void LogSlowUiOperation(string operationName, long elapsedMilliseconds, int thresholdMilliseconds = 700)
+        private static void LogSlowUiOperation(string operationName, long elapsedMilliseconds, int thresholdMilliseconds = UiPerformanceWarningMs)
         {
             if (elapsedMilliseconds < Math.Max(1, thresholdMilliseconds))
             {

@@ -14,7 +14,6 @@ using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Windows.Forms;
-using TmCleanerReviewSegment = Sdl.LanguagePlatform.Core.Segment;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Contracts;
 using IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure;
 
@@ -736,7 +735,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             }
         }
 
-        private static string SegmentToText(TmCleanerReviewSegment segment)
+        private static string SegmentToText(Segment segment)
         {
             return segment == null ? string.Empty : segment.ToString();
         }
@@ -745,7 +744,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
         /// Prefers the projected review text, then its plain text, and then Segment.ToString(). A
         /// projection failure also falls back to ToString().
         /// </summary>
-        private static string SegmentToReviewText(TmCleanerReviewSegment segment)
+        private static string SegmentToReviewText(Segment segment)
         {
             if (segment == null)
             {

@@ -563,12 +563,12 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                     // "Select all" raises the visible limit to cover every filtered finding, so
                     // nothing hidden behind "load more" is skipped. The limit stays raised for
                     // later refreshes.
-                    _findingListVisibleLimit = Math.Max(Math.Max(300, _findingListVisibleLimit), filtered.Count);
+                    _findingListVisibleLimit = Math.Max(Math.Max(FindingListInitialVisibleCount, _findingListVisibleLimit), filtered.Count);
                 }
                 // At least 300 rows are always shown. For example, with 1,000 filtered findings
                 // and a limit of 300, rows 1–300 are listed, and the load-more item offers
                 // min(500, 700) = 500 more.
-                var visibleLimit = Math.Max(300, _findingListVisibleLimit);
+                var visibleLimit = Math.Max(FindingListInitialVisibleCount, _findingListVisibleLimit);
                 var visible = filtered.Take(visibleLimit).ToList();
                 var extent = 0;
                 _findingList.BeginUpdate();
@@ -583,11 +583,11 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                     }
                     if (filtered.Count > visible.Count)
                     {
-                        var loadMore = new TmCleanerFindingLoadMoreItem(visible.Count, filtered.Count, Math.Min(500, filtered.Count - visible.Count), IsChineseUi());
+                        var loadMore = new TmCleanerFindingLoadMoreItem(visible.Count, filtered.Count, Math.Min(FindingListLoadMoreCount, filtered.Count - visible.Count), IsChineseUi());
                         _findingList.Items.Add(loadMore);
                         extent = Math.Max(extent, MeasureListTextWidth(_findingList, loadMore.ToString()));
                     }
-                    else if (filtered.Count > 300)
+                    else if (filtered.Count > FindingListInitialVisibleCount)
                     {
                         var statusItem = new TmCleanerFindingListStatusItem(
                             L("已显示当前筛选条件下的全部 ", "All ") +

@@ -122,7 +122,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 
             pages.Add(pageIndex);
 
-            for (int delta = 1; delta <= 2; delta++)
+            for (int delta = 1; delta <= ExactLocateNeighborPageWindow; delta++)
             {
                 if (pageIndex - delta > 0)
                     pages.Add(pageIndex - delta);

@@ -604,7 +604,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
             {
                 // At most 500 TUs are queued per call. The rest are skipped silently and can be
                 // warmed by a later call.
-                if (requests.Count >= 500)
+                if (requests.Count >= MaxExactLocateWarmupBatchSize)
                 {
                     break;
                 }

@@ -412,17 +412,17 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
                 desired = fixedMinimum;
             }
 
-            int maxBySplitHalf = (int)Math.Floor(availableHeight * ReviewHeaderMaxUsableFraction);
-            if (desired > maxBySplitHalf)
+            int maxByUsableFraction = (int)Math.Floor(availableHeight * ReviewHeaderMaxUsableFraction);
+            if (desired > maxByUsableFraction)
             {
-                desired = maxBySplitHalf;
+                desired = maxByUsableFraction;
             }
 
             // Keep at least 360 px for the lower area when possible, but never go below the header
             // minimum. With 500 px available, the header becomes max(min, 140).
-            if (availableHeight - desired < 360)
+            if (availableHeight - desired < ReviewHeaderCompactMainMinHeight)
             {
-                desired = Math.Max(ReviewHeaderMinHeight, availableHeight - 360);
+                desired = Math.Max(ReviewHeaderMinHeight, availableHeight - ReviewHeaderCompactMainMinHeight);
             }
 
             // The final clamp keeps the header within the available height, even on very short
@@ -605,7 +605,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.UI
 
             // Height is clamped to between the filter minimum and 360 px. The row is only touched
             // when it actually changes, to avoid layout loops.
-            int desiredHeight = Math.Max(FindingFilterMinHeight, Math.Min(360, requiredHeight + 8));
+            int desiredHeight = Math.Max(FindingFilterMinHeight, Math.Min(FindingFilterMaxHeight, requiredHeight + 8));
             RowStyle row = hostLayout.RowStyles[1];
             if (row.SizeType != SizeType.Absolute || Math.Abs(row.Height - desiredHeight) > 0.1f)
             {
