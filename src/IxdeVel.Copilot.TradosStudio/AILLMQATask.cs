@@ -67,7 +67,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 var llmEnabled = qaSettings.RunLlmChecks;
                 // Resolved even with model checks off; the configuration is only enforced when
                 // llmEnabled is true.
-                var resolvedEndpoint = CommercialAuthResolver.Resolve(settings, llmEnabled, 180);
+                var resolvedEndpoint = CommercialAuthResolver.Resolve(settings, llmEnabled, CommercialAuthResolver.DefaultQaTimeoutSeconds);
                 if (llmEnabled)
                 {
                     if (resolvedEndpoint == null || !resolvedEndpoint.IsConfigured)
@@ -127,7 +127,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 throw new Exception("IxdeVel Copilot AI QA API preflight failed: settings is null.");
             }
 
-            var endpoint = CommercialAuthResolver.Resolve(settings, true, 180);
+            var endpoint = CommercialAuthResolver.Resolve(settings, true, CommercialAuthResolver.DefaultQaTimeoutSeconds);
             if (endpoint == null || !endpoint.IsConfigured)
             {
                 throw new Exception("IxdeVel Copilot AI QA API preflight failed: " + (endpoint?.ErrorMessage ?? "access or model API settings are incomplete."));

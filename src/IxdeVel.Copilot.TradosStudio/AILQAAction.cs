@@ -26,8 +26,8 @@ namespace IxdeVel.Copilot.TradosStudio
             // Returns quietly when no editor is open, no document is active or no segment pair is
             // selected, since the check needs a segment to work on.
             if (controller?.ActiveDocument?.ActiveSegmentPair == null) return;
-            var s = new SegmentProcessor();
-            await s.ExecuteBilingualAction("lqa", controller.ActiveDocument);
+            var processor = new SegmentProcessor();
+            await processor.ExecuteBilingualAction("lqa", controller.ActiveDocument);
         }
 
     }

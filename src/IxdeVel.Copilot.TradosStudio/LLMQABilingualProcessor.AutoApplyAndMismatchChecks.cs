@@ -47,11 +47,11 @@ namespace IxdeVel.Copilot.TradosStudio
             {
                 LocalLogger.AppendBatchLog(string.Format("[AI QA] Auto-apply restored tag layout locally: Segment={0}, markers={1}", segment.SegmentId, restoredTags));
             }
-            var sp = segment.SegmentPair; var targetSeg = sp.Target; var sp1 = sp.Properties; var tgtpairProps = targetSeg.Properties;
+            var sp = segment.SegmentPair; var targetSeg = sp.Target; var pairProperties = sp.Properties; var targetProperties = targetSeg.Properties;
             List<IAbstractMarkupData> originalItems = null;
-            ConfirmationLevel sourceConfirmationLevel = ConfirmationLevel.Unspecified;
+            ConfirmationLevel pairConfirmationLevel = ConfirmationLevel.Unspecified;
             ConfirmationLevel targetConfirmationLevel = ConfirmationLevel.Unspecified;
-            ITranslationOrigin sourceTranslationOrigin = null;
+            ITranslationOrigin pairTranslationOrigin = null;
             ITranslationOrigin targetTranslationOrigin = null;
             bool targetWasMutated = false;
             string qualityFailure = null;
@@ -67,10 +67,10 @@ namespace IxdeVel.Copilot.TradosStudio
                 // Items and origins are cloned before Clear, because Clear discards the live
                 // objects that the restore needs.
                 originalItems = IxdeVelTagProtection.CloneItems(targetSeg);
-                sourceConfirmationLevel = sp1.ConfirmationLevel;
-                sourceTranslationOrigin = (ITranslationOrigin)sp1.TranslationOrigin?.Clone();
-                targetConfirmationLevel = tgtpairProps.ConfirmationLevel;
-                targetTranslationOrigin = (ITranslationOrigin)tgtpairProps.TranslationOrigin?.Clone();
+                pairConfirmationLevel = pairProperties.ConfirmationLevel;
+                pairTranslationOrigin = (ITranslationOrigin)pairProperties.TranslationOrigin?.Clone();
+                targetConfirmationLevel = targetProperties.ConfirmationLevel;
+                targetTranslationOrigin = (ITranslationOrigin)targetProperties.TranslationOrigin?.Clone();
                 // The flag is set after every original value has been captured and before the
                 // first change, so the catch block restores only when a full snapshot exists.
                 targetWasMutated = true;
@@ -112,15 +112,15 @@ namespace IxdeVel.Copilot.TradosStudio
                     try
                     {
                         IxdeVelTagProtection.RestoreItems(targetSeg, originalItems);
-                        sp1.ConfirmationLevel = sourceConfirmationLevel;
-                        sp1.TranslationOrigin = sourceTranslationOrigin;
+                        pairProperties.ConfirmationLevel = pairConfirmationLevel;
+                        pairProperties.TranslationOrigin = pairTranslationOrigin;
                         // When the pair and the target share one properties object, the first
                         // restore already covers it; writing it again would only repeat the same
                         // values.
-                        if (!ReferenceEquals(sp1, tgtpairProps))
+                        if (!ReferenceEquals(pairProperties, targetProperties))
                         {
-                            tgtpairProps.ConfirmationLevel = targetConfirmationLevel;
-                            tgtpairProps.TranslationOrigin = targetTranslationOrigin;
+                            targetProperties.ConfirmationLevel = targetConfirmationLevel;
+                            targetProperties.TranslationOrigin = targetTranslationOrigin;
                         }
                     }
                     catch (Exception restoreEx)

@@ -473,15 +473,15 @@ namespace IxdeVel.Copilot.TradosStudio
                     // The id is the position in the full rule-issue list used at send time, so
                     // ruleIssues must be that same list in the same order; ids out of range are
                     // skipped.
-                    var issueId = ParseIssueReviewIndex(GetString(dict, "issueId"));
-                    if (issueId < 0 || issueId >= ruleIssues.Count)
+                    var issueIndex = ParseIssueReviewIndex(GetString(dict, "issueId"));
+                    if (issueIndex < 0 || issueIndex >= ruleIssues.Count)
                     {
                         continue;
                     }
 
                     // A later review for the same id overwrites an earlier one; the rule finding
                     // itself is never removed, only annotated.
-                    var issue = ruleIssues[issueId];
+                    var issue = ruleIssues[issueIndex];
                     issue.AiReviewStatus = NormalizeAiReviewStatus(GetString(dict, "status"));
                     issue.AiReviewSeverity = NormalizeSeverity(GetString(dict, "severity"));
                     issue.AiReviewExplanation = GetString(dict, "explanation");

@@ -456,12 +456,12 @@ namespace IxdeVel.Copilot.TradosStudio
                     if (!tagDict.ContainsKey(placeholder))
                     {
                         var tagClone = (IAbstractMarkupData)((System.ICloneable)item).Clone();
-                        if (tagClone is IAbstractMarkupDataContainer cContainer)
+                        if (tagClone is IAbstractMarkupDataContainer clonedContainer)
                         {
                             // The stored clone of a tag pair is emptied so that it holds only the
                             // tag itself. Its inner content is emitted as text by the recursive
                             // call below.
-                            cContainer.Clear();
+                            clonedContainer.Clear();
                         }
                         tagDict[placeholder] = tagClone;
                     }
@@ -573,7 +573,7 @@ namespace IxdeVel.Copilot.TradosStudio
 
                         foreach (var result in results)
                         {
-                            var sourceTerm = Convert.ToString(result.Text) ?? string.Empty;
+                            var sourceTerm = result.Text ?? string.Empty;
                             if (!IsRelevantTermForSource(cleanText, sourceTerm))
                             {
                                 continue;

@@ -12,7 +12,6 @@ using System.Text.RegularExpressions;
 using System.Web.Script.Serialization;
 using Sdl.FileTypeSupport.Framework.NativeApi;
 using Sdl.FileTypeSupport.Framework.BilingualApi;
-using ST = Sdl.FileTypeSupport.Framework.NativeApi;
 using Tuple = System.Tuple;
 
 namespace IxdeVel.Copilot.TradosStudio
@@ -660,7 +659,7 @@ namespace IxdeVel.Copilot.TradosStudio
             }
         }
 
-        private static ST.ErrorLevel ToErrorLevel(string severity)
+        private static ErrorLevel ToErrorLevel(string severity)
         {
             switch (severity)
             {

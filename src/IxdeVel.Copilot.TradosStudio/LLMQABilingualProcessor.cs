@@ -90,7 +90,7 @@ namespace IxdeVel.Copilot.TradosStudio
             _featurePolicy.ApplyToBatchSettings(_settings);
             _qaSettings = LLMQASettingsStore.Load();
             _featurePolicy.ApplyToQaSettings(_qaSettings);
-            _endpointConfig = CommercialAuthResolver.Resolve(_settings, false, 180);
+            _endpointConfig = CommercialAuthResolver.Resolve(_settings, false, CommercialAuthResolver.DefaultQaTimeoutSeconds);
 
             if (_qaSettings.RunLlmChecks)
             {
@@ -355,11 +355,8 @@ namespace IxdeVel.Copilot.TradosStudio
         {
             // When Trados native verification is preferred, the overlapping checks are left
             // to Trados; the plugin keeps the checks Trados does not cover.
-            bool preferNative = !_qaSettings.PreferNativeVerificationForOverlappingChecks;
-            // preferNative is true when the setting is off. In that case the plugin runs the
-            // overlapping checks itself, and the log note below is written only when the setting
-            // is on.
-            if (!preferNative)
+            bool runOverlappingChecks = !_qaSettings.PreferNativeVerificationForOverlappingChecks;
+            if (!runOverlappingChecks)
             {
                 LocalLogger.AppendBatchLog(L(
                     "[AI QA] Prefer Trados native verification is enabled: numbers, tags, whitespace, length, punctuation, dates, and basic termbase hits are handled by Trados. The plugin still checks empty targets, source=target, URLs/emails/paths, currency, operators, forbidden words, and project terminology policy.",
@@ -372,10 +369,10 @@ namespace IxdeVel.Copilot.TradosStudio
                 string targetText = RemoveTagMarkers(segment.TargetText);
                 // Excluded strings suppress both the empty-target and the source=target issues for
                 // the segment.
-                bool skipParenthesesGuard =
+                bool isExcluded =
                     IsStringExcluded(sourceText) || IsStringExcluded(targetText);
 
-                if (string.IsNullOrWhiteSpace(targetText) && !skipParenthesesGuard)
+                if (string.IsNullOrWhiteSpace(targetText) && !isExcluded)
                 {
                     AddIssue(segment, "Untranslated", "Major", 0.99,
                         "Target segment is empty.",
@@ -389,7 +386,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 string compareTarget = _qaSettings.IgnoreTagsWhenSourceEqualsTarget ? targetText : segment.TargetText;
                 // LooksTranslatable keeps identical source and target that need no translation
                 // from being flagged.
-                if (!skipParenthesesGuard && IsSourceSameAsTarget(compareSource, compareTarget) && LooksTranslatable(sourceText))
+                if (!isExcluded && IsSourceSameAsTarget(compareSource, compareTarget) && LooksTranslatable(sourceText))
                 {
                     AddIssue(segment, "Untranslated", "Major", 0.92,
                         "Source and target are identical.",
@@ -397,20 +394,20 @@ namespace IxdeVel.Copilot.TradosStudio
                         "", false, "Rule");
                 }
 
-                if (preferNative) CheckNumberMismatch(segment, sourceText, targetText);
-                if (preferNative && _qaSettings.EnableDateTimeChecks)
+                if (runOverlappingChecks) CheckNumberMismatch(segment, sourceText, targetText);
+                if (runOverlappingChecks && _qaSettings.EnableDateTimeChecks)
                 {
                     CheckDateTimeMismatch(segment, sourceText, targetText);
                 }
 
                 CheckOperatorMismatch(segment, sourceText, targetText);
                 CheckCurrencyMismatch(segment, sourceText, targetText);
-                if (preferNative && _qaSettings.EnableTagChecks)
+                if (runOverlappingChecks && _qaSettings.EnableTagChecks)
                 {
                     CheckTagMismatch(segment);
                 }
 
-                if (preferNative && _qaSettings.EnablePlaceholderChecks)
+                if (runOverlappingChecks && _qaSettings.EnablePlaceholderChecks)
                 {
                     CheckPlaceholderMismatch(segment, sourceText, targetText);
                 }
@@ -419,37 +416,37 @@ namespace IxdeVel.Copilot.TradosStudio
                     CheckUrlEmailPathMismatch(segment, sourceText, targetText);
                 }
 
-                if (preferNative && _qaSettings.EnableWhitespaceChecks)
+                if (runOverlappingChecks && _qaSettings.EnableWhitespaceChecks)
                 {
                     CheckWhitespaceAndRepeatedWords(segment, targetText);
                 }
 
-                if (preferNative && _qaSettings.EnablePunctuationChecks)
+                if (runOverlappingChecks && _qaSettings.EnablePunctuationChecks)
                 {
                     CheckPunctuationBalance(segment, targetText);
                 }
-                if (preferNative && _qaSettings.EnablePunctuationChecks)
+                if (runOverlappingChecks && _qaSettings.EnablePunctuationChecks)
                 {
                     CheckEndingPunctuation(segment, sourceText, targetText);
                 }
 
                 CheckForbiddenCharactersAndWords(segment, targetText);
                 CheckTrademarkMismatch(segment, sourceText, targetText);
-                if (preferNative && _qaSettings.EnableCasePatternChecks)
+                if (runOverlappingChecks && _qaSettings.EnableCasePatternChecks)
                 {
                     CheckCasePatternMismatch(segment, sourceText, targetText);
                 }
 
                 CheckRegexChecklist(segment, sourceText, targetText);
 
-                if (preferNative && _qaSettings.EnableLengthChecks)
+                if (runOverlappingChecks && _qaSettings.EnableLengthChecks)
                 {
                     CheckLengthRatio(segment, sourceText, targetText);
                 }
 
                 // Basic termbase miss (missing project terminology candidates) belongs to the
                 // native layer; the plugin always runs the terminology policy checks below.
-                if (preferNative)
+                if (runOverlappingChecks)
                 {
                     CheckTerminology(segment);
                 }

@@ -199,29 +199,29 @@ namespace IxdeVel.Copilot.TradosStudio
             foreach (var part in parts)
             {
                 if (string.IsNullOrEmpty(part)) continue;
-                var cx = new DiffChunk { RawText = part };
+                var chunk = new DiffChunk { RawText = part };
                 if (part.StartsWith("<ins>"))
                 {
-                    cx.IsInsert = true;
-                    cx.DisplayText = part.Replace("<ins>", "").Replace("</ins>", "");
+                    chunk.IsInsert = true;
+                    chunk.DisplayText = part.Replace("<ins>", "").Replace("</ins>", "");
                 }
                 else if (part.StartsWith("<del>"))
                 {
-                    cx.IsDelete = true;
-                    cx.DisplayText = part.Replace("<del>", "").Replace("</del>", "");
+                    chunk.IsDelete = true;
+                    chunk.DisplayText = part.Replace("<del>", "").Replace("</del>", "");
                 }
                 else if (part.StartsWith("[#TAG") || part == "[#/TAG#]")
                 {
-                    cx.IsTagOnly = true;
+                    chunk.IsTagOnly = true;
                     // Tags are hidden in the preview but kept as raw text so BtnApply_Click puts
                     // them back unchanged.
-                    cx.DisplayText = ""; // 在编辑模式下隐去
+                    chunk.DisplayText = ""; // 在编辑模式下隐去
                 }
                 else
                 {
-                    cx.DisplayText = part;
+                    chunk.DisplayText = part;
                 }
-                _chunks.Add(cx);
+                _chunks.Add(chunk);
             }
         }
 
@@ -229,10 +229,10 @@ namespace IxdeVel.Copilot.TradosStudio
         {
             rtbPreview.Clear();
             var baseFont = rtbPreview.Font;
-            var rejectFont = new Font(baseFont, FontStyle.Bold | FontStyle.Underline); // 待采纳的新增（强调）
+            var acceptedInsertFont = new Font(baseFont, FontStyle.Bold | FontStyle.Underline); // 待采纳的新增（强调）
             
-            var rejectedDelFont = new Font(baseFont, FontStyle.Strikeout);
-            var strikeFont = new Font(baseFont, FontStyle.Strikeout);
+            var acceptedDeleteFont = new Font(baseFont, FontStyle.Strikeout);
+            var rejectedInsertFont = new Font(baseFont, FontStyle.Strikeout);
 
             foreach (var chunk in _chunks)
             {
@@ -244,15 +244,15 @@ namespace IxdeVel.Copilot.TradosStudio
                 } else if (chunk.IsInsert) {
                     if (chunk.IsAccepted) {
                          // 接受插入：绿色加粗下划线
-                         AppendText(chunk.DisplayText, Color.Green, rejectFont);
+                         AppendText(chunk.DisplayText, Color.Green, acceptedInsertFont);
                     } else {
                          // 拒绝插入：灰色显示
-                         AppendText(chunk.DisplayText, Color.LightGray, strikeFont);
+                         AppendText(chunk.DisplayText, Color.LightGray, rejectedInsertFont);
                     }
                 } else if (chunk.IsDelete) {
                     if (chunk.IsAccepted) {
                          // 接受删除：红色删除线显示
-                         AppendText(chunk.DisplayText, Color.Red, rejectedDelFont);
+                         AppendText(chunk.DisplayText, Color.Red, acceptedDeleteFont);
                     } else {
                          // 拒绝删除：黑色正常显示
                          AppendText(chunk.DisplayText, Color.Black, baseFont);

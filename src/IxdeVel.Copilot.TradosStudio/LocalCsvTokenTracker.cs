@@ -21,8 +21,8 @@ namespace IxdeVel.Copilot.TradosStudio
         /// are read by the 9-column positions.
         /// </summary>
         private const string LegacyTokenUsageHeader = "Timestamp,ProjectId,ProjectName,Mode,PromptTokens,CompletionTokens,TotalTokens,ModelName,EstimatedCost";
-        private readonly string _csvFilePath;
-        private readonly string _fileCsvPath;
+        private readonly string _tokenUsageCsvPath;
+        private readonly string _fileUsageCsvPath;
         private readonly object _lockObject = new object();
 
         public LocalCsvTokenTracker()
@@ -31,16 +31,16 @@ namespace IxdeVel.Copilot.TradosStudio
 
             // The directory must exist before either log file is probed or created below.
             Directory.CreateDirectory(appDataDir);
-            _csvFilePath = Path.Combine(appDataDir, "ai_token_usage.csv");
-            _fileCsvPath = Path.Combine(appDataDir, "ai_file_usage.csv");
+            _tokenUsageCsvPath = Path.Combine(appDataDir, "ai_token_usage.csv");
+            _fileUsageCsvPath = Path.Combine(appDataDir, "ai_file_usage.csv");
 
             // Runs before any append so a legacy header is upgraded before new 11-column rows are
             // added under it.
             EnsureTokenUsageHeader();
 
-            if (!File.Exists(_fileCsvPath))
+            if (!File.Exists(_fileUsageCsvPath))
             {
-                WriteHeader(_fileCsvPath, "Timestamp,ProjectName,FileName,TotalSegments,EstimatedTokens,EstimatedCost");
+                WriteHeader(_fileUsageCsvPath, "Timestamp,ProjectName,FileName,TotalSegments,EstimatedTokens,EstimatedCost");
             }
         }
 
@@ -59,14 +59,14 @@ namespace IxdeVel.Copilot.TradosStudio
             // between the read and the rewrite.
             lock (_lockObject)
             {
-                if (!File.Exists(_csvFilePath))
+                if (!File.Exists(_tokenUsageCsvPath))
                 {
-                    WriteHeader(_csvFilePath, TokenUsageHeader);
+                    WriteHeader(_tokenUsageCsvPath, TokenUsageHeader);
                     return;
                 }
 
                 string firstLine;
-                using (var sr = new StreamReader(_csvFilePath, Encoding.UTF8, detectEncodingFromByteOrderMarks: true))
+                using (var sr = new StreamReader(_tokenUsageCsvPath, Encoding.UTF8, detectEncodingFromByteOrderMarks: true))
                 {
                     firstLine = sr.ReadLine();
                 }
@@ -75,7 +75,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 // file is overwritten with the current one.
                 if (string.IsNullOrWhiteSpace(firstLine))
                 {
-                    WriteHeader(_csvFilePath, TokenUsageHeader);
+                    WriteHeader(_tokenUsageCsvPath, TokenUsageHeader);
                     return;
                 }
 
@@ -96,8 +96,8 @@ namespace IxdeVel.Copilot.TradosStudio
                 {
                     // Old rows keep their 9 fields under the new header; readers tell the layouts
                     // apart by field count per row, not by the header.
-                    var lines = File.ReadAllLines(_csvFilePath, Encoding.UTF8);
-                    using (var sw = new StreamWriter(_csvFilePath, false, Utf8CsvWithBom))
+                    var lines = File.ReadAllLines(_tokenUsageCsvPath, Encoding.UTF8);
+                    using (var sw = new StreamWriter(_tokenUsageCsvPath, false, Utf8CsvWithBom))
                     {
                         sw.WriteLine(TokenUsageHeader);
                         for (int i = 1; i < lines.Length; i++)
@@ -146,7 +146,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 // Invariant culture keeps the decimal point a dot, so the cost stays a single
                 // field where the local decimal separator is a comma.
                 sb.AppendLine(usage.EstimatedCost.ToString("F6", System.Globalization.CultureInfo.InvariantCulture));
-                using (StreamWriter sw = new StreamWriter(_csvFilePath, true, Utf8CsvWithBom))
+                using (StreamWriter sw = new StreamWriter(_tokenUsageCsvPath, true, Utf8CsvWithBom))
                 {
                     sw.Write(sb.ToString());
                 }
@@ -165,11 +165,11 @@ namespace IxdeVel.Copilot.TradosStudio
                 sb.Append($"{fileUsage.EstimatedTokens},");
                 sb.AppendLine($"{fileUsage.EstimatedCost:F6}");
                 // Recreates the file with its header if it was deleted after construction.
-                if (!File.Exists(_fileCsvPath))
+                if (!File.Exists(_fileUsageCsvPath))
                 {
-                    WriteHeader(_fileCsvPath, "Timestamp,ProjectName,FileName,TotalSegments,EstimatedTokens,EstimatedCost");
+                    WriteHeader(_fileUsageCsvPath, "Timestamp,ProjectName,FileName,TotalSegments,EstimatedTokens,EstimatedCost");
                 }
-                using (StreamWriter sw = new StreamWriter(_fileCsvPath, true, Utf8CsvWithBom))
+                using (StreamWriter sw = new StreamWriter(_fileUsageCsvPath, true, Utf8CsvWithBom))
                 {
                     sw.Write(sb.ToString());
                 }
@@ -280,9 +280,9 @@ namespace IxdeVel.Copilot.TradosStudio
 
             lock (_lockObject)
             {
-                if (!File.Exists(_csvFilePath)) return result;
+                if (!File.Exists(_tokenUsageCsvPath)) return result;
 
-                var lines = File.ReadAllLines(_csvFilePath, Encoding.UTF8);
+                var lines = File.ReadAllLines(_tokenUsageCsvPath, Encoding.UTF8);
                 // Starts at 1 to skip the header row.
                 for (int i = 1; i < lines.Length; i++)
                 {
@@ -337,9 +337,9 @@ namespace IxdeVel.Copilot.TradosStudio
 
             lock (_lockObject)
             {
-                if (!File.Exists(_csvFilePath)) return result;
+                if (!File.Exists(_tokenUsageCsvPath)) return result;
 
-                var lines = File.ReadAllLines(_csvFilePath, Encoding.UTF8);
+                var lines = File.ReadAllLines(_tokenUsageCsvPath, Encoding.UTF8);
                 for (int i = 1; i < lines.Length; i++)
                 {
                     DateTime lineTime;
@@ -390,9 +390,9 @@ namespace IxdeVel.Copilot.TradosStudio
             var list = new List<TokenUsage>();
             lock (_lockObject)
             {
-                if (!File.Exists(_csvFilePath)) return list;
+                if (!File.Exists(_tokenUsageCsvPath)) return list;
 
-                var lines = File.ReadAllLines(_csvFilePath, Encoding.UTF8);
+                var lines = File.ReadAllLines(_tokenUsageCsvPath, Encoding.UTF8);
                 // Walks the file backwards so the newest entries come first in the returned list.
                 for (int i = lines.Length - 1; i >= 1; i--)
                 {

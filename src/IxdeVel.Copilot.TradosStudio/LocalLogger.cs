@@ -55,9 +55,9 @@ namespace IxdeVel.Copilot.TradosStudio
         {
             try
             {
-                string exeDir = ProductBranding.GetAppDataDirectory();
-                Directory.CreateDirectory(exeDir);
-                string logFile = Path.Combine(exeDir, "batch_report.txt");
+                string appDataDir = ProductBranding.GetAppDataDirectory();
+                Directory.CreateDirectory(appDataDir);
+                string logFile = Path.Combine(appDataDir, "batch_report.txt");
 
                 string content;
                 // The buffer is swapped out under the lock, but the file write happens outside it
@@ -87,9 +87,9 @@ namespace IxdeVel.Copilot.TradosStudio
         {
             try
             {
-                string exeDir = ProductBranding.GetAppDataDirectory();
-                Directory.CreateDirectory(exeDir);
-                string logFile = Path.Combine(exeDir, "ai_debug_log.txt");
+                string appDataDir = ProductBranding.GetAppDataDirectory();
+                Directory.CreateDirectory(appDataDir);
+                string logFile = Path.Combine(appDataDir, "ai_debug_log.txt");
                 string content = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] {message}\r\n";
                 File.AppendAllText(logFile, content, System.Text.Encoding.UTF8);
                 TrimAppendedLogFile(logFile);
@@ -105,9 +105,9 @@ namespace IxdeVel.Copilot.TradosStudio
         {
             try
             {
-                string exeDir = ProductBranding.GetAppDataDirectory();
-                Directory.CreateDirectory(exeDir);
-                string logFile = Path.Combine(exeDir, "ai_debug_log.txt");
+                string appDataDir = ProductBranding.GetAppDataDirectory();
+                Directory.CreateDirectory(appDataDir);
+                string logFile = Path.Combine(appDataDir, "ai_debug_log.txt");
 
                 string logEntry = $"[{DateTime.Now:yyyy-MM-dd HH:mm:ss}] 模式: {mode}\r\n" +
                                   "【发送请求-复盘摘要】: \r\n" + BuildReviewSafeSnapshot(payload) + "\r\n" +

@@ -190,7 +190,7 @@ namespace IxdeVel.Copilot.TradosStudio
 
             // Removing CR and turning LF into a space lets a default wrapped across several lines
             // still match its single-line form.
-            string lower = prompt.Replace("\r", string.Empty).Replace("\n", " ").Trim();
+            string singleLine = prompt.Replace("\r", string.Empty).Replace("\n", " ").Trim();
             string[] oldExactDefaults = new string[]
             {
                 "You are a senior localization linguist. Compare source and current translation, then output the final polished target text only.",
@@ -200,7 +200,7 @@ namespace IxdeVel.Copilot.TradosStudio
             };
             foreach (string exact in oldExactDefaults)
             {
-                if (string.Equals(lower, exact, StringComparison.OrdinalIgnoreCase)) return true;
+                if (string.Equals(singleLine, exact, StringComparison.OrdinalIgnoreCase)) return true;
             }
 
             foreach (string marker in oldMarkers)

@@ -134,7 +134,7 @@ namespace IxdeVel.Copilot.TradosStudio
             // Among list controls only ComboBox items are handled. String items are replaced in
             // the Items collection, while other objects have their DisplayText or Name property
             // translated in place.
-            if (control is ListControl listControl && listControl is ComboBox combo)
+            if (control is ComboBox combo)
             {
                 for (var i = 0; i < combo.Items.Count; i++)
                 {
@@ -150,7 +150,7 @@ namespace IxdeVel.Copilot.TradosStudio
                 }
             }
 
-            foreach (Control child in control.Controls.Cast<Control>())
+            foreach (Control child in control.Controls)
             {
                 ApplyControlTextRecursive(child);
             }
