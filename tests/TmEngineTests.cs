@@ -111,6 +111,24 @@ namespace IxdeVel.Tests
         }
 
         [Fact]
+        public void Write_refuses_an_edit_that_keeps_one_text_equivalent_tag_and_types_the_other()
+        {
+            var tmPath = MakeTm();
+            var tm = new FileBasedTranslationMemory(tmPath);
+            var added = SdltmFile.AddTranslationUnit(
+                tm,
+                Seg(tm.LanguageDirection.SourceLanguage, "Press ", new Tag(TagType.Standalone, "1", 1) { TextEquivalent = "Ctrl" }, " and ", new Tag(TagType.Standalone, "2", 2) { TextEquivalent = "Alt" }, "."),
+                Seg(tm.LanguageDirection.TargetLanguage, "Drücken Sie ", new Tag(TagType.Standalone, "1", 1) { TextEquivalent = "Strg" }, " und ", new Tag(TagType.Standalone, "2", 2) { TextEquivalent = "Alt" }, "."));
+            var unit = ReadUnits(tmPath).Single(x => x.TuId == added.Id.ToString());
+
+            // the kept marker's text-equiv attribute must not be taken for the typed text "Strg"
+            var result = new TmCleanerTmWriteService().Save(tmPath, new[] { Update(unit, "Drücken Sie zusammen <1 text-equiv=\"Strg\"/> und Alt.") }, "alice");
+
+            Assert.Equal(0, result.SavedCount);
+            Assert.Equal(unit.Target, ReadUnits(tmPath).Single(x => x.TuId == unit.TuId).Target);
+        }
+
+        [Fact]
         public void Writeback_previews_locks_backs_up_saves_and_reports()
         {
             var tmPath = MakeTm();
@@ -254,6 +272,7 @@ namespace IxdeVel.Tests
         [InlineData("EmptyTarget", "Click Save.", "Klicken Sie auf Speichern.", false)]
         [InlineData("SourceEqualsTarget", "请保存文件后再关闭窗口。", "请保存文件后再关闭窗口。", true)]
         [InlineData("SourceEqualsTarget", "请保存文件后再关闭窗口。", "Save the file before closing the window.", false)]
+        [InlineData("SourceEqualsTarget", "Save the file before closing the window.", "Save the file before closing the window.", true)]
         [InlineData("NumberMismatch", "Set 25 items.", "Legen Sie 52 Elemente fest.", true)]
         [InlineData("NumberMismatch", "Set 25 items.", "Legen Sie 25 Elemente fest.", false)]
         [InlineData("NumberMismatch", "Set 3,5 mm.", "Stellen Sie 3,7 mm ein.", true)]

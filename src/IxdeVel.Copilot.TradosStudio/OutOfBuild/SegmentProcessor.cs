@@ -678,9 +678,12 @@ namespace IxdeVel.Copilot.TradosStudio
                 }
                 else if (item is ILockedContent || item is IOtherMarker)
                 {
-                    // Locked content and other markers get a new number every time, because they
-                    // have no TagId to reuse.
-                    string shortPlaceholder = $"[#TAG{_tagCount++}#]";
+                    // Other markers get a new number every time, because they have no TagId to
+                    // reuse. Locked content is keyed by its text instead, so the same locked item
+                    // in source and target shares one placeholder.
+                    string lockedKey = item is ILockedContent lockedContent ? "locked:" + ExtractPureText(lockedContent.Content) : null;
+                    string shortPlaceholder = lockedKey != null && _tagIdMap.ContainsKey(lockedKey) ? _tagIdMap[lockedKey] : $"[#TAG{_tagCount++}#]";
+                    if (lockedKey != null) _tagIdMap[lockedKey] = shortPlaceholder;
                     if (!_tagDict.ContainsKey(shortPlaceholder)) _tagDict[shortPlaceholder] = (IAbstractMarkupData)((ICloneable)item).Clone();
                     extracted += shortPlaceholder;
                 }

@@ -75,6 +75,15 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
             return TradosTagMarkerRegex.Replace(value ?? string.Empty, string.Empty);
         }
 
+        /// <summary>
+        /// Blanks each marker out with the same number of '\0' characters, so text searches skip
+        /// the markers' attributes while every index still points into the original text.
+        /// </summary>
+        private static string MaskNativeTagMarkers(string value)
+        {
+            return TradosTagMarkerRegex.Replace(value ?? string.Empty, match => new string('\0', match.Length));
+        }
+
         public static List<string> ExtractNativeTagMarkers(string value)
         {
             return TradosTagMarkerRegex.Matches(value ?? string.Empty)
@@ -586,8 +595,9 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
 
         /// <summary>
         /// Replaces the visible text equivalent of each start or standalone marker with the marker
-        /// itself, working left to right. Each distinct equivalent must appear in the edit exactly
-        /// as many times as in the template, so the assignment cannot be ambiguous.
+        /// itself, working left to right. Each distinct equivalent must appear in the edit, outside
+        /// the markers it still holds, exactly as many times as in the template, so the assignment
+        /// cannot be ambiguous.
         /// </summary>
         public static bool TryReapplyTextEquivalentTagMarkers(
             string templateText,
@@ -615,7 +625,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                 }
 
                 var occurrences = CountOccurrences(
-                    displayCandidate,
+                    MaskNativeTagMarkers(displayCandidate),
                     textEquivalent,
                     StringComparison.Ordinal);
                 if (occurrences != group.Count())
@@ -633,7 +643,7 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
             {
                 var textEquivalent = templateMarker.TextEquivalent ?? string.Empty;
                 var start = IndexOf(
-                    builder.ToString(),
+                    MaskNativeTagMarkers(builder.ToString()),
                     textEquivalent,
                     searchStart,
                     StringComparison.Ordinal);

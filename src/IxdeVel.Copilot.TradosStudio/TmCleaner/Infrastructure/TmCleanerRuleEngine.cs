@@ -339,11 +339,11 @@ namespace IxdeVel.Copilot.TradosStudio.TmCleaner.Infrastructure
                 }
 
                 var profile = TmCleanerLanguageProfileResolver.Resolve(string.Empty, text);
-                // Latin text made only of letters, digits, spaces and ordinary punctuation also
-                // returns false, so for such text source==target is not reported.
+                // Latin text made only of letters, digits, spaces and ordinary punctuation is
+                // ordinary prose, so for such text source==target is reported.
                 if (profile.IsLatin && !profile.IsCjk && Regex.IsMatch(text, @"^[\p{L}\p{N}\s.,;:!?()'’\""/\-–—&%]+$"))
                 {
-                    return false;
+                    return true;
                 }
 
                 // Anything left needs at least one letter to count as translatable.
